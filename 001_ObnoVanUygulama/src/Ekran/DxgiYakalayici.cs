@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using Vortice.Direct3D;
+using Vortice.Direct3D11;
+using Vortice.DXGI;
+
+namespace ObnoVan.Uygulama.Ekran;
+
+/// <summary>
+/// DXGI "Desktop Duplication" ile ekran yakalama: her monitörün yeni karesi GPU'dan kopyalanıp sanal
+/// masaüstü boyutundaki tampona yazılır. Art arda 5 siyah kare gelirse yakalayıcı kendini bırakır.
+/// </summary>
+internal sealed class DxgiYakalayici : IDisposable
+{
+    /// <summary>Tek çıkış: bir monitörün çoğaltma arabirimi, D3D11 aygıtı ve ara doku.</summary>
+    private sealed class Cikis : IDisposable
+    {
+        public required ID3D11Device Aygit;
+        public required ID3D11DeviceContext Baglam;
+        public required IDXGIOutputDuplication Cogaltma;
+        public required ID3D11Texture2D Ara;   // kare CPU'dan okunabilsin diye kopyalandığı ara doku.
+        public int X, Y, Genislik, Yukseklik;  // monitörün sanal masaüstündeki konumu ve boyutu.
+        public void Dispose() { Ara.Dispose(); Cogaltma.Dispose(); Baglam.Dispose(); Aygit.Dispose(); }
+    }
+
+    private readonly List<Cikis> _cikislar = [];
+    private int _vx, _vy, _vg, _vh;
+    private int _siyahSayisi;
+
+    /// <summary>Art arda siyah kareler yüzünden çıkışlar bırakıldıysa true.</summary>
+    public bool Birakildi { get; private set; }
+    /// <summary>Son Guncelle çağrısında tampona yeni bir kare yazıldıysa true.</summary>
+    public bool SonCagridaYeniKare { get; private set; }
+    public bool KuruluMu => _cikislar.Count > 0;
+
+    /// <summary>Her çıkışın yeni karesini tampona kopyalar. Hata ya da art arda 5 siyah karede çıkışları
+    /// bırakıp false döner; yeni kare olmayan monitörlerde tampondaki eski pikseller kalır.</summary>
+    public unsafe bool Guncelle(byte[] tampon)
+    {
+        SonCagridaYeniKare = false;
+        int kiris = _vg * 4;
+        foreach (var c in _cikislar)
+        {
+            var sonuc = c.Cogaltma.AcquireNextFrame(0, out var bilgi, out IDXGIResource? kaynak);
+            if (sonuc.Code == ResultCode.WaitTimeout.Code) continue; // bu monitör donuk kaldı; eski pikselleri kullan.
+            if (sonuc.Failure)
+            {
+                Birak();
+                return false;
+            }
+            try
+            {
+                if (bilgi.LastPresentTime == 0) continue; // yalnızca imleç hareketi; yeni görüntü yok.
+                using var doku = kaynak!.QueryInterface<ID3D11Texture2D>();
+                c.Baglam.CopyResource(c.Ara, doku);
+                var kilit = c.Baglam.Map(c.Ara, 0, MapMode.Read);
+                try
+                {
+                    int kiris2 = (int)kilit.RowPitch;
+                    int tamAd = c.Genislik * 4;
+                    var kare = new ReadOnlySpan<byte>((void*)kilit.DataPointer, kiris2 * c.Yukseklik);
+                    if (Siyah(kare, kiris2, tamAd, c.Yukseklik))
+                    {
+                        if (++_siyahSayisi >= 5) { Birakildi = true; Birak(); return false; } // kısa bir ara değil, kalıcı siyahlık
+                        continue;
+                    }
+                    _siyahSayisi = 0;
+                    for (int y = 0; y < c.Yukseklik; y++)
+                        kare.Slice(y * kiris2, tamAd).CopyTo(tampon.AsSpan((c.Y + y) * kiris + c.X * 4, tamAd));
+                    SonCagridaYeniKare = true;
+                }
+                finally { c.Baglam.Unmap(c.Ara, 0); }
+            }
+            finally
+            {
+                kaynak?.Dispose();
+                c.Cogaltma.ReleaseFrame();
+            }
+        }
+        return true;
+    }
+
+    /// <summary>Her 16 satırdan birini tarar; renk baytları sıfır olmayan piksel yoksa kare siyah sayılır.</summary>
+    private static bool Siyah(ReadOnlySpan<byte> kare, int adim, int bayt, int yukseklik)
+    {
+        for (int y = 0; y < yukseklik; y += 16)
+        {
+            var satir = kare.Slice(y * adim, bayt);
+            for (int x = 0; x < satir.Length; x += 4)
+                if ((satir[x] | satir[x + 1] | satir[x + 2]) != 0) return false;
+        }
+        return true;
+    }
+
+    public void Birak() { foreach (var c in _cikislar) c.Dispose(); _cikislar.Clear(); }
+    public void Dispose() => Birak();
+}
