@@ -259,7 +259,7 @@ internal sealed class AnaPencere : TemaliPencere
         // Past this point the program is really shutting down: the tray icon is hidden, any active
         // session is ended with a notice to the other side, and the broker is disposed.
         _tepsi.Visible = false;
-        _oturumlar.Aktif?.Bitir("Program kapatıldı.", bildir: true);
+        _oturumlar.Aktif?.Bitir("Program kapatıldı.", karsiyaBildir: true);
         _araci.Dispose();
         base.OnFormClosing(e);
     }
@@ -684,7 +684,7 @@ internal sealed class AnaPencere : TemaliPencere
                 AltBilgi("Yönetici olarak açılan program hazır olamadı; bağlantı sürüyor.", YaziTuru.Hata);
                 return;
             }
-            oturum.Bitir("Program yönetici yetkisiyle yeniden başlatıldı.", bildir: true);
+            oturum.Bitir("Program yönetici yetkisiyle yeniden başlatıldı.", karsiyaBildir: true);
             // The short delay gives the end-of-session notice time to be sent before the window,
             // and with it the broker, is closed.
             await Task.Delay(1500);

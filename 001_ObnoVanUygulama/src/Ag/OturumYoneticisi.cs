@@ -121,7 +121,7 @@ internal sealed class OturumYoneticisi
             // Yönetici yetkisiyle sürdürülen oturum yeniden onay sorulmadan başlar.
             if (devamSir != null)
             {
-                await kanal.GonderAsync(MesajTurleri.Onay);
+                await kanal.GonderAsync(OturumTurleri.Onay);
                 devredildi = true;
                 Basla(new AktifOturum(ham, kanal, kimden, false, null, basarisiz) { Izinler = izinler });
                 Bildirim?.Invoke($"{DestekKimligi.Bicimle(kimden)} ile bağlantı yönetici yetkisiyle sürüyor.", false);
@@ -158,7 +158,7 @@ internal sealed class OturumYoneticisi
                 // and the refusal is handled the same way either way.
                 try
                 {
-                    await kanal.GonderAsync(MesajTurleri.Reddedildi,
+                    await kanal.GonderAsync(OturumTurleri.Red,
                         System.Text.Encoding.UTF8.GetBytes(redNedeni));
                 }
                 catch { }
@@ -166,7 +166,7 @@ internal sealed class OturumYoneticisi
                 Bildirim?.Invoke($"{DestekKimligi.Bicimle(kimden)} bağlantı isteği reddedildi.", false);
                 return;
             }
-            await kanal.GonderAsync(MesajTurleri.Onay);
+            await kanal.GonderAsync(OturumTurleri.Onay);
 
             // From here the session owns the socket, the channel and the token source. Setting
             // this flag before Basla stops the finally block from disposing them.
@@ -254,9 +254,9 @@ internal sealed class OturumYoneticisi
             // A null reply means the peer closed the channel without sending a message.
             if (cevap is null) return "Karşı taraf bağlantıyı kapattı.";
             var (tur, veri) = cevap.Value;
-            if (tur == MesajTurleri.Reddedildi)
+            if (tur == OturumTurleri.Red)
                 return veri.Length != 0 ? System.Text.Encoding.UTF8.GetString(veri) : "Karşı taraf bağlantıyı reddetti.";
-            if (tur != MesajTurleri.Onay) return "Karşı taraftan beklenmeyen bir yanıt geldi.";
+            if (tur != OturumTurleri.Onay) return "Karşı taraftan beklenmeyen bir yanıt geldi.";
 
             devredildi = true;
             Basla(new AktifOturum(ham, kanal, hedef, true, null, new CancellationTokenSource()));
@@ -324,7 +324,7 @@ internal sealed class OturumYoneticisi
                 return;
             }
 
-            await kanal.GonderAsync(MesajTurleri.Onay);
+            await kanal.GonderAsync(OturumTurleri.Onay);
             devredildi = true;
             var oturum = new AktifOturum(ham, kanal, kimden, false, null, new CancellationTokenSource())
             {

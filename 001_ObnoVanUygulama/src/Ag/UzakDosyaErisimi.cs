@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using ObnoVan.Ortak.Dosya;
+using ObnoVan.Uygulama.Girdi;
 using ObnoVan.Uygulama.Hizmet;
 
 namespace ObnoVan.Uygulama.Ag;

@@ -266,7 +266,7 @@ internal sealed class UzakEkranYuzeyi : Control
         _basiliDugme = dugme;
         // Tuş basılıyken fare penceremizin dışına çıksa da bırakma bize gelsin.
         Capture = true;
-        Fare(FareOlayi.Basildi, dugme, e.Location);
+        Fare(FareOlayi.Bas, dugme, e.Location);
     }
     protected override void OnMouseUp(MouseEventArgs e)
     {
@@ -274,13 +274,13 @@ internal sealed class UzakEkranYuzeyi : Control
         if (dugme == FareDugmesi.Yok) return;
         // The release is sent before clearing the held button, since UzakNokta lets an out-of-area
         // release through only while a button counts as held.
-        Fare(FareOlayi.Birakildi, dugme, e.Location);
+        Fare(FareOlayi.Birak, dugme, e.Location);
         _basiliDugme = FareDugmesi.Yok;
         Capture = false;
     }
 
     protected override void OnMouseWheel(MouseEventArgs e)
-        => Fare(FareOlayi.Kaydir, FareDugmesi.Yok, e.Location, (short)Math.Clamp(e.Delta, short.MinValue, short.MaxValue));
+        => Fare(FareOlayi.Tekerlek, FareDugmesi.Yok, e.Location, (short)Math.Clamp(e.Delta, short.MinValue, short.MaxValue));
 
     protected override void WndProc(ref Message m)
     {
@@ -288,7 +288,7 @@ internal sealed class UzakEkranYuzeyi : Control
         {
             // The horizontal wheel delta is the signed high word of WParam.
             var delta = (short)((m.WParam.ToInt64() >> 16) & 0xFFFF);
-            Fare(FareOlayi.YatayKaydir, FareDugmesi.Yok, PointToClient(Cursor.Position), delta);
+            Fare(FareOlayi.YatayTekerlek, FareDugmesi.Yok, PointToClient(Cursor.Position), delta);
             // Handled here and not passed to the base, which has no horizontal wheel handling of
             // its own.
             m.Result = IntPtr.Zero;

@@ -40,8 +40,8 @@ internal sealed class GirdiUygulayici
         // An unknown button or event gives 0. In that case only the move is sent.
         uint olay = f.Olay switch
         {
-            FareOlayi.Tik => f.Dugme switch { FareDugmesi.Sol => 0x0002, FareDugmesi.Sag => 0x0008, FareDugmesi.Orta => 0x0020, _ => 0 },
-            FareOlayi.Yukari => f.Dugme switch { FareDugmesi.Sol => 0x0004, FareDugmesi.Sag => 0x0010, FareDugmesi.Orta => 0x0040, _ => 0 },
+            FareOlayi.Bas => f.Dugme switch { FareDugmesi.Sol => 0x0002, FareDugmesi.Sag => 0x0008, FareDugmesi.Orta => 0x0020, _ => 0 },
+            FareOlayi.Birak => f.Dugme switch { FareDugmesi.Sol => 0x0004, FareDugmesi.Sag => 0x0010, FareDugmesi.Orta => 0x0040, _ => 0 },
             FareOlayi.Tekerlek => 0x0800,
             FareOlayi.YatayTekerlek => 0x1000,
             _ => 0

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using ObnoVan.Ortak.Dosya;
+using ObnoVan.Ortak.Protokol;
 using ObnoVan.Uygulama.Ag;
 
 namespace ObnoVan.Uygulama.Girdi;
@@ -91,7 +92,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
             return;
         }
         _sonGiden = metin; _sonGelen = null;
-        _oturum.Gonder((byte)UygulamaIletisiTuru.Pano, veri);
+        _oturum.Gonder((byte)OturumTurleri.Pano, veri);
     }
 
     /// <summary>Karşıdan gelen pano metnini yerel panoya yazar.</summary>
@@ -180,7 +181,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
         try
         {
             uint grup = Interlocked.Increment(ref _grupNo);
-            await _oturum.GonderBekleAsync((byte)UygulamaIletisiTuru.PanoGrubu,
+            await _oturum.GonderBekleAsync((byte)OturumTurleri.PanoGrubu,
                 PanoGrubuIletisi.Yaz(grup, dosyalar.Count, kokler));
             var oGun = System.Diagnostics.Stopwatch.StartNew();
             for (int i = 0; i < dosyalar.Count; i++)
@@ -210,7 +211,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
     /// <summary>Karşıdan gelen pano grup bildirimi ve dosyaları karşılanır, panoya bırakılır.</summary>
     public bool DosyaIletisi(byte tur, byte[] icerik)
     {
-        if (tur == (byte)UygulamaIletisiTuru.PanoGrubu)
+        if (tur == (byte)OturumTurleri.PanoGrubu)
         {
             if (!Etkin || !PanoGrubuIletisi.Oku(icerik, out uint grup, out int adet, out var kokler)) return true;
             lock (_panoKilidi)
@@ -240,8 +241,8 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
             if (_panoAlici is null || !Etkin)
             {
                 // Geç gelen akış iptal edilir: karşı taraf göndermeye devam etmesin.
-                if (tur == (byte)UygulamaIletisiTuru.DosyaUst && ObnoVan.Ortak.Dosya.DosyaIletisi.No(icerik, out uint no))
-                    _oturum.Gonder((byte)UygulamaIletisiTuru.DosyaIptal, ObnoVan.Ortak.Dosya.DosyaIletisi.Iptal(no, "Karşı tarafta pano kapalı."));
+                if (tur == (byte)OturumTurleri.PanoDosyaBaslik && ObnoVan.Ortak.Dosya.DosyaIletisi.No(icerik, out uint no))
+                    _oturum.Gonder((byte)OturumTurleri.PanoDosyaIptal, ObnoVan.Ortak.Dosya.DosyaIletisi.Iptal(no, "Karşı tarafta pano kapalı."));
                 return true;
             }
             if (_panoAlici.Isle(tur, icerik) is { } yanit) _oturum.Gonder(yanit.Tur, yanit.Icerik);
@@ -302,7 +303,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
                 throw new IOException("Geçersiz yol.");
             return tam;
         }
-        public (Stream Akis, string GeciciYol) Ac(string guvenliAd)
+        public (Stream Akis, string Gecici) Ac(string guvenliAd)
         {
             string hedef = Tam(guvenliAd);
             Directory.CreateDirectory(Path.GetDirectoryName(hedef)!);

@@ -42,7 +42,7 @@ public sealed class DosyaAlici : IDisposable
     /// Returns a (type, payload) pair to send back, or null when there is no reply. Messages whose
     /// number cannot be read are dropped silently.
     /// </summary>
-    public (byte, byte[])? Isle(byte tur, ReadOnlySpan<byte> icerik)
+    public (byte Tur, byte[] Icerik)? Isle(byte tur, ReadOnlySpan<byte> icerik)
     {
         if (!DosyaIletisi.No(icerik, out var no))
         {
@@ -119,7 +119,7 @@ public sealed class DosyaAlici : IDisposable
                 return Kapat(no, aktarim, "Dosya yazılamadı (disk dolu olabilir).", true);
             }
 
-            aktarim.Ozet.AppendData(parca);
+            aktarim.Ozet.AppendData(parca.ToArray());
             aktarim.Alinan += parca.Length;
             Ilerleme?.Invoke(no, aktarim.Ad, aktarim.Alinan, aktarim.Boyut);
             return null;

@@ -15,7 +15,7 @@ public static class DosyaGonderici
     /// caught.
     /// </summary>
     public static async Task GonderAsync(uint no, string ad, Stream kaynak, long boyut,
-        Func<byte, byte[], Task> gonder, IProgress<long>? ilerleme, CancellationToken iptal,
+        Func<byte, byte[], Task> gonder, IProgress<long>? ilerleme = null, CancellationToken iptal = default,
         DosyaTurleri? turler = null)
     {
         var t = turler ?? DosyaTurleri.Normal;

@@ -4,7 +4,7 @@ namespace ObnoVan.Ortak.Dosya;
 public interface IDosyaDeposu
 {
     /// <summary>Geçici bir dosya açar. Yazılacak akışı ve geçici dosyanın yolunu döndürür.</summary>
-    (Stream, string) Ac(string guvenliAd);
+    (Stream Akis, string Gecici) Ac(string guvenliAd);
 
     /// <summary>Geçici dosyayı kalıcı yerine koyar ve son yolu döndürür.</summary>
     string Tamamla(string gecici, string guvenliAd);

@@ -53,7 +53,7 @@ internal static class P256
     {
         // Forty-eight bytes (384 bits) reduced mod a 256-bit prime leave a bias of about 2^-128.
         var baytlar = ExpandMessageXmd(mesaj, dst, L);
-        return new BigInteger(baytlar, isUnsigned: true, isBigEndian: true) % P;
+        return Sayi(baytlar) % P;
     }
 
     /// <summary>
@@ -103,7 +103,7 @@ internal static class P256
             b = SHA256.HashData(onc);
             b.CopyTo(cikti, (i - 1) * hashUzunluk);
         }
-        return cikti[..uzunluk];
+        return cikti.AsSpan(0, uzunluk).ToArray();
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ internal static class P256
     {
         y32 = [];
         if (x32.Length != 32) return false;
-        var x = new BigInteger(x32, isUnsigned: true, isBigEndian: true);
+        var x = Sayi(x32);
         // Values of p or more would alias a smaller x, so they are rejected rather than reduced.
         if (x >= P) return false;
         var gx = G(x);
@@ -188,7 +188,15 @@ internal static class P256
     private static int Sgn0(BigInteger a) => (int)(a % 2);
 
     private static BigInteger Hex(string h)
-        => new(Convert.FromHexString(h), isUnsigned: true, isBigEndian: true);
+        => Sayi(Convert.FromHexString(h));
+
+    /// <summary>Büyük sonlu, işaretsiz baytlardan sayı (netstandard2.0'da bu kurucu yok).</summary>
+    private static BigInteger Sayi(ReadOnlySpan<byte> b)
+    {
+        var ters = new byte[b.Length + 1];
+        for (var i = 0; i < b.Length; i++) ters[i] = b[b.Length - 1 - i];
+        return new BigInteger(ters);
+    }
 
     /// <summary>Ham bayt, sabit 32 bayt uzunlukta.</summary>
     public static byte[] Bayt(BigInteger a)
@@ -196,8 +204,10 @@ internal static class P256
         // The value is right-aligned in 32 bytes with leading zeros; a value of p or more would
         // not fit, and callers pass only reduced values.
         var r = new byte[32];
-        a.TryWriteBytes(r.AsSpan(32 - a.GetByteCount(true)), out _,
-            isUnsigned: true, isBigEndian: true);
+        var kucuk = a.ToByteArray();
+        // ToByteArray is little-endian and may end with a sign byte of zero, which is dropped.
+        var n = kucuk.Length > 32 ? 32 : kucuk.Length;
+        for (var i = 0; i < n; i++) r[31 - i] = kucuk[i];
         return r;
     }
 }

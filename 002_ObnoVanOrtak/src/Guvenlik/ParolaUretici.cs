@@ -20,7 +20,7 @@ public static class ParolaUretici
         Span<char> s = stackalloc char[Uzunluk];
         for (var i = 0; i < Uzunluk; i++)
             s[i] = Alfabe[RandomNumberGenerator.GetInt32(Alfabe.Length)];
-        return new string(s);
+        return s.ToString();
     }
 
     /// <summary>

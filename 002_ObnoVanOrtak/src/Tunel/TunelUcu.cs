@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Channels;
+using ObnoVan.Ortak.Protokol;
 
 namespace ObnoVan.Ortak.Tunel;
 
@@ -82,8 +83,8 @@ class TunelUcu : IDisposable
         /// Gives a snapshot of the counters without taking a lock. The three values are read
         /// separately, so they may come from slightly different moments.
         /// </summary>
-        public TunelDurumu Durum => new( Tanim, Volatile.Read( in Etkin ), Interlocked.Read( in Gelen ),
-                                         Interlocked.Read( in Giden ) );
+        public TunelDurumu Durum => new( Tanim, Volatile.Read( ref Etkin ), Interlocked.Read( ref Gelen ),
+                                         Interlocked.Read( ref Giden ) );
 
         public void Durdur()
         {
@@ -276,7 +277,7 @@ string? HedefHatasi(string sunucu, int port)
  yeni;
             try
             {
-                yeni = await d.Soket.AcceptTcpClientAsync(d.Iptal.Token);
+                yeni = await d.Soket.AcceptTcpClientAsync();
             }
             catch
             {
@@ -315,7 +316,7 @@ string? HedefHatasi(string sunucu, int port)
     hata;
         try
         {
-            await _gonder((byte)TurDocu.TunelAc,
+            await _gonder((byte)OturumTurleri.TunelAc,
                           AcYaz(no,
                                 d.Tanim.HedefPort,
                                 d.Tanim.HedefSunucu));
@@ -467,7 +468,7 @@ hata);
         BinaryPrimitives.WriteUInt32BigEndian( veri, no );
         veri[4]= hata == null ? (byte)1 : (byte)0;
         hataBayt.CopyTo( veri,5);
-        return GuvenliGonder((byte)TurDocu.TunelAcSonuc, veri );
+        return GuvenliGonder((byte)OturumTurleri.TunelSonuc, veri );
     }
 
     /// <summary>Bütün bağlantıları keser ve karşı tarafa bildirir.</summary>
@@ -484,8 +485,8 @@ hata);
     bool Isle(byte tur, byte[] icerik)
     {
         // Relies on the tunnel types being consecutive values from TunelAc to TunelOnay in
-        // TurDocu. Anything outside that range is left for other handlers.
-        if (tur <(byte)TurDocu.TunelAc || tur>(byte)TurDocu.TunelOnay)
+        // OturumTurleri. Anything outside that range is left for other handlers.
+        if (tur <(byte)OturumTurleri.TunelAc || tur>(byte)OturumTurleri.TunelOnay)
         {
                 return false;
             }
@@ -498,9 +499,9 @@ hata);
         }
 
         uint no=BinaryPrimitives.ReadUInt32BigEndian( icerik );
-        switch ((TurDocu)tur)
+        switch (tur)
         {
-            case TurDocu.TunelAc:
+            case OturumTurleri.TunelAc:
                 if (icerik.Length>=6)
 
             {
@@ -512,7 +513,7 @@ hata);
                     }
 
             break;
-case TurDocu.TunelAcSonuc:
+case OturumTurleri.TunelSonuc:
                 if (icerik.Length > 4 && _bekleyenler.TryGetValue( no, out var tcs))
                 {
                     // Byte 4 equal to 1 means success (null). Anything else carries a UTF-8 reason
@@ -520,7 +521,7 @@ case TurDocu.TunelAcSonuc:
                     tcs.TrySetResult(icerik[4] == 1 ? null : Encoding.UTF8.GetString(icerik, 5, icerik.Length - 5));
                 }
                 break;
-            case TurDocu.TunelVeri:
+            case OturumTurleri.TunelVeri:
                 if (_baglantilar.TryGetValue(no,out var b))
 
 
@@ -529,7 +530,7 @@ case TurDocu.TunelAcSonuc:
                     }
 
                 break;
-            case TurDocu.TunelOnay:
+            case OturumTurleri.TunelOnay:
                 if (icerik.Length>=8&&_baglantilar.TryGetValue(no,out var o))
 
                 {
@@ -537,7 +538,7 @@ case TurDocu.TunelAcSonuc:
                     }
 
                 break;
-            case TurDocu.TunelKapat:
+            case OturumTurleri.TunelKapat:
                 if (_baglantilar.TryGetValue(no,out var k))
 
                     k.KarsiKapatti();
@@ -673,7 +674,7 @@ true;
                 // connection's data is unacknowledged at a time. The semaphore is released at most
                 // once per acknowledgement, so the sum is checked again after every wake-up
                 // instead of trusting one release.
-                while (Interlocked.Read( in _yolda) + okunan > Pencere)
+                while (Interlocked.Read( ref _yolda) + okunan > Pencere)
                     await _pencereAcildi.WaitAsync(_iptal.Token);
                 Interlocked.Add(ref _yolda, okunan );
                 var zarf = new byte[4 + okunan] ;
@@ -683,7 +684,7 @@ true;
                                      zarf,
                                      4,
                                      okunan);
-                await _sahip._gonder((byte)TurDocu.TunelVeri,
+                await _sahip._gonder((byte)OturumTurleri.TunelVeri,
                                     zarf);
                 if (this.Dinleyici!=null)
 
@@ -721,7 +722,7 @@ true;
                 var onay = new byte[8] ;
                 BinaryPrimitives.WriteUInt32BigEndian(onay,_no);
                 BinaryPrimitives.WriteInt32BigEndian( onay.AsSpan(4), veri.Length );
-                await _sahip._gonder((byte)TurDocu.TunelOnay,
+                await _sahip._gonder((byte)OturumTurleri.TunelOnay,
                                     onay);
             }
 
@@ -782,12 +783,12 @@ else _gelen.Writer.TryWrite(veri);
 _sahip._baglantilar.TryRemove(_no,out _);
 // When the far side has already sent TunelKapat, sending one back would only reach a number it has
 // already dropped.
-if (karsiyaBildir && Volatile.Read(in _karsiKapatti) == 0)
+if (karsiyaBildir && Volatile.Read(ref _karsiKapatti) == 0)
         {
             var
                 c = new byte[4];
             BinaryPrimitives.WriteUInt32BigEndian( c, _no );
-            _ = _sahip.GuvenliGonder((byte)TurDocu.TunelKapat, c);
+            _ = _sahip.GuvenliGonder((byte)OturumTurleri.TunelKapat, c);
         }
 
         _gelen.Writer.TryComplete();
