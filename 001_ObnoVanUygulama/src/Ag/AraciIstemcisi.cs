@@ -128,7 +128,7 @@ internal sealed class AraciIstemcisi : IDisposable
         var tampon = new byte[4096];
         while (!_kapat.IsCancellationRequested)
         {
-            var sonuc = await soket.ReceiveAsync(tampon.AsMemory(), _kapat.Token);
+            var sonuc = await soket.ReceiveAsync(new ArraySegment<byte>(tampon), _kapat.Token);
             if (sonuc.MessageType == WebSocketMessageType.Close)
                 return soket.CloseStatusDescription is { Length: > 0 } aciklama ? aciklama : "Sunucu bağlantıyı kapattı.";
             // A text message must fit in one 4096-byte receive; parts and binary messages are

@@ -16,7 +16,7 @@ internal sealed class SoketKanali : IHamKanal, IDisposable
     public SoketKanali(ClientWebSocket soket) => _soket = soket;
 
     public Task GonderAsync(ReadOnlyMemory<byte> ileti, CancellationToken iptal) =>
-        _soket.SendAsync(ileti, WebSocketMessageType.Binary, endOfMessage: true, iptal).AsTask();
+        _soket.SendAsync(new ArraySegment<byte>(ileti.ToArray()), WebSocketMessageType.Binary, endOfMessage: true, iptal);
 
     public async Task<byte[]?> AlAsync(CancellationToken iptal)
     {
@@ -26,7 +26,7 @@ internal sealed class SoketKanali : IHamKanal, IDisposable
         {
             while (true)
             {
-                var sonuc = await _soket.ReceiveAsync(tampon.AsMemory(), iptal);
+                var sonuc = await _soket.ReceiveAsync(new ArraySegment<byte>(tampon), iptal);
                 // A close frame, even in the middle of a fragmented message, is reported as null,
                 // the same as a dropped connection.
                 if (sonuc.MessageType == WebSocketMessageType.Close)

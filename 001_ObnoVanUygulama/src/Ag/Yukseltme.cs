@@ -150,11 +150,11 @@ internal static class Yukseltme
                 WellKnownSidType.BuiltinAdministratorsSid, null),
             PipeAccessRights.FullControl,
             System.Security.AccessControl.AccessControlType.Allow));
-        // FirstPipeInstance makes creation fail if the name is already taken, and maxInstances 1
-        // allows no second server.
-        return NamedPipeServerStreamAcl.Create(
+        // maxInstances 1 makes creation fail if the name is already taken and allows no second
+        // server.
+        return new NamedPipeServerStream(
             ad, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
-            PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance,
+            PipeOptions.Asynchronous,
             4096, 4096, guvenlik);
     }
 
@@ -162,7 +162,7 @@ internal static class Yukseltme
         NamedPipeServerStream kanal, string exe, string veri)
     {
         // The pipe is disposed on every exit path, including a timeout or a rejected client.
-        await using NamedPipeServerStream _ = kanal;
+        using NamedPipeServerStream _ = kanal;
         // A single 60-second budget covers the connect, the write and the read of the reply.
         using var zaman = new CancellationTokenSource(
             TimeSpan.FromSeconds(60));

@@ -31,6 +31,102 @@ internal sealed class DxgiYakalayici : IDisposable
     /// <summary>Son Guncelle çağrısında tampona yeni bir kare yazıldıysa true.</summary>
     public bool SonCagridaYeniKare { get; private set; }
     public bool KuruluMu => _cikislar.Count > 0;
+    /// <summary>Sanal masaüstünün ekran koordinatları; Guncelle'ye verilen tampon Width*Height*4 bayt (BGRA) olmalı.</summary>
+    public Rectangle Alan => new(_vx, _vy, _vg, _vh);
+
+    private static readonly FeatureLevel[] Seviyeler = [FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0];
+
+    /// <summary>Her ekran kartının masaüstüne bağlı her monitörü için çoğaltma ve ara doku kurar. Bir adım
+    /// başarısız olursa kurulanları bırakıp false döner; çağıran GDI yakalamaya geçer.</summary>
+    public bool Kur()
+    {
+        try
+        {
+            DXGI.CreateDXGIFactory1(out IDXGIFactory1? fabrika).CheckError();
+            using (fabrika)
+                for (uint i = 0; fabrika!.EnumAdapters1(i, out var kart).Success; i++)
+                    using (kart) KartiKur(kart);
+        }
+        catch
+        {
+            Birak();
+            return false;
+        }
+        if (!KuruluMu) return false;
+        // Monitör konumları sanal masaüstünün sol üst köşesine göre tutulur.
+        _vx = _cikislar.Min(c => c.X);
+        _vy = _cikislar.Min(c => c.Y);
+        _vg = _cikislar.Max(c => c.X + c.Genislik) - _vx;
+        _vh = _cikislar.Max(c => c.Y + c.Yukseklik) - _vy;
+        foreach (var c in _cikislar) { c.X -= _vx; c.Y -= _vy; }
+        return true;
+    }
+
+    /// <summary>Kartın masaüstündeki çıkışlarını ekler. Aygıt kart başına bir kez oluşturulur; her çıkış ona
+    /// kendi başvurusunu tutar. Hata istisna olarak Kur'a çıkar.</summary>
+    private void KartiKur(IDXGIAdapter1 kart)
+    {
+        ID3D11Device? aygit = null;
+        ID3D11DeviceContext? baglam = null;
+        try
+        {
+            for (uint i = 0; kart.EnumOutputs(i, out var cikis).Success; i++)
+            {
+                using (cikis)
+                {
+                    var tanim = cikis.Description;
+                    if (!tanim.AttachedToDesktop) continue;
+                    // Döndürülmüş monitörün karesi dönmemiş yönde gelir; böyle bir masaüstünü GDI yakalar.
+                    if (tanim.Rotation is not (ModeRotation.Identity or ModeRotation.Unspecified))
+                        throw new NotSupportedException("Döndürülmüş monitör");
+                    if (aygit is null)
+                        D3D11.D3D11CreateDevice(kart, DriverType.Unknown, DeviceCreationFlags.None, Seviyeler,
+                            out aygit, out baglam).CheckError();
+                    var r = tanim.DesktopCoordinates;
+                    int genislik = r.Right - r.Left, yukseklik = r.Bottom - r.Top;
+                    IDXGIOutputDuplication? cogaltma = null;
+                    ID3D11Texture2D? ara = null;
+                    try
+                    {
+                        using var cikis1 = cikis.QueryInterface<IDXGIOutput1>();
+                        cogaltma = cikis1.DuplicateOutput(aygit);
+                        ara = aygit.CreateTexture2D(new Texture2DDescription
+                        {
+                            Width = (uint)genislik,
+                            Height = (uint)yukseklik,
+                            MipLevels = 1,
+                            ArraySize = 1,
+                            Format = Format.B8G8R8A8_UNorm,
+                            SampleDescription = new SampleDescription(1, 0),
+                            Usage = ResourceUsage.Staging,
+                            BindFlags = BindFlags.None,
+                            CPUAccessFlags = CpuAccessFlags.Read,
+                            MiscFlags = ResourceOptionFlags.None,
+                        });
+                        _cikislar.Add(new Cikis
+                        {
+                            Aygit = aygit.QueryInterface<ID3D11Device>(),
+                            Baglam = baglam!.QueryInterface<ID3D11DeviceContext>(),
+                            Cogaltma = cogaltma,
+                            Ara = ara,
+                            X = r.Left, Y = r.Top, Genislik = genislik, Yukseklik = yukseklik,
+                        });
+                    }
+                    catch
+                    {
+                        ara?.Dispose();
+                        cogaltma?.Dispose();
+                        throw;
+                    }
+                }
+            }
+        }
+        finally
+        {
+            baglam?.Dispose();
+            aygit?.Dispose();
+        }
+    }
 
     /// <summary>Her çıkışın yeni karesini tampona kopyalar. Hata ya da art arda 5 siyah karede çıkışları
     /// bırakıp false döner; yeni kare olmayan monitörlerde tampondaki eski pikseller kalır.</summary>

@@ -150,7 +150,7 @@ internal sealed class UzakEkranYuzeyi : Control
         if (b.Length != 5) return;
         _imlec = (BinaryPrimitives.ReadUInt16BigEndian(b),
                   BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(2)), b[4] == 1);
-        if (IsHandleCreated) BeginInvoke(Invalidate);
+        if (IsHandleCreated) BeginInvoke((Action)Invalidate);
     }
 
     // ---------- çizim ----------

@@ -40,7 +40,7 @@ internal sealed class DiskDeposu : IDosyaDeposu
                 SHGetKnownFolderPath(
                     new Guid("374DE290-123F-4565-9164-39C4925E467B"),
                     0,
-                    nint.Zero,
+                    IntPtr.Zero,
                     out var t);
                 ana = Marshal.PtrToStringUni(t)!;
                 // The shell allocates this string with CoTaskMem. It is copied first, then freed

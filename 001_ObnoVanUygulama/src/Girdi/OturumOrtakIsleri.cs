@@ -47,7 +47,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
     /// </summary>
     private readonly object _aliciKilidi = new();
     // Dosya numaraları rastgele bir yerden başlar.
-    private uint _sonNo = (uint)Random.Shared.Next(1, 1 << 20);
+    private int _sonNo = Random.Shared.Next(1, 1 << 20);
     // Aynı anda tek dosya gönderilir.
     private readonly SemaphoreSlim _gonderimSirasi = new(1, 1);
     /// <summary>
@@ -113,7 +113,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
                     continue;
                 }
                 var ad = Path.GetFileName(yol);
-                var no = Interlocked.Increment(ref _sonNo);
+                var no = (uint)Interlocked.Increment(ref _sonNo);
                 using var iptal = new CancellationTokenSource();
                 // These are published so that AliciyaVer can cancel this transfer when a cancel
                 // with the same number arrives.
@@ -121,7 +121,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
                 Volatile.Write(ref _gonderilenNo, no);
                 try
                 {
-                    await using var akis = new FileStream(yol, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, true);
+                    using var akis = new FileStream(yol, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, true);
                     var boyut = akis.Length;
                     var saat = Stopwatch.StartNew();
                     var ilerleme = new Progress<long>(giden =>
@@ -157,14 +157,14 @@ internal sealed class OturumOrtakIsleri : IDisposable
     public void DizinIste(string yol)
     {
         // The request number comes from the same counter as file numbers.
-        _oturum.Gonder(TurDizinIstek, DizinIcerigi.Istek(Interlocked.Increment(ref _sonNo), yol));
+        _oturum.Gonder(TurDizinIstek, DizinIcerigi.Istek((uint)Interlocked.Increment(ref _sonNo), yol));
     }
     public event Action<DizinIcerigi>? DizinGeldi;
 
     /// <summary>Uzak makineden belirtilen dosyayı ister.</summary>
     public void DosyaIste(string uzakYol)
     {
-        var no = Interlocked.Increment(ref _sonNo);
+        var no = (uint)Interlocked.Increment(ref _sonNo);
         // TrimEnd lets "C:\dir\" give "dir". A root such as "C:\" gives an empty name, so the full
         // path is shown instead.
         var ad = Path.GetFileName(uzakYol.TrimEnd('\\'));
@@ -180,7 +180,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
         await _gonderimSirasi.WaitAsync();
         try
         {
-            await using var akis = new FileStream(yol, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, true);
+            using var akis = new FileStream(yol, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, true);
             await DosyaGonderici.GonderAsync(no, ad, akis, akis.Length, (t, i) => _oturum.GonderBekleAsync(t, i));
             return true;
         }

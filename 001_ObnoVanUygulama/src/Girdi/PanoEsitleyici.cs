@@ -33,13 +33,16 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool RemoveClipboardFormatListener(IntPtr h);
 
+    private static readonly bool MonoMu = Type.GetType("Mono.Runtime") is not null;
+
     public PanoEsitleyici(AktifOturum oturum, bool baslangictaGonder)
     {
         _oturum = oturum;
         EskileriTemizle();
 
-        // Mesaj penceresi handle'sız olmaz; -3 = HWND_MESSAGE (ekranda görünmez).
-        CreateHandle(new CreateParams { Parent = new IntPtr(-3) });
+        // Mesaj penceresi handle'sız olmaz; -3 = HWND_MESSAGE (ekranda görünmez). Mono bu üst pencereyi
+        // tanımaz: orada gizli, başlıksız bir pencere açılır.
+        CreateHandle(new CreateParams { Caption = "", Parent = MonoMu ? IntPtr.Zero : new IntPtr(-3) });
         AddClipboardFormatListener(Handle);
 
         if (baslangictaGonder) _ = DegistiAsync(); // Başlangıçta (servisin en son başlattığı oturum) panodaki mevcut metin de gönderilir.
@@ -115,7 +118,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
 
     private readonly string _geciciKok = Path.Combine(OrtakGeciciKok, Guid.NewGuid().ToString("N"));
     private List<string> _gelenKokler = [];
-    private uint _grupNo = (uint)Random.Shared.Next(1, 1 << 20), _dosyaNo = (uint)Random.Shared.Next(1, 1 << 20);
+    private int _grupNo = Random.Shared.Next(1, 1 << 20), _dosyaNo = Random.Shared.Next(1, 1 << 20);
     private readonly object _panoKilidi = new();
     private DosyaAlici? _panoAlici;
     private int _beklenen, _gelen;
@@ -180,7 +183,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
         await _dosyaSirasi.WaitAsync();
         try
         {
-            uint grup = Interlocked.Increment(ref _grupNo);
+            uint grup = (uint)Interlocked.Increment(ref _grupNo);
             await _oturum.GonderBekleAsync((byte)OturumTurleri.PanoGrubu,
                 PanoGrubuIletisi.Yaz(grup, dosyalar.Count, kokler));
             var oGun = System.Diagnostics.Stopwatch.StartNew();
@@ -189,8 +192,8 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
                 var (goreli, tam) = dosyalar[i];
                 try
                 {
-                    await using var akis = new FileStream(tam, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true);
-                    await DosyaGonderici.GonderAsync(Interlocked.Increment(ref _dosyaNo), goreli, akis, akis.Length,
+                    using var akis = new FileStream(tam, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true);
+                    await DosyaGonderici.GonderAsync((uint)Interlocked.Increment(ref _dosyaNo), goreli, akis, akis.Length,
                         (t, ic) => _oturum.GonderBekleAsync(t, ic), null, CancellationToken.None, DosyaTurleri.Pano);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -289,7 +292,8 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
         if (Handle != IntPtr.Zero)
         {
             RemoveClipboardFormatListener(Handle);
-            DestroyHandle();
+            // Mono'da düz bir NativeWindow'un DestroyHandle'ı InvalidCastException atar; pencere süreçle kapanır.
+            if (MonoMu) ReleaseHandle(); else DestroyHandle();
         }
     }
 

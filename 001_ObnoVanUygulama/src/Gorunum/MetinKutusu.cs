@@ -8,12 +8,20 @@ internal sealed class MetinKutusu : UserControl, ITemali
 {
 	public TextBox Kutu { get; }
 
+	private readonly Label _ipucu;
+
 	public MetinKutusu(string ipucu, float punto = 13)
 	{
 		SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
 		// The inner box has no border. The frame is drawn by this control's OnPaint.
-		Kutu = new TextBox { BorderStyle = BorderStyle.None, PlaceholderText = ipucu, Font = Tema.YaziTipi(punto) };
+		Kutu = new TextBox { BorderStyle = BorderStyle.None, Font = Tema.YaziTipi(punto) };
+		// .NET Framework's TextBox has no PlaceholderText: the hint is a label over the empty box.
+		_ipucu = new Label { Text = ipucu, Font = Kutu.Font, AutoSize = false, Cursor = Cursors.IBeam };
 		Controls.Add(Kutu);
+		_ipucu.Click += delegate { Kutu.Focus(); };
+		Kutu.TextChanged += delegate { _ipucu.Visible = Kutu.TextLength == 0; };
+		Controls.Add(_ipucu);
+		_ipucu.BringToFront();
 		// The frame repaints when the inner box gains or loses focus, so the accent border
 		// switches.
 		Kutu.GotFocus += delegate { Invalidate(); };
@@ -36,6 +44,8 @@ internal sealed class MetinKutusu : UserControl, ITemali
 		BackColor = tema.Kutu;
 		Kutu.BackColor = tema.Kutu;
 		Kutu.ForeColor = tema.Yazi;
+		_ipucu.BackColor = tema.Kutu;
+		_ipucu.ForeColor = tema.IkincilYazi;
 		Invalidate();
 	}
 
@@ -49,6 +59,7 @@ internal sealed class MetinKutusu : UserControl, ITemali
 		Height = metinYuksekligi + this.Olcek(22);
 		// The inner box is inset 12 px on each side and centred vertically.
 		Kutu.SetBounds(yan, (Height - metinYuksekligi) / 2, Width - 2 * yan, metinYuksekligi);
+		_ipucu.Bounds = Kutu.Bounds;
 	}
 
 	protected override void OnPaint(PaintEventArgs e)
