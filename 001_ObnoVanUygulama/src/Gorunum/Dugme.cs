@@ -10,7 +10,7 @@ internal sealed class Dugme : Button, ITemali
 	/// This is resolved once per process. Segoe Fluent Icons is used when installed, otherwise
 	/// Segoe MDL2 Assets, which has compatible glyph codes.
 	/// </summary>
-	private static readonly string IkonAilesi = FontFamily.Families.Any(f => f.Name == "Segoe Fluent Icons") ? "Segoe Fluent Icons" : "Segoe MDL2 Assets";
+	private static readonly string IkonAilesi = Gorunum.Ikon.Aile;
 
 	private bool _uzerinde;
 	private bool _basili;

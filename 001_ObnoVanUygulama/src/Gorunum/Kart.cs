@@ -3,7 +3,7 @@ using System.Drawing.Drawing2D;
 
 namespace ObnoVan.Uygulama.Gorunum;
 
-internal static class TemaYardimci
+internal static partial class TemaYardimci
 {
 	/// <summary>Temayı bileşene ve bütün alt bileşenlerine uygular.</summary>
 	public static void Uygula(Control kok, Tema tema)
@@ -39,9 +39,9 @@ internal static class TemaYardimci
 	}
 
 	/// <summary>96 DPI'ye göre verilen pikseli bileşenin DPI'sine ölçekler.</summary>
-	public static int Olcek(this Control c, int piksel) => (int)Math.Round(piksel * c.DeviceDpi / 96f);
+	public static int Olcek(this Control c, int piksel) => (int)Math.Round(piksel * Olcek(c));
 
-	public static float Olcek(this Control c, float piksel) => piksel * c.DeviceDpi / 96f;
+	public static float Olcek(this Control c, float piksel) => piksel * Olcek(c);
 }
 
 /// <summary>Yuvarlatılmış köşeli kart: düz zemin, 1px kenarlık; renkler tema değiştirilince yenilenir.</summary>
