@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace ObnoVan.Testler;
@@ -9,6 +10,17 @@ namespace ObnoVan.Testler;
 public sealed class AraciFixture : IDisposable
 {
     private readonly Process _surec;
+
+    static AraciFixture() => User32Yukle();
+
+    [DllImport("libdl.so.2")]
+    private static extern IntPtr dlopen(string yol, int bayrak);
+
+    /// <summary>
+    /// xunit derlemeleri gölge kopyadan yükler; Mono user32 yer tutucusunu orada bulamaz. Test klasöründeki
+    /// libuser32.so önceden yüklenir (RTLD_NOW | RTLD_GLOBAL), Mono'nun "libuser32.so" araması da onu bulur.
+    /// </summary>
+    internal static void User32Yukle() => dlopen(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libuser32.so"), 0x102);
 
     public AraciFixture()
     {

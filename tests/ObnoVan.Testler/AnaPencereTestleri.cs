@@ -1,0 +1,65 @@
+using System.Reflection;
+using System.Windows.Forms;
+using ObnoVan.Ortak.Kimlik;
+using ObnoVan.Uygulama;
+using ObnoVan.Uygulama.Gorunum;
+using Xunit;
+
+namespace ObnoVan.Testler;
+
+/// <summary>Ana pencere Xvfb altında: ID ve parola, yeni parola ve bağlanma formunun iletileri.</summary>
+[Collection("Araci")]
+public sealed class AnaPencereTestleri(AraciFixture araci)
+{
+    [Fact]
+    public void KimlikParolaVeBaglanmaIletileriGorunur()
+    {
+        Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", araci.Sunucu.ToString());
+        Environment.SetEnvironmentVariable("OBNOVAN_KIMLIK_EK", "ana-pencere-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var pencere = new AnaPencere();
+            pencere.Show();
+            var id = Alan<Yazi>(pencere, "_idYazi");
+            // Kayıt olunca sunucunun verdiği 9 haneli kısa ID görünür.
+            for (var i = 0; i < 200 && DestekKimligi.Temizle(id.Text).Length != 9; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            Assert.Matches(@"^\d{3} \d{3} \d{3}$", id.Text);
+            var parola = Alan<Yazi>(pencere, "_parolaYazi");
+            Assert.Matches(@"^\d{3} \d{3}$", parola.Text);
+            var eski = parola.Text;
+            Dugmeler(pencere).Single(d => d.AccessibleName == "Yeni parola üret").PerformClick();
+            Assert.NotEqual(eski, parola.Text);
+
+            var hedef = Alan<MetinKutusu>(pencere, "_hedefKutu");
+            var parolaKutu = Alan<MetinKutusu>(pencere, "_parolaKutu");
+            var durum = Alan<Yazi>(pencere, "_baglanDurum");
+            string Dene(string hedefId, string girilen)
+            {
+                hedef.Text = hedefId;
+                parolaKutu.Text = girilen;
+                Alan<Dugme>(pencere, "_baglanDugme").PerformClick();
+                return durum.Text;
+            }
+            Assert.Equal("Bağlanmak istediğiniz bilgisayarın ID'sini yazın.", Dene("", "123456"));
+            Assert.Equal("ID 9 ya da 10 haneli bir sayıdır (örneğin 123 456 789).", Dene("12345", "123456"));
+            Assert.Equal("Bu, kendi bilgisayarınızın ID'si. Karşı tarafın ID'sini yazın.", Dene(id.Text, "123456"));
+            Assert.Equal("Karşı tarafın ekranındaki parolayı yazın.", Dene("123 456 789", ""));
+            pencere.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", null);
+            Environment.SetEnvironmentVariable("OBNOVAN_KIMLIK_EK", null);
+        }
+    }
+
+    private static T Alan<T>(object nesne, string ad) =>
+        (T)nesne.GetType().GetField(ad, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(nesne)!;
+
+    private static IEnumerable<Dugme> Dugmeler(Control kok) =>
+        kok.Controls.Cast<Control>().SelectMany(c => (c is Dugme d ? [d] : Enumerable.Empty<Dugme>()).Concat(Dugmeler(c)));
+}
