@@ -620,7 +620,7 @@ internal sealed class AnaPencere : TemaliPencere
             await Task.Delay(TimeSpan.FromSeconds(2));
             if (pencere.IsDisposed || !pencere.DevamBekliyor) return; // başka bir bağlantı bize verildi
             using var iptal = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            hata = await _oturumlar.BaglanAsync(hedef, sir, ilerleme, iptal.Token);
+            hata = await _oturumlar.BaglanAsync(hedef, sir, ilerleme, iptal.Token, devam: true);
             if (hata is null) return; // bağlandı: pencere artık o oturumu izliyor
         }
         if (pencere.IsDisposed) return;

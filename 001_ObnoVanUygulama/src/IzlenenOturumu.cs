@@ -34,7 +34,7 @@ internal sealed class IzlenenOturumu : IDisposable
     private const int IyiKalite = 90, HizliKalite = 30, OtomatikEnAz = 30, OtomatikEnCok = 85;
 
     private readonly AktifOturum _oturum;
-    private readonly KaroKodlayici _kodlayici;
+    private readonly KaroKodlayici _kodlayici = Jpeg.Kodla;
     private readonly SynchronizationContext _baglam;
     private readonly GirdiUygulayici _girdi = new();
     private readonly OturumOrtakIsleri _ortak;
@@ -65,13 +65,9 @@ internal sealed class IzlenenOturumu : IDisposable
     public event Action<string, bool>? Bildirim;
     public event Action? YetkiIstendi;
 
-    public IzlenenOturumu(AktifOturum oturum) : this(oturum, Jpeg.Kodla) { }
-
-    /// <param name="kodlayici">Karoları kodlayan işlev; testler kaliteyi görmek için araya girer.</param>
-    internal IzlenenOturumu(AktifOturum oturum, KaroKodlayici kodlayici)
+    public IzlenenOturumu(AktifOturum oturum)
     {
         _oturum = oturum;
-        _kodlayici = kodlayici;
         _baglam = SynchronizationContext.Current ?? new SynchronizationContext();
 
         _ortak = new OturumOrtakIsleri(oturum, () => _oturum.Izinler.HasFlag(OturumIzinleri.DosyaAl), pingAt: false);

@@ -33,7 +33,7 @@ internal sealed class OturumCubugu : TemaliPencere
         TopMost = true;
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.Manual;
-        ClientSize = new Size(this.Olcek(600), this.Olcek(110));
+        ClientSize = new Size(this.Olcek(620), this.Olcek(104));
 
         var kart = new Kart { Dock = DockStyle.Fill, Padding = new Padding(this.Olcek(12), this.Olcek(8), this.Olcek(12), this.Olcek(4)), Yaricap = 10 };
         var izgara = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 2, BackColor = Color.Transparent, Margin = new Padding(0) };
@@ -69,6 +69,10 @@ internal sealed class OturumCubugu : TemaliPencere
         _bildirim.Goster("Bu bilgisayarın ekranı karşı tarafa gösteriliyor.", false);
         izgara.Controls.Add(_bildirim, 0, 1);
         izgara.SetColumnSpan(_bildirim, 4);
+
+        // Dugme kendini boyutlandırmaz; yazısı sığsın diye genişlik tercih edilen boydan alınır.
+        foreach (var d in new[] { izinler, sohbet, kes })
+            d.Width = d.GetPreferredSize(Size.Empty).Width;
 
         kart.Controls.Add(izgara);
         Controls.Add(kart);

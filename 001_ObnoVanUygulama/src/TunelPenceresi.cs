@@ -58,11 +58,14 @@ internal sealed class TunelPenceresi : TemaliPencere
         govde.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         govde.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
-        var form = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 2, Margin = new Padding(0), BackColor = Color.Transparent };
+        // Kendiliğinden boyutlanan tablo Mono'da pencereden taşıyor: yükseklik elle verilir.
+        var form = new TableLayoutPanel { Dock = DockStyle.Fill, Height = this.Olcek(72), ColumnCount = 4, RowCount = 2, Margin = new Padding(0), BackColor = Color.Transparent };
         form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28));
         form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 44));
         form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28));
         form.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        form.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        form.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         form.Controls.Add(Etiket("Yerel bağlantı noktası"), 0, 0);
         form.Controls.Add(Etiket("Hedef (karşı bilgisayardan)"), 1, 0);
         form.Controls.Add(Etiket("Hedef bağlantı noktası"), 2, 0);
@@ -78,10 +81,14 @@ internal sealed class TunelPenceresi : TemaliPencere
         var kart = new Kart { Dock = DockStyle.Fill, Padding = new Padding(8), Margin = new Padding(0, 0, 0, 10) };
         kart.Controls.Add(_liste);
 
-        var alt = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new Padding(0), BackColor = Color.Transparent };
+        var alt = new TableLayoutPanel { Dock = DockStyle.Fill, Height = this.Olcek(44), ColumnCount = 2, Margin = new Padding(0), BackColor = Color.Transparent };
         alt.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         alt.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        alt.Controls.Add(Etiket("Yerel programlar 127.0.0.1 adresindeki numaraya bağlanır; bağlantı karşıdaki hedefe ulaşır."), 0, 0);
+        var ipucu = Etiket("Yerel programlar 127.0.0.1 adresindeki numaraya bağlanır; bağlantı karşıdaki hedefe ulaşır.");
+        // Uzun yazı pencereyi genişletmesin: sütuna sığdırılır, sığmazsa iki satıra iner.
+        ipucu.AutoSize = false;
+        ipucu.Dock = DockStyle.Fill;
+        alt.Controls.Add(ipucu, 0, 0);
         alt.Controls.Add(_kapat, 1, 0);
 
         govde.Controls.Add(form, 0, 0);

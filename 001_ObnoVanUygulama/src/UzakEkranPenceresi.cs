@@ -66,7 +66,7 @@ internal sealed class UzakEkranPenceresi : TemaliPencere
         _baslangic = oturum.Baslangic;
         Text = $"{DestekKimligi.Bicimle(oturum.KarsiId)} — {AnaPencere.UrunAdi}";
         var alan = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 800);
-        Size = new Size(Math.Min(1280, alan.Width * 9 / 10), Math.Min(860, alan.Height * 9 / 10));
+        Size = new Size(Math.Min(1440, alan.Width * 92 / 100), Math.Min(900, alan.Height * 92 / 100));
         MinimumSize = new Size(640, 400);
         StartPosition = FormStartPosition.CenterScreen;
         AllowDrop = true;
@@ -500,8 +500,9 @@ internal sealed class UzakEkranPenceresi : TemaliPencere
 
     private Dugme YeniDugme(string metin, Action tikla, DugmeTuru tur = DugmeTuru.Hayalet)
     {
-        var d = new Dugme(metin, tur) { Margin = new Padding(2, 0, 2, 0) };
-        d.Width = d.GetPreferredSize(Size.Empty).Width;
+        // Şeritte bildirime yer kalsın diye düğmeler dar tutulur.
+        var d = new Dugme(metin, tur) { Font = Tema.Kalin(9.5f), Margin = new Padding(0) };
+        d.Width = TextRenderer.MeasureText(metin, d.Font).Width + this.Olcek(16);
         d.Click += (_, _) => tikla();
         return d;
     }

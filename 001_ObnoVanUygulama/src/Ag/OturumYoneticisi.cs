@@ -200,7 +200,7 @@ internal sealed class OturumYoneticisi
     /// <summary>Karşı makineye bağlanır. Oturum başlarsa null, başlamazsa kullanıcıya
     /// gösterilecek iletiyi döndürür.</summary>
     public async Task<string?> BaglanAsync(string hedef, string girilenParola, IProgress<string> ilerleme,
-        CancellationToken iptal)
+        CancellationToken iptal, bool devam = false)
     {
         const string yanitYok = "Karşı taraf yanıt vermedi. Karşıdaki program meşgul olabilir ya da çok fazla yanlış parola denendiği için kısa süreliğine bağlantı kabul etmiyor olabilir.";
         if (Mesgul) return "Zaten açık bir bağlantı var.";
@@ -213,7 +213,8 @@ internal sealed class OturumYoneticisi
             ilerleme.Report("Sunucuya soruluyor…");
             // Input that is not a valid generated password is treated as an unattended-access
             // secret. It is turned into a password bound to the target ID before the handshake.
-            var gozetimsiz = !ParolaUretici.GecerliMi(ParolaUretici.Normallestir(girilenParola));
+            // A resume secret (devam) is used as it is, through the normal request path.
+            var gozetimsiz = !devam && !ParolaUretici.GecerliMi(ParolaUretici.Normallestir(girilenParola));
             if (gozetimsiz) girilenParola = GozetimsizParola.Turet(girilenParola, hedef);
             var yanit = await _araci.BaglanAsync(hedef, gozetimsiz ? "gozetimsiz" : null, iptal);
             if (yanit.Tur != "oturum" || yanit.Oturum == null)

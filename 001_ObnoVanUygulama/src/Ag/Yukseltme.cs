@@ -80,7 +80,16 @@ internal static class Yukseltme
     {
         string ad = "ObnoVan-yardimci-" +
             Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
-        NamedPipeServerStream kanal = KanalOlustur(ad);
+        NamedPipeServerStream kanal;
+        try
+        {
+            kanal = KanalOlustur(ad);
+        }
+        catch (System.Exception)
+        {
+            // Without pipe access rules (or with the name taken) nothing can be handed over.
+            return (YukseltmeSonucu.Hata, Task.FromResult<string?>(""));
+        }
         string exe = Environment.ProcessPath!;
         int baslatma = 0; // 0 tamam, 1 reddetti, 2 başka hata
         try

@@ -15,6 +15,9 @@ internal static class GozetimsizAyar
     /// <summary>Ayarı yönetici yetkisiyle yazan yardımcı komutun argümanı.</summary>
     public const string KaydetArgumani = "--gozetimsiz-kaydet";
 
+    /// <summary>Yardımcı komutun başarı yanıtı.</summary>
+    public const string Tamam = "tamam";
+
     /// <summary>Gözetimsiz erişim yardımcısını çalıştıran Windows hizmetinin adı.</summary>
     private const string HizmetAdi = "ObnoVan";
 
@@ -109,9 +112,6 @@ internal static class GozetimsizAyar
             return "Ayar yönetici yetkisiyle kaydedilemedi: " + ex.Message;
         }
     }
-
-    /// <summary>Yardımcı komutun başarı yanıtı.</summary>
-    public const string Tamam = "tamam";
 
     /// <summary>Kaydı bu süreçte yazar ya da siler (boş veri). Başarıda null, değilse hata iletisi.</summary>
     public static string? Yaz(string veri)
