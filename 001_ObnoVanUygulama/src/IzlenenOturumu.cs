@@ -291,7 +291,8 @@ internal sealed class IzlenenOturumu : IDisposable
                 try { KareGonder(); }
                 catch (Exception e) { DurumBildir("Ekran görüntüsü gönderilemedi: " + e.Message); }
                 var bekle = KareAraligiMs - (int)(saat.ElapsedMilliseconds - bas);
-                if (bekle > 0) _uyandir.WaitOne(bekle);
+                // Onaylar döngüyü erken uyandırmasın: kare hızı en çok 1000/KareAraligiMs kalır.
+                if (bekle > 0) Thread.Sleep(bekle);
             }
         }
         finally

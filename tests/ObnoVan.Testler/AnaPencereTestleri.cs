@@ -16,6 +16,9 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
     {
         Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", araci.Sunucu.ToString());
         Environment.SetEnvironmentVariable("OBNOVAN_KIMLIK_EK", "ana-pencere-" + Guid.NewGuid().ToString("N"));
+        // Application.Run'daki gibi: aracının olayları bu iş parçacığına, DoEvents ile işlenmek üzere gelir.
+        var onceki = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
             using var pencere = new AnaPencere();
@@ -52,6 +55,7 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
         }
         finally
         {
+            SynchronizationContext.SetSynchronizationContext(onceki);
             Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", null);
             Environment.SetEnvironmentVariable("OBNOVAN_KIMLIK_EK", null);
         }

@@ -11,7 +11,21 @@ public sealed class AraciFixture : IDisposable
 {
     private readonly Process _surec;
 
-    static AraciFixture() => User32Yukle();
+    static AraciFixture()
+    {
+        User32Yukle();
+        // Mono'nun WindowsFormsSynchronizationContext'leri, ilk kurulanın iş parçacığındaki tek bir denetime
+        // gönderir. O ilk kurulum, sürekli pompalayan bu iş parçacığında olur; testlerin pencereleri başka
+        // iş parçacıklarında kapanıp gitse de olaylar işlenmeye devam eder.
+        var hazir = new ManualResetEventSlim();
+        new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+            hazir.Set();
+            System.Windows.Forms.Application.Run();
+        }) { IsBackground = true, Name = "Test arayüzü" }.Start();
+        hazir.Wait();
+    }
 
     [DllImport("libdl.so.2")]
     private static extern IntPtr dlopen(string yol, int bayrak);

@@ -23,6 +23,9 @@ public sealed class DevamTestleri(AraciFixture araci)
         var izinler = OturumIzinleri.Girdi | OturumIzinleri.Tunel;
         // What the elevated copy gets through `--devam <pipe>` (Yukseltme.Oku), handed over without the pipe.
         var bilgi = new DevamBilgisi(araci.Sunucu.ToString(), "devam-" + Guid.NewGuid().ToString("N"), "", "123456", v.Kimlik.Id, sir, (byte)izinler);
+        // Application.Run'daki gibi: pencerenin olayları bu iş parçacığına, Pompala ile işlenmek üzere gelir.
+        var onceki = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var pencere = new AnaPencere(bilgi);
         pencere.Show();
         var id = (Yazi)typeof(AnaPencere).GetField("_idYazi", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(pencere)!;
@@ -41,6 +44,7 @@ public sealed class DevamTestleri(AraciFixture araci)
         v.Oturumlar.Aktif!.Bitir("Test bitti.");
         Pompala(() => Application.OpenForms.OfType<OturumCubugu>().Count() == 0);
         pencere.Close();
+        SynchronizationContext.SetSynchronizationContext(onceki);
     }
 
     private static void Pompala(Func<bool> kosul)

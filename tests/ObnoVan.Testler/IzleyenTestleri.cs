@@ -14,6 +14,7 @@ using Xunit;
 namespace ObnoVan.Testler;
 
 /// <summary>İzleyenin uzak ekran penceresi, karşı uç bellekte bir güvenli kanal olarak.</summary>
+[Collection("Araci")]
 public class IzleyenTestleri
 {
     private static CancellationToken Zaman => new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
