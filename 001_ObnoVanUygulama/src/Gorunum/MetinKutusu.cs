@@ -15,13 +15,12 @@ internal sealed class MetinKutusu : UserControl, ITemali
 		SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
 		// The inner box has no border. The frame is drawn by this control's OnPaint.
 		Kutu = new TextBox { BorderStyle = BorderStyle.None, Font = Tema.YaziTipi(punto) };
-		// .NET Framework's TextBox has no PlaceholderText: the hint is a label over the empty box.
-		_ipucu = new Label { Text = ipucu, Font = Kutu.Font, AutoSize = false, Cursor = Cursors.IBeam };
+		// .NET Framework's TextBox has no PlaceholderText: the hint is a label inside the empty box.
+		_ipucu = new Label { Text = ipucu, AutoSize = true, Cursor = Cursors.IBeam };
 		Controls.Add(Kutu);
 		_ipucu.Click += delegate { Kutu.Focus(); };
 		Kutu.TextChanged += delegate { _ipucu.Visible = Kutu.TextLength == 0; };
-		Controls.Add(_ipucu);
-		_ipucu.BringToFront();
+		Kutu.Controls.Add(_ipucu);
 		// The frame repaints when the inner box gains or loses focus, so the accent border
 		// switches.
 		Kutu.GotFocus += delegate { Invalidate(); };
@@ -59,7 +58,6 @@ internal sealed class MetinKutusu : UserControl, ITemali
 		Height = metinYuksekligi + this.Olcek(22);
 		// The inner box is inset 12 px on each side and centred vertically.
 		Kutu.SetBounds(yan, (Height - metinYuksekligi) / 2, Width - 2 * yan, metinYuksekligi);
-		_ipucu.Bounds = Kutu.Bounds;
 	}
 
 	protected override void OnPaint(PaintEventArgs e)
