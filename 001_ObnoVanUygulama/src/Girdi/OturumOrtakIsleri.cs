@@ -169,8 +169,9 @@ internal sealed class OturumOrtakIsleri : IDisposable
         // path is shown instead.
         var ad = Path.GetFileName(uzakYol.TrimEnd('\\'));
         _istenenler[no] = ad.Length > 0 ? ad : uzakYol;
-        _oturum.Gonder(TurDosyaIstek, DizinIcerigi.Istek(no, uzakYol));
+        // The notice reads the name before the request goes out; a quick refusal removes the entry.
         Bildirim?.Invoke($"İstendi: {_istenenler[no]}", false);
+        _oturum.Gonder(TurDosyaIstek, DizinIcerigi.Istek(no, uzakYol));
     }
 
     /// <summary>Karşı tarafın istediği tek dosyayı gönderir; okunamazsa iptal iletisi
