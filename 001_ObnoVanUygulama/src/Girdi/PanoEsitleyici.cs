@@ -64,9 +64,10 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
         {
             try
             {
-                if (Clipboard.ContainsFileDropList())
+                // Mono answers ContainsFileDropList for any text and then gives no list (null).
+                if (Clipboard.ContainsFileDropList() && Clipboard.GetFileDropList() is { Count: > 0 } liste)
                 {
-                    dosyalar = Clipboard.GetFileDropList().Cast<string>().ToArray();
+                    dosyalar = liste.Cast<string>().ToArray();
                     break;
                 }
                 if (!Clipboard.ContainsText()) return;
