@@ -110,7 +110,14 @@ public sealed class OturumIsleriTestleri(AraciFixture araci)
         try
         {
             var metin = "Pano denemesi " + Guid.NewGuid();
-            PencereliOturum.Arayuzde(() => Clipboard.SetText(metin));
+            // Metin, kullanıcının yaptığı gibi başka bir programda (xclip) kopyalanır.
+            using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard")
+                       { RedirectStandardInput = true, UseShellExecute = false })!)
+            {
+                xclip.StandardInput.Write(metin);
+                xclip.StandardInput.Close();
+                xclip.WaitForExit();
+            }
             // İzleyenden çıkan iletilerde (ping, izinler…) bu metnin pano iletisi beklenir.
             byte[] pano;
             do pano = await IletiAsync(araIzlenen, OturumTurleri.Pano, sure);
