@@ -20,8 +20,7 @@ internal sealed class AyarlarPenceresi : TemaliPencere
     private readonly CheckBox _acik;
     private readonly MetinKutusu _parola = new("Parola (en az 10 karakter)", 11f);
     private readonly MetinKutusu _tekrar = new("Parolayı yeniden yazın", 11f);
-    private readonly List<(CheckBox Kutu, OturumIzinleri Izin)> _izinler = [];
-    private readonly List<CheckBox> _kutular = [];
+    private readonly IzinKutulari _izinler = new(duz: false);
     private readonly Yazi _hata = new("", 9.5f, YaziTuru.Hata) { MaximumSize = new Size(390, 0) };
     private readonly Dugme _kaydet = new("Kaydet", DugmeTuru.Birincil) { Width = 110, Margin = new Padding(8, 0, 0, 0) };
 
@@ -41,23 +40,23 @@ internal sealed class AyarlarPenceresi : TemaliPencere
         ClientSize = new Size(470, 640);
         Padding = new Padding(16);
 
-        var kart = new Kart { Dock = DockStyle.Fill, Padding = new Padding(22) };
-        var icerik = new TableLayoutPanel
-        {
-            Dock = DockStyle.Fill,
-            ColumnCount = 1,
-            BackColor = Color.Transparent,
-            GrowStyle = TableLayoutPanelGrowStyle.AddRows,
-            Margin = new Padding(0),
-        };
-        icerik.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        var icerik = KartliGovde();
 
         icerik.Controls.Add(new Yazi("Gözetimsiz erişim", 14, YaziTuru.Normal, true) { Margin = new Padding(0, 0, 0, 6) });
         icerik.Controls.Add(Aciklama(
             $"Açıkken bu parolayı bilen kişi, onay sorulmadan bu bilgisayara ({DestekKimligi.Bicimle(id)}) bağlanır. " +
             "Parolanın kendisi saklanmaz; bu ID'ye bağlı türetilmiş hali saklanır."));
-        _acik = Kutu("Gözetimsiz erişimi aç", _eski is not null);
-        _acik.Margin = new Padding(0, 12, 0, 10);
+        _acik = new CheckBox
+        {
+            Text = "Gözetimsiz erişimi aç",
+            Checked = _eski is not null,
+            AutoSize = true,
+            Font = Tema.YaziTipi(10f),
+            BackColor = Color.Transparent,
+            ForeColor = Tema.Simdiki.Yazi,
+            Margin = new Padding(0, 12, 0, 10),
+            UseMnemonic = false,
+        };
         _acik.CheckedChanged += (_, _) => Etkinlestir();
         icerik.Controls.Add(_acik);
 
@@ -77,17 +76,8 @@ internal sealed class AyarlarPenceresi : TemaliPencere
                 : $"Kayıtlı parola {DestekKimligi.Bicimle(_eski.Id)} ID'sine bağlı; bu ID için parolayı yeniden yazın."));
 
         icerik.Controls.Add(new Yazi("İzinler", 9.5f, YaziTuru.Ikincil, true) { Margin = new Padding(0, 12, 0, 4) });
-        var izinler = _eski is null ? OturumIzinleri.Varsayilan : (OturumIzinleri)_eski.Izinler;
-        foreach (var (metin, izin) in new[]
-        {
-            ("Fare ve klavye", OturumIzinleri.Girdi), ("Pano", OturumIzinleri.Pano), ("Dosya alma", OturumIzinleri.DosyaAl),
-            ("Dosyalarıma erişim", OturumIzinleri.DosyaErisim), ("Tünel", OturumIzinleri.Tunel),
-        })
-        {
-            var kutu = Kutu(metin, izinler.HasFlag(izin));
-            _izinler.Add((kutu, izin));
-            icerik.Controls.Add(kutu);
-        }
+        _izinler.Secili = _eski is null ? OturumIzinleri.Varsayilan : (OturumIzinleri)_eski.Izinler;
+        icerik.Controls.Add(_izinler);
 
         if (mesgul)
             icerik.Controls.Add(Aciklama("Açık oturum bu değişiklikten etkilenmez; yeni ayar sonraki bağlantılarda geçerli olur."));
@@ -99,49 +89,19 @@ internal sealed class AyarlarPenceresi : TemaliPencere
         var vazgec = new Dugme("Vazgeç") { Width = 100, Margin = new Padding(0), DialogResult = DialogResult.Cancel };
         _kaydet.Click += async (_, _) => await KaydetAsync();
         CancelButton = vazgec;
-        var dugmeler = new FlowLayoutPanel
-        {
-            AutoSize = true,
-            WrapContents = false,
-            FlowDirection = FlowDirection.RightToLeft,
-            Dock = DockStyle.Top,
-            BackColor = Color.Transparent,
-            Margin = new Padding(0, 16, 0, 0),
-        };
-        dugmeler.Controls.Add(_kaydet);
-        dugmeler.Controls.Add(vazgec);
-        icerik.Controls.Add(dugmeler);
+        icerik.Controls.Add(DugmeSirasi(16, _kaydet, vazgec));
 
-        kart.Controls.Add(icerik);
-        Controls.Add(kart);
         Etkinlestir();
     }
 
     private static Yazi Aciklama(string metin) =>
         new(metin, 9.5f, YaziTuru.Ikincil) { MaximumSize = new Size(390, 0), Margin = new Padding(0, 0, 0, 4) };
 
-    private CheckBox Kutu(string metin, bool secili)
-    {
-        var kutu = new CheckBox
-        {
-            Text = metin,
-            Checked = secili,
-            AutoSize = true,
-            Font = Tema.YaziTipi(10f),
-            BackColor = Color.Transparent,
-            ForeColor = Tema.Simdiki.Yazi,
-            Margin = new Padding(0, 2, 0, 2),
-            UseMnemonic = false,
-        };
-        _kutular.Add(kutu);
-        return kutu;
-    }
-
     private void Etkinlestir()
     {
         var acik = _acik.Checked;
         _parola.Enabled = _tekrar.Enabled = acik;
-        foreach (var (kutu, _) in _izinler) kutu.Enabled = acik;
+        _izinler.Enabled = acik;
     }
 
     private async Task KaydetAsync()
@@ -172,7 +132,7 @@ internal sealed class AyarlarPenceresi : TemaliPencere
                 return;
             }
             else turetilmis = GozetimsizParola.Turet(parola, _id);
-            kayit = new GozetimsizKayit((byte)SeciliIzinler(), _id, turetilmis);
+            kayit = new GozetimsizKayit((byte)_izinler.Secili, _id, turetilmis);
         }
 
         _kaydet.Enabled = false;
@@ -188,19 +148,11 @@ internal sealed class AyarlarPenceresi : TemaliPencere
         DialogResult = DialogResult.OK;
     }
 
-    private OturumIzinleri SeciliIzinler()
-    {
-        var izinler = OturumIzinleri.Yok;
-        foreach (var (kutu, izin) in _izinler)
-            if (kutu.Checked) izinler |= izin;
-        return izinler;
-    }
-
     private void Hata(string metin) => _hata.Text = metin;
 
     protected override void TemayiUygula(Tema tema)
     {
         base.TemayiUygula(tema);
-        foreach (var kutu in _kutular) kutu.ForeColor = tema.Yazi;
+        _acik.ForeColor = tema.Yazi;
     }
 }

@@ -11,12 +11,6 @@ namespace ObnoVan.Uygulama;
 /// </summary>
 internal sealed class OturumCubugu : TemaliPencere
 {
-    private static readonly (string Ad, OturumIzinleri Izin)[] IzinAdlari =
-    [
-        ("Fare ve klavye", OturumIzinleri.Girdi), ("Pano", OturumIzinleri.Pano), ("Dosya alma", OturumIzinleri.DosyaAl),
-        ("Dosyalarıma erişim", OturumIzinleri.DosyaErisim), ("Tünel", OturumIzinleri.Tunel),
-    ];
-
     private readonly AktifOturum _oturum;
     private readonly IzlenenOturumu _izlenen;
     private readonly Yazi _sure;
@@ -48,7 +42,7 @@ internal sealed class OturumCubugu : TemaliPencere
         kim.Controls.Add(_sure);
         izgara.Controls.Add(kim, 0, 0);
 
-        foreach (var (ad, izin) in IzinAdlari)
+        foreach (var (ad, izin) in IzinKutulari.Adlar)
             _izinMenusu.Ekle(ad, () => IzinDegistir(ad, izin)).Tag = izin;
         _izinMenusu.Opening += (_, _) =>
         {

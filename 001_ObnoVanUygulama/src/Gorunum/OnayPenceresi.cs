@@ -11,7 +11,7 @@ namespace ObnoVan.Uygulama.Gorunum;
 internal sealed class OnayPenceresi : TemaliPencere
 {
 	private readonly TaskCompletionSource<OturumIzinleri?> _sonuc = new(TaskCreationOptions.RunContinuationsAsynchronously);
-	private readonly List<(CheckBox Kutu, OturumIzinleri Izin)> _izinler = [];
+	private readonly IzinKutulari _izinler = new(duz: true) { Secili = OturumIzinleri.Varsayilan };
 
 	private OnayPenceresi(string kimden, string guvenlikKodu)
 	{
@@ -24,16 +24,7 @@ internal sealed class OnayPenceresi : TemaliPencere
 		ClientSize = new Size(440, 480);
 		Padding = new Padding(16);
 
-		var kart = new Kart { Dock = DockStyle.Fill, Padding = new Padding(22) };
-		var icerik = new TableLayoutPanel
-		{
-			Dock = DockStyle.Fill,
-			ColumnCount = 1,
-			BackColor = Color.Transparent,
-			GrowStyle = TableLayoutPanelGrowStyle.AddRows,
-			Margin = new Padding(0),
-		};
-		icerik.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+		var icerik = KartliGovde();
 
 		var baslik = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 10) };
 		baslik.Controls.Add(new SimgeKutusu { Size = new Size(32, 32), Margin = new Padding(0, 0, 10, 0) });
@@ -46,34 +37,17 @@ internal sealed class OnayPenceresi : TemaliPencere
 		icerik.Controls.Add(new Yazi("Karşı tarafın ekranındaki kodla aynı olmalı. Farklıysa ya da bu isteği beklemiyorsanız reddedin.", 9, YaziTuru.Ikincil) { MaximumSize = new Size(350, 0), Margin = new Padding(0, 0, 0, 16) });
 
 		icerik.Controls.Add(new Yazi("İzinler", 9.5f, YaziTuru.Ikincil, true) { Margin = new Padding(0, 0, 0, 4) });
-		IzinEkle(icerik, "Fare ve klavye", OturumIzinleri.Girdi);
-		IzinEkle(icerik, "Pano", OturumIzinleri.Pano);
-		IzinEkle(icerik, "Dosya alma", OturumIzinleri.DosyaAl);
-		IzinEkle(icerik, "Dosyalarıma erişim", OturumIzinleri.DosyaErisim);
-		IzinEkle(icerik, "Tünel", OturumIzinleri.Tunel);
+		icerik.Controls.Add(_izinler);
 
 		var kabul = new Dugme("Kabul et", DugmeTuru.Birincil) { Width = 120, Margin = new Padding(8, 0, 0, 0) };
 		var reddet = new Dugme("Reddet") { Width = 110, Margin = new Padding(0) };
-		kabul.Click += (_, _) => Bitir(SeciliIzinler());
+		kabul.Click += (_, _) => Bitir(_izinler.Secili);
 		reddet.Click += (_, _) => Bitir(null);
 		// Enter is not bound to accepting, so a keystroke meant for another window cannot grant
 		// access; Escape refuses.
 		CancelButton = reddet;
-		var dugmeler = new FlowLayoutPanel
-		{
-			AutoSize = true,
-			WrapContents = false,
-			FlowDirection = FlowDirection.RightToLeft,
-			Dock = DockStyle.Top,
-			BackColor = Color.Transparent,
-			Margin = new Padding(0, 18, 0, 0),
-		};
-		dugmeler.Controls.Add(kabul);
-		dugmeler.Controls.Add(reddet);
-		icerik.Controls.Add(dugmeler);
+		icerik.Controls.Add(DugmeSirasi(18, kabul, reddet));
 
-		kart.Controls.Add(icerik);
-		Controls.Add(kart);
 		Shown += (_, _) => reddet.Focus();
 		// Closing in any way other than the buttons counts as a refusal.
 		FormClosed += (_, _) => _sonuc.TrySetResult(null);
@@ -102,50 +76,9 @@ internal sealed class OnayPenceresi : TemaliPencere
 		return pencere._sonuc.Task;
 	}
 
-	private void IzinEkle(TableLayoutPanel icerik, string metin, OturumIzinleri izin)
-	{
-		var kutu = new CheckBox
-		{
-			Text = metin,
-			Checked = OturumIzinleri.Varsayilan.HasFlag(izin),
-			AutoSize = true,
-			Font = Tema.YaziTipi(10f),
-			BackColor = Color.Transparent,
-			Margin = new Padding(0, 2, 0, 2),
-			UseMnemonic = false,
-			FlatStyle = FlatStyle.Flat,
-		};
-		_izinler.Add((kutu, izin));
-		icerik.Controls.Add(kutu);
-	}
-
-	private OturumIzinleri SeciliIzinler()
-	{
-		var izinler = OturumIzinleri.Yok;
-		foreach (var (kutu, izin) in _izinler)
-		{
-			if (kutu.Checked)
-			{
-				izinler |= izin;
-			}
-		}
-		return izinler;
-	}
-
 	private void Bitir(OturumIzinleri? izinler)
 	{
 		_sonuc.TrySetResult(izinler);
 		Close();
-	}
-
-	protected override void TemayiUygula(Tema tema)
-	{
-		base.TemayiUygula(tema);
-		foreach (var (kutu, _) in _izinler)
-		{
-			kutu.ForeColor = tema.Yazi;
-			kutu.FlatAppearance.BorderColor = tema.KutuKenar;
-			kutu.FlatAppearance.CheckedBackColor = tema.Kutu;
-		}
 	}
 }

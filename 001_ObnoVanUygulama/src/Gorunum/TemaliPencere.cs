@@ -27,4 +27,38 @@ internal class TemaliPencere : Form, ITemali
 		BackColor = tema.Zemin;
 		ForeColor = tema.Yazi;
 	}
+
+	/// <summary>İletişim kutusunun gövdesi: pencereyi dolduran kartın içinde tek sütunlu, satır satır büyüyen tablo.</summary>
+	protected TableLayoutPanel KartliGovde()
+	{
+		var kart = new Kart { Dock = DockStyle.Fill, Padding = new Padding(22) };
+		var icerik = new TableLayoutPanel
+		{
+			Dock = DockStyle.Fill,
+			ColumnCount = 1,
+			BackColor = Color.Transparent,
+			GrowStyle = TableLayoutPanelGrowStyle.AddRows,
+			Margin = new Padding(0),
+		};
+		icerik.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+		kart.Controls.Add(icerik);
+		Controls.Add(kart);
+		return icerik;
+	}
+
+	/// <summary>İletişim kutusunun alttaki sağa yaslı düğme sırası; ilk düğme en sağda durur.</summary>
+	protected static FlowLayoutPanel DugmeSirasi(int ustBosluk, params Control[] dugmeler)
+	{
+		var sira = new FlowLayoutPanel
+		{
+			AutoSize = true,
+			WrapContents = false,
+			FlowDirection = FlowDirection.RightToLeft,
+			Dock = DockStyle.Top,
+			BackColor = Color.Transparent,
+			Margin = new Padding(0, ustBosluk, 0, 0),
+		};
+		sira.Controls.AddRange(dugmeler);
+		return sira;
+	}
 }
