@@ -79,6 +79,15 @@ internal sealed class BellekKanali(Channel<byte[]> gelen, Channel<byte[]> giden)
         return (new(ba, ab), new(ab, ba));
     }
 
+    /// <summary>Bellekteki bir çiftin iki ucunda kurulmuş güvenli kanallar (parola 123456).</summary>
+    public static async Task<(GuvenliKanal Izleyen, GuvenliKanal Izlenen)> GuvenliCiftAsync(CancellationToken sure)
+    {
+        var (a, b) = Cift();
+        var izleyen = GuvenliKanal.IzleyenOlarakKurAsync(a, "1234567890", "987654321", "oturum-1", "123456", sure);
+        var izlenen = await GuvenliKanal.IzlenenOlarakKurAsync(b, "1234567890", "987654321", "oturum-1", "123456", sure);
+        return (await izleyen, izlenen);
+    }
+
     public Task GonderAsync(ReadOnlyMemory<byte> ileti, CancellationToken iptal)
     {
         var cerceve = ileti.ToArray();

@@ -1,4 +1,3 @@
-using System.Net.WebSockets;
 using ObnoVan.Ortak.Ekran;
 using ObnoVan.Ortak.Guvenlik;
 using ObnoVan.Ortak.Protokol;
@@ -18,11 +17,8 @@ public class IzlenenTestleri
     public async Task KaliteTercihiIzlenenTarafaUlasirVeKaroKalitesiniDegistirir()
     {
         var sure = TestUcu.Zaman();
-        var (a, b) = BellekKanali.Cift();
-        var izleyenKur = GuvenliKanal.IzleyenOlarakKurAsync(a, "1234567890", "987654321", "oturum-1", "123456", sure);
-        var izlenenKanal = await GuvenliKanal.IzlenenOlarakKurAsync(b, "1234567890", "987654321", "oturum-1", "123456", sure);
-        var izleyen = await izleyenKur;
-        var oturum = new AktifOturum(new SoketKanali(new ClientWebSocket()), izlenenKanal, "1234567890", false, null, new CancellationTokenSource());
+        var (izleyen, izlenenKanal) = await BellekKanali.GuvenliCiftAsync(sure);
+        var oturum = TestUcu.BellekOturumu(izlenenKanal, izleyenMi: false);
         using var izlenen = new IzlenenOturumu(oturum);
         oturum.OkumayaBasla();
 

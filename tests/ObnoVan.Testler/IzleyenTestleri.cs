@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Net.WebSockets;
 using System.Reflection;
 using System.Windows.Forms;
 using ObnoVan.Ortak.Ekran;
@@ -76,14 +75,12 @@ public class IzleyenTestleri
     /// <summary>Bellekteki iki uç arasında güvenli kanal kurar; izleyen ucu gerçek oturumla pencereye verir.</summary>
     private static (UzakEkranPenceresi Pencere, GuvenliKanal Izlenen) PencereAc()
     {
-        var (a, b) = BellekKanali.Cift();
-        var v = GuvenliKanal.IzleyenOlarakKurAsync(a, "1234567890", "987654321", "oturum-1", "123456", Zaman);
-        var w = GuvenliKanal.IzlenenOlarakKurAsync(b, "1234567890", "987654321", "oturum-1", "123456", Zaman);
-        var oturum = new AktifOturum(new SoketKanali(new ClientWebSocket()), Kanalda(() => v), "987654321", true, null, new CancellationTokenSource());
+        var (v, w) = Kanalda(() => BellekKanali.GuvenliCiftAsync(Zaman));
+        var oturum = TestUcu.BellekOturumu(v, izleyenMi: true);
         var pencere = new UzakEkranPenceresi(oturum);
         pencere.Show();
         oturum.OkumayaBasla();
-        return (pencere, Kanalda(() => w));
+        return (pencere, w);
     }
 
     private static void IlkKareyiGonder(GuvenliKanal izlenen, int genislik, int yukseklik)

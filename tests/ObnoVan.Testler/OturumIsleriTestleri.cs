@@ -1,4 +1,3 @@
-using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -93,10 +92,10 @@ public sealed class OturumIsleriTestleri(AraciFixture araci)
     public async Task PanoMetniKarsiTarafinPanosunaGecer()
     {
         var sure = TestUcu.Zaman();
-        var (izleyenKanal, araIzlenen) = await KanalCiftiAsync(sure);
-        var (araIzleyen, izlenenKanal) = await KanalCiftiAsync(sure);
-        var izleyenOturum = new AktifOturum(new SoketKanali(new ClientWebSocket()), izleyenKanal, "987654321", true, null, new CancellationTokenSource());
-        var izlenenOturum = new AktifOturum(new SoketKanali(new ClientWebSocket()), izlenenKanal, "1234567890", false, null, new CancellationTokenSource());
+        var (izleyenKanal, araIzlenen) = await BellekKanali.GuvenliCiftAsync(sure);
+        var (araIzleyen, izlenenKanal) = await BellekKanali.GuvenliCiftAsync(sure);
+        var izleyenOturum = TestUcu.BellekOturumu(izleyenKanal, izleyenMi: true);
+        var izlenenOturum = TestUcu.BellekOturumu(izlenenKanal, izleyenMi: false);
         UzakEkranPenceresi? pencere = null;
         IzlenenOturumu? izlenen = null;
         PencereliOturum.Arayuzde(() =>
@@ -151,14 +150,6 @@ public sealed class OturumIsleriTestleri(AraciFixture araci)
         var metin = "";
         PencereliOturum.Arayuzde(() => metin = Clipboard.GetText() ?? "");
         return metin;
-    }
-
-    private static async Task<(GuvenliKanal Izleyen, GuvenliKanal Izlenen)> KanalCiftiAsync(CancellationToken sure)
-    {
-        var (a, b) = BellekKanali.Cift();
-        var izleyen = GuvenliKanal.IzleyenOlarakKurAsync(a, "1234567890", "987654321", "oturum-1", "123456", sure);
-        var izlenen = await GuvenliKanal.IzlenenOlarakKurAsync(b, "1234567890", "987654321", "oturum-1", "123456", sure);
-        return (await izleyen, izlenen);
     }
 
     /// <summary>Geçici bir klasörde adı eşsiz, içeriği rastgele bir dosya.</summary>

@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using ObnoVan.Ortak.Guvenlik;
 using ObnoVan.Ortak.Protokol;
 using ObnoVan.Uygulama.Ag;
@@ -47,6 +48,10 @@ internal sealed class TestUcu : IDisposable
         Oturumlar.OturumBasladi += o => tcs.TrySetResult(o);
         return tcs.Task;
     }
+
+    /// <summary>Aracısız bir oturum: güvenli kanalın bir ucu, programın kendi AktifOturum'u ile.</summary>
+    public static AktifOturum BellekOturumu(GuvenliKanal kanal, bool izleyenMi) =>
+        new(new SoketKanali(new ClientWebSocket()), kanal, izleyenMi ? "987654321" : "1234567890", izleyenMi, null, new CancellationTokenSource());
 
     public static CancellationToken Zaman(int saniye = 30) => new CancellationTokenSource(TimeSpan.FromSeconds(saniye)).Token;
 
