@@ -37,7 +37,7 @@ internal sealed class UzakEkranPenceresi : TemaliPencere
     private readonly System.Windows.Forms.Timer _saniye = new() { Interval = 1000 };
     private readonly TemaliMenu _kaliteMenu = new(), _ekranMenu = new(), _dosyaMenu = new(), _digerMenu = new();
     private readonly ToolStripMenuItem[] _kaliteOgeleri;
-    private readonly ToolStripMenuItem _gonderOge, _uzakDosyaOge, _panoOge, _yalnizcaIzleOge, _winOge, _altTabOge, _cadOge;
+    private readonly ToolStripMenuItem _gonderOge, _uzakDosyaOge, _panoOge, _yalnizcaIzleOge, _winOge, _cadOge;
     private readonly Dugme _tunelDugme;
 
     private SohbetPenceresi? _sohbet;
@@ -106,7 +106,6 @@ internal sealed class UzakEkranPenceresi : TemaliPencere
         _cadOge = _digerMenu.Ekle("Ctrl+Alt+Del gönder", () => _oturum.Gonder(OturumTurleri.CtrlAltDel, []));
         // Yerel sistemin kendine aldığı tuşlar yüzeyden geçmez; buradan gönderilir.
         _winOge = _digerMenu.Ekle("Windows tuşu gönder", () => _yuzey.TusGonder((0x5B, true), (0x5B, false)));
-        _altTabOge = _digerMenu.Ekle("Alt+Tab gönder", () => _yuzey.TusGonder((0x12, true), (0x09, true), (0x09, false), (0x12, false)));
         _digerMenu.Ayirac();
         _digerMenu.Ekle("Yönetici yetkisi iste", () =>
         {
@@ -356,7 +355,7 @@ internal sealed class UzakEkranPenceresi : TemaliPencere
         var izin = DevamBekliyor ? OturumIzinleri.Yok : Izin;
         _yuzey.GirdiKapali = !izin.HasFlag(OturumIzinleri.Girdi);
         var girdi = izin.HasFlag(OturumIzinleri.Girdi) && !_yuzey.YalnizcaIzle;
-        _cadOge.Enabled = _winOge.Enabled = _altTabOge.Enabled = girdi;
+        _cadOge.Enabled = _winOge.Enabled = girdi;
         _gonderOge.Enabled = izin.HasFlag(OturumIzinleri.DosyaAl);
         _uzakDosyaOge.Enabled = izin.HasFlag(OturumIzinleri.DosyaErisim);
         _panoOge.Enabled = izin.HasFlag(OturumIzinleri.Pano);
