@@ -15,7 +15,7 @@ internal sealed class TunelPenceresi : TemaliPencere
     private readonly MetinKutusu _hedef = new("localhost", 11f) { Text = "localhost" };
     private readonly MetinKutusu _hedefPort = new("örn. 3389", 11f);
     private readonly Yazi _sonuc = new("", 9.5f, YaziTuru.Ikincil) { AutoSize = false, Dock = DockStyle.Fill, AutoEllipsis = true };
-    private readonly ListView _liste;
+    private readonly TemaliListe _liste;
     private readonly Dugme _kapat = new("Tüneli kapat") { Margin = new Padding(8, 0, 0, 0) };
     private readonly System.Windows.Forms.Timer _yenile = new() { Interval = 1000 };
 
@@ -40,11 +40,7 @@ internal sealed class TunelPenceresi : TemaliPencere
             kutu.Kutu.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Ac(); } };
         }
 
-        _liste = new ListView
-        {
-            Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false,
-            HideSelection = false, BorderStyle = BorderStyle.None, Font = Tema.YaziTipi(10f),
-        };
+        _liste = new TemaliListe(cokluSecim: false);
         _liste.Columns.Add("Bu bilgisayarda", 150);
         _liste.Columns.Add("Karşıdaki hedef", 170);
         _liste.Columns.Add("Bağlantı", 80, HorizontalAlignment.Right);
@@ -104,13 +100,6 @@ internal sealed class TunelPenceresi : TemaliPencere
 
     private static Yazi Etiket(string metin) =>
         new(metin, 9f, YaziTuru.Ikincil) { Margin = new Padding(0, 0, 8, 4), Anchor = AnchorStyles.Left };
-
-    protected override void TemayiUygula(Tema tema)
-    {
-        base.TemayiUygula(tema);
-        _liste.BackColor = tema.Kart;
-        _liste.ForeColor = tema.Yazi;
-    }
 
     private void Ac()
     {

@@ -12,7 +12,7 @@ namespace ObnoVan.Uygulama;
 internal sealed class UzakDosyaPenceresi : TemaliPencere
 {
     private readonly OturumOrtakIsleri _ortak;
-    private readonly ListView _liste;
+    private readonly TemaliListe _liste;
     private readonly Yazi _yolYazi = new("", 10f, YaziTuru.Normal, true) { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
     private readonly Yazi _durum = new("", 9.5f, YaziTuru.Ikincil) { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
     private readonly Dugme _yukari = new("Yukarı") { Margin = new Padding(0, 0, 8, 0) };
@@ -28,11 +28,7 @@ internal sealed class UzakDosyaPenceresi : TemaliPencere
         MinimumSize = new Size(420, 320);
         StartPosition = FormStartPosition.CenterParent;
 
-        _liste = new ListView
-        {
-            Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = true,
-            HideSelection = false, BorderStyle = BorderStyle.None, Font = Tema.YaziTipi(10f),
-        };
+        _liste = new TemaliListe(cokluSecim: true);
         _liste.Columns.Add("Ad", 340);
         _liste.Columns.Add("Boyut", 110, HorizontalAlignment.Right);
         _liste.Columns.Add("Değiştirilme", 150);
@@ -77,13 +73,6 @@ internal sealed class UzakDosyaPenceresi : TemaliPencere
         _ortak.DizinGeldi += DizinGeldi;
         _ortak.Bildirim += BildirimGeldi;
         Iste("");
-    }
-
-    protected override void TemayiUygula(Tema tema)
-    {
-        base.TemayiUygula(tema);
-        _liste.BackColor = tema.Kart;
-        _liste.ForeColor = tema.Yazi;
     }
 
     private void Iste(string yol)
