@@ -104,7 +104,7 @@ internal sealed class AnaPencere : TemaliPencere
 
         _baglanDugme.Click += async (_, _) => await BaglanAsync();
         _hedefKutu.Kutu.TextChanged += (_, _) => HedefBicimle();
-        _hedefKutu.Kutu.MaxLength = 11;
+        _hedefKutu.Kutu.MaxLength = 15;
         _parolaKutu.Kutu.MaxLength = 128;
         _parolaKutu.Kutu.UseSystemPasswordChar = true;
 
@@ -185,7 +185,7 @@ internal sealed class AnaPencere : TemaliPencere
             // this embedded public key. Any failure, including a missing block, just means no
             // brand.
             using var anahtar = MarkaBlogu.AcikAnahtarYukle("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE02+N4nTN2h3beAD5UVfyaikUGh4tqxFc8CQpXE2fROx4cRnwpR7gEVLHifWhF59LVIpH1xWS8Ngpi+CiNMqV2Q==");
-            var dosya = Environment.ProcessPath;
+            var dosya = Application.ExecutablePath;
             return dosya is null ? null : MarkaBlogu.DosyadanOku(dosya, anahtar);
         }
         catch { return null; }
@@ -534,7 +534,9 @@ internal sealed class AnaPencere : TemaliPencere
         _hedefKutu.Enabled = _parolaKutu.Enabled = false;
         try
         {
-            var ilerleme = new Progress<string>(m => BaglanDurumu(m, YaziTuru.Ikincil));
+            // A progress report that arrives after its attempt has finished must not overwrite the result.
+            var deneme = _baglanIptal;
+            var ilerleme = new Progress<string>(m => { if (_baglanIptal == deneme) BaglanDurumu(m, YaziTuru.Ikincil); });
             // Parola kutusundaki metne dokunma: tire/boşluk, uzun aktarılan parolanın parçası olabilir.
             var bCozumlenmis = ParolaUretici.GecerliMi(parola) ? parola : _parolaKutu.Text.Trim();
             var sonuc = await _oturumlar.BaglanAsync(hedef, bCozumlenmis, ilerleme, _baglanIptal.Token);
@@ -698,7 +700,7 @@ internal sealed class AnaPencere : TemaliPencere
         // Pano başka bir uygulama tarafından kilitli olabiliyor: kısa süre tekrar dene.
         for (var kez = 0; kez < 5; kez++)
         {
-            try { Clipboard.SetText(metin); AltBilgi($"{ne} panoya kopyalandı.", YaziTuru.Basari); return; }
+            try { Clipboard.SetDataObject(metin, true); AltBilgi($"{ne} panoya kopyalandı.", YaziTuru.Basari); return; }
             catch (ExternalException)
             {
                 System.Threading.Thread.Sleep(40);

@@ -75,19 +75,21 @@ internal sealed class Araci
             {
                 var anahtar = Convert.ToBase64String(kanit);
                 var yerel = DestekKimligi.IdUret(kanit);
-                _kisaIdler.TryGetValue(anahtar, out var kisa);
+                if (!_kisaIdler.TryGetValue(anahtar, out var kisa))
+                {
+                    // Kısa kimlik kanıttan türetilir, böylece sunucu yeniden başlasa da aynı kalır;
+                    // çakışmada sıradaki boş sayı alınır.
+                    var sayi = BitConverter.ToUInt64(SHA256.HashData(kanit)) % 900_000_000;
+                    while (!_verilenler.Add(kisa = (100_000_000 + sayi).ToString()))
+                        sayi = (sayi + 1) % 900_000_000;
+                    _kisaIdler[anahtar] = kisa;
+                }
                 if (mesaj.Id is null || (mesaj.Id != yerel && mesaj.Id != kisa))
                     kod = HataKodlari.GecersizKimlik;
                 else if (_baglantilar.Any(b => b.Rol == rol && b.Kanit != anahtar && (b.KisaId == mesaj.Id || b.YerelId == mesaj.Id)))
                     kod = HataKodlari.KimlikKullanimda;
                 else
                 {
-                    if (kisa is null)
-                    {
-                        do kisa = RandomNumberGenerator.GetInt32(100_000_000, 1_000_000_000).ToString();
-                        while (!_verilenler.Add(kisa));
-                        _kisaIdler[anahtar] = kisa;
-                    }
                     (ben.Kanit, ben.KisaId, ben.YerelId, ben.Rol) = (anahtar, kisa, yerel, rol);
                     _baglantilar.Add(ben);
                 }

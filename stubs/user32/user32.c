@@ -4,7 +4,8 @@
  * Yalnızca programın çağırdığı girişler vardır:
  *   SendInput: her olayı kabul eder ve standart hataya bir satır yazar.
  *   MapVirtualKey: harfler, rakamlar ve boşluk için sanal tuş <-> tarama kodu / karakter.
- *   GetKeyState: her tuş "basılı değil".
+ *   GetKeyState: Shift, Ctrl, Alt (sağ Alt / AltGr dahil) ve Windows tuşları için X sunucusundaki
+ *     klavyenin o anki durumu (XQueryKeymap); basılıysa yüksek bit dolu. Diğer tuşlar "basılı değil".
  *   FlashWindow, ReleaseCapture, SendMessage: düz başarı.
  *   AddClipboardFormatListener / RemoveClipboardFormatListener: X11 CLIPBOARD seçiminin sahibi
  *     değiştikçe (XFixes) dinleyen pencereye WM_CLIPBOARDUPDATE (0x031D) gönderir. Mono'nun
@@ -17,6 +18,7 @@
 #include <string.h>
 #include <pthread.h>
 #include <X11/Xlib.h>
+#include <X11/keysym.h>
 #include <X11/extensions/Xfixes.h>
 
 /* ---------- SendInput ---------- */
@@ -78,7 +80,47 @@ unsigned int MapVirtualKey(unsigned int kod, unsigned int tur)
     }
 }
 
-short GetKeyState(int vk) { (void)vk; return 0; }
+static pthread_mutex_t tusKilidi = PTHREAD_MUTEX_INITIALIZER;
+static Display *tusEkrani;  /* GetKeyState'in kendi X bağlantısı */
+
+/* Sanal tuşun X'teki karşılıkları (en çok üç keysym; 0 biter). */
+static void Karsiliklar(int vk, KeySym ks[3])
+{
+    ks[0] = ks[1] = ks[2] = 0;
+    switch (vk) {
+    case 0x10: ks[0] = XK_Shift_L; ks[1] = XK_Shift_R; break;            /* VK_SHIFT */
+    case 0xA0: ks[0] = XK_Shift_L; break;                                /* VK_LSHIFT */
+    case 0xA1: ks[0] = XK_Shift_R; break;                                /* VK_RSHIFT */
+    case 0x11: ks[0] = XK_Control_L; ks[1] = XK_Control_R; break;        /* VK_CONTROL */
+    case 0xA2: ks[0] = XK_Control_L; break;                              /* VK_LCONTROL */
+    case 0xA3: ks[0] = XK_Control_R; break;                              /* VK_RCONTROL */
+    case 0x12: ks[0] = XK_Alt_L; ks[1] = XK_Alt_R; ks[2] = XK_ISO_Level3_Shift; break; /* VK_MENU */
+    case 0xA4: ks[0] = XK_Alt_L; break;                                  /* VK_LMENU */
+    case 0xA5: ks[0] = XK_Alt_R; ks[1] = XK_ISO_Level3_Shift; break;     /* VK_RMENU (AltGr) */
+    case 0x5B: ks[0] = XK_Super_L; break;                                /* VK_LWIN */
+    case 0x5C: ks[0] = XK_Super_R; break;                                /* VK_RWIN */
+    }
+}
+
+short GetKeyState(int vk)
+{
+    KeySym ks[3];
+    Karsiliklar(vk, ks);
+    if (ks[0] == 0) return 0;
+    short sonuc = 0;
+    pthread_mutex_lock(&tusKilidi);
+    if (tusEkrani == NULL) tusEkrani = XOpenDisplay(NULL);
+    if (tusEkrani != NULL) {
+        char tuslar[32];
+        XQueryKeymap(tusEkrani, tuslar);
+        for (int i = 0; i < 3 && ks[i] != 0; i++) {
+            KeyCode kod = XKeysymToKeycode(tusEkrani, ks[i]);
+            if (kod != 0 && (tuslar[kod / 8] & (1 << (kod % 8)))) sonuc = (short)0x8000;
+        }
+    }
+    pthread_mutex_unlock(&tusKilidi);
+    return sonuc;
+}
 
 /* ---------- düz başarılar ---------- */
 

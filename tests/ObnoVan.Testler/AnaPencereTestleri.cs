@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObnoVan.Testler;
 
-/// <summary>Ana pencere Xvfb altında: ID ve parola, yeni parola ve bağlanma formunun iletileri.</summary>
+/// <summary>Ana pencere Xvfb altında: ID ve parola, yeni parola, kopyalama ve bağlanma formunun iletileri.</summary>
 [Collection("Araci")]
 public sealed class AnaPencereTestleri(AraciFixture araci)
 {
@@ -38,6 +38,19 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
             Assert.NotEqual(eski, parola.Text);
 
             var hedef = Alan<MetinKutusu>(pencere, "_hedefKutu");
+            // ID kopyalandıktan sonra başka bir programda (xclip) kopyalanan metin de yapıştırılabilir.
+            Dugmeler(pencere).Single(d => d.AccessibleName == "ID'yi kopyala").PerformClick();
+            Assert.Equal(DestekKimligi.Temizle(id.Text), Clipboard.GetText());
+            using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard")
+                       { RedirectStandardInput = true, UseShellExecute = false })!)
+            {
+                xclip.StandardInput.Write("123456789");
+                xclip.StandardInput.Close();
+                xclip.WaitForExit();
+            }
+            hedef.Kutu.Paste();
+            Assert.Equal("123 456 789", hedef.Text);
+
             var parolaKutu = Alan<MetinKutusu>(pencere, "_parolaKutu");
             var durum = Alan<Yazi>(pencere, "_baglanDurum");
             string Dene(string hedefId, string girilen)
@@ -58,6 +71,42 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
             SynchronizationContext.SetSynchronizationContext(onceki);
             Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", null);
             Environment.SetEnvironmentVariable("OBNOVAN_KIMLIK_EK", null);
+        }
+    }
+
+    [Fact]
+    public void SunucuYokkenBaglanIletisiKalir()
+    {
+        // Kimsenin dinlemediği bir port: program çevrimdışı kalır.
+        var dinleyici = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        dinleyici.Start();
+        var port = ((System.Net.IPEndPoint)dinleyici.LocalEndpoint).Port;
+        dinleyici.Stop();
+        Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", $"ws://127.0.0.1:{port}/");
+        try
+        {
+            // Programdaki gibi tek bir arayüz iş parçacığı: ilerleme iletisi, deneme bittikten sonra işlenir.
+            AnaPencere pencere = null!;
+            PencereliOturum.Arayuzde(() =>
+            {
+                pencere = new AnaPencere();
+                pencere.Show();
+                Alan<MetinKutusu>(pencere, "_hedefKutu").Text = "123 456 789";
+                Alan<MetinKutusu>(pencere, "_parolaKutu").Text = "123 456";
+                Alan<Dugme>(pencere, "_baglanDugme").PerformClick();
+            });
+            Thread.Sleep(500);
+            var durum = "";
+            PencereliOturum.Arayuzde(() =>
+            {
+                durum = Alan<Yazi>(pencere, "_baglanDurum").Text;
+                pencere.Close();
+            });
+            Assert.StartsWith("Sunucuya bağlı değilsiniz.", durum);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", null);
         }
     }
 

@@ -44,8 +44,9 @@ public sealed class OturumTestleri(AraciFixture araci)
         using var w = await TestUcu.KurAsync(araci.Sunucu, () => null);
         using var v = await TestUcu.KurAsync(araci.Sunucu);
 
+        // İzlenen, 10 haneli yerel kimliğiyle de çağrılabilir; red ancak el sıkışma tuttuktan sonra gelir.
         Assert.Equal("Karşı taraf bağlantıyı reddetti.",
-            await v.Oturumlar.BaglanAsync(w.Kimlik.Id, w.Parola, new Progress<string>(), TestUcu.Zaman()));
+            await v.Oturumlar.BaglanAsync(w.Kimlik.YerelId, w.Parola, new Progress<string>(), TestUcu.Zaman()));
         Assert.Null(w.Oturumlar.Aktif);
         Assert.Null(v.Oturumlar.Aktif);
     }

@@ -189,7 +189,7 @@ internal static class Yukseltme
             zaman.Token);
         await kanal.FlushAsync(zaman.Token);
         using var okuyucu = new StreamReader(kanal, Encoding.UTF8, true,
-            bufferSize: -1, leaveOpen: true);
+            bufferSize: 1024, leaveOpen: true);
         string? ad = await okuyucu.ReadLineAsync(zaman.Token);
         return ad ?? "";
     }
@@ -211,7 +211,7 @@ internal static class Yukseltme
                 return null;
             }
             var okuyucu = new StreamReader(kanal, Encoding.UTF8, true,
-                bufferSize: -1, leaveOpen: true);
+                bufferSize: 1024, leaveOpen: true);
             string? arguman = okuyucu.ReadLine();
             if (arguman is null)
             {
@@ -264,7 +264,7 @@ internal static class Yukseltme
                 return null;
             }
             var okuyucu = new StreamReader(kanal, Encoding.UTF8, true,
-                bufferSize: -1, leaveOpen: true);
+                bufferSize: 1024, leaveOpen: true);
             string? satır = okuyucu.ReadLine();
             var bilgi = satır is null
                 ? null

@@ -17,7 +17,9 @@ namespace ObnoVan.Ortak.Guvenlik;
 /// Ham kanal üzerinde parolayla doğrulanan, uçtan uca şifreli kanal.
 /// <para>
 /// El sıkışma (CPace benzeri, dengeli PAKE): üreteç G = EncodeToCurve(parola, oturum anahtarı,
-/// izleyen ve izlenen kimliği). İki taraf da aynı anda rastgele bir k ile k·G'nin x koordinatını
+/// izleyen kimliği). İzlenenin kimliği katılmaz: izleyen onu kısa ya da 10 haneli yerel kimliğiyle
+/// çağırabilir; oturumu, aracının bu iki taraf için verdiği oturum anahtarı bağlar.
+/// İki taraf da aynı anda rastgele bir k ile k·G'nin x koordinatını
 /// (32 bayt) gönderir. Ortak sır, k ile karşı noktanın çarpımının x koordinatıdır (±nokta için
 /// aynıdır). HKDF-SHA256 (tuz: döküm özeti) iki yönün AES-GCM anahtarlarını, iki onay değerini ve
 /// güvenlik kodunu verir. Sonra izleyen onayını (32 bayt) gönderir; izlenen onu denetler ve kendi
@@ -63,15 +65,15 @@ public sealed class GuvenliKanal : IDisposable
     /// <summary>İzleyen tarafın el sıkışması.</summary>
     public static Task<GuvenliKanal> IzleyenOlarakKurAsync(IHamKanal ham, string benimId, string hedefId,
         string oturumAnahtari, string parola, CancellationToken iptal)
-        => KurAsync(ham, true, benimId, hedefId, oturumAnahtari, parola, iptal);
+        => KurAsync(ham, true, benimId, oturumAnahtari, parola, iptal);
 
     /// <summary>İzlenen tarafın el sıkışması.</summary>
     public static Task<GuvenliKanal> IzlenenOlarakKurAsync(IHamKanal ham, string izleyenId, string benimId,
         string oturumAnahtari, string parola, CancellationToken iptal)
-        => KurAsync(ham, false, izleyenId, benimId, oturumAnahtari, parola, iptal);
+        => KurAsync(ham, false, izleyenId, oturumAnahtari, parola, iptal);
 
     private static async Task<GuvenliKanal> KurAsync(IHamKanal ham, bool izleyenMi, string izleyenId,
-        string izlenenId, string oturumAnahtari, string parola, CancellationToken iptal)
+        string oturumAnahtari, string parola, CancellationToken iptal)
     {
         try
         {
@@ -84,7 +86,6 @@ public sealed class GuvenliKanal : IDisposable
                 w.Write(parola);
                 w.Write(oturumAnahtari);
                 w.Write(izleyenId);
-                w.Write(izlenenId);
             }), Dst);
             var g = Egri.Curve.CreatePoint(new BigInteger(1, gx), new BigInteger(1, gy));
             var k = BigIntegers.CreateRandomInRange(BigInteger.One, Egri.N.Subtract(BigInteger.One), Rastgele);
@@ -102,7 +103,6 @@ public sealed class GuvenliKanal : IDisposable
             var ozet = DigestUtilities.CalculateDigest("SHA-256", Yaz(w =>
             {
                 w.Write(izleyenId);
-                w.Write(izlenenId);
                 w.Write(oturumAnahtari);
                 w.Write(izleyenMi ? benimPay : karsiPay);
                 w.Write(izleyenMi ? karsiPay : benimPay);
