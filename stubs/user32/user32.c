@@ -89,13 +89,8 @@ static void Karsiliklar(int vk, KeySym ks[3])
     ks[0] = ks[1] = ks[2] = 0;
     switch (vk) {
     case 0x10: ks[0] = XK_Shift_L; ks[1] = XK_Shift_R; break;            /* VK_SHIFT */
-    case 0xA0: ks[0] = XK_Shift_L; break;                                /* VK_LSHIFT */
-    case 0xA1: ks[0] = XK_Shift_R; break;                                /* VK_RSHIFT */
     case 0x11: ks[0] = XK_Control_L; ks[1] = XK_Control_R; break;        /* VK_CONTROL */
-    case 0xA2: ks[0] = XK_Control_L; break;                              /* VK_LCONTROL */
-    case 0xA3: ks[0] = XK_Control_R; break;                              /* VK_RCONTROL */
     case 0x12: ks[0] = XK_Alt_L; ks[1] = XK_Alt_R; ks[2] = XK_ISO_Level3_Shift; break; /* VK_MENU */
-    case 0xA4: ks[0] = XK_Alt_L; break;                                  /* VK_LMENU */
     case 0xA5: ks[0] = XK_Alt_R; ks[1] = XK_ISO_Level3_Shift; break;     /* VK_RMENU (AltGr) */
     case 0x5B: ks[0] = XK_Super_L; break;                                /* VK_LWIN */
     case 0x5C: ks[0] = XK_Super_R; break;                                /* VK_RWIN */
