@@ -16,59 +16,59 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
     {
         Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", araci.Sunucu.ToString());
         Environment.SetEnvironmentVariable("OBNOVAN_KIMLIK_EK", "ana-pencere-" + Guid.NewGuid().ToString("N"));
-        // Application.Run'daki gibi: aracının olayları bu iş parçacığına, DoEvents ile işlenmek üzere gelir.
-        var onceki = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
-            using var pencere = new AnaPencere();
-            pencere.Show();
-            var id = Alan<Yazi>(pencere, "_idYazi");
-            // Kayıt olunca sunucunun verdiği 9 haneli kısa ID görünür.
-            for (var i = 0; i < 200 && DestekKimligi.Temizle(id.Text).Length != 9; i++)
+            // Programdaki gibi pencere, pano ve aracının olayları tek arayüz iş parçacığında; DoEvents onları işler.
+            PencereliOturum.Arayuzde(() =>
             {
-                Application.DoEvents();
-                Thread.Sleep(50);
-            }
-            Assert.Matches(@"^\d{3} \d{3} \d{3}$", id.Text);
-            var parola = Alan<Yazi>(pencere, "_parolaYazi");
-            Assert.Matches(@"^\d{3} \d{3}$", parola.Text);
-            var eski = parola.Text;
-            Dugmeler(pencere).Single(d => d.AccessibleName == "Yeni parola üret").PerformClick();
-            Assert.NotEqual(eski, parola.Text);
+                using var pencere = new AnaPencere();
+                pencere.Show();
+                var id = Alan<Yazi>(pencere, "_idYazi");
+                // Kayıt olunca sunucunun verdiği 9 haneli kısa ID görünür.
+                for (var i = 0; i < 200 && DestekKimligi.Temizle(id.Text).Length != 9; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                Assert.Matches(@"^\d{3} \d{3} \d{3}$", id.Text);
+                var parola = Alan<Yazi>(pencere, "_parolaYazi");
+                Assert.Matches(@"^\d{3} \d{3}$", parola.Text);
+                var eski = parola.Text;
+                Dugmeler(pencere).Single(d => d.AccessibleName == "Yeni parola üret").PerformClick();
+                Assert.NotEqual(eski, parola.Text);
 
-            var hedef = Alan<MetinKutusu>(pencere, "_hedefKutu");
-            // ID kopyalandıktan sonra başka bir programda (xclip) kopyalanan metin de yapıştırılabilir.
-            Dugmeler(pencere).Single(d => d.AccessibleName == "ID'yi kopyala").PerformClick();
-            Assert.Equal(DestekKimligi.Temizle(id.Text), Clipboard.GetText());
-            using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard")
-                       { RedirectStandardInput = true, UseShellExecute = false })!)
-            {
-                xclip.StandardInput.Write("123456789");
-                xclip.StandardInput.Close();
-                xclip.WaitForExit();
-            }
-            hedef.Kutu.Paste();
-            Assert.Equal("123 456 789", hedef.Text);
+                var hedef = Alan<MetinKutusu>(pencere, "_hedefKutu");
+                // ID kopyalandıktan sonra başka bir programda (xclip) kopyalanan metin de yapıştırılabilir.
+                Dugmeler(pencere).Single(d => d.AccessibleName == "ID'yi kopyala").PerformClick();
+                Assert.Equal(DestekKimligi.Temizle(id.Text), Clipboard.GetText());
+                using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard")
+                           { RedirectStandardInput = true, UseShellExecute = false })!)
+                {
+                    xclip.StandardInput.Write("123456789");
+                    xclip.StandardInput.Close();
+                    xclip.WaitForExit();
+                }
+                hedef.Kutu.Paste();
+                Assert.Equal("123 456 789", hedef.Text);
 
-            var parolaKutu = Alan<MetinKutusu>(pencere, "_parolaKutu");
-            var durum = Alan<Yazi>(pencere, "_baglanDurum");
-            string Dene(string hedefId, string girilen)
-            {
-                hedef.Text = hedefId;
-                parolaKutu.Text = girilen;
-                Alan<Dugme>(pencere, "_baglanDugme").PerformClick();
-                return durum.Text;
-            }
-            Assert.Equal("Bağlanmak istediğiniz bilgisayarın ID'sini yazın.", Dene("", "123456"));
-            Assert.Equal("ID 9 ya da 10 haneli bir sayıdır (örneğin 123 456 789).", Dene("12345", "123456"));
-            Assert.Equal("Bu, kendi bilgisayarınızın ID'si. Karşı tarafın ID'sini yazın.", Dene(id.Text, "123456"));
-            Assert.Equal("Karşı tarafın ekranındaki parolayı yazın.", Dene("123 456 789", ""));
-            pencere.Close();
+                var parolaKutu = Alan<MetinKutusu>(pencere, "_parolaKutu");
+                var durum = Alan<Yazi>(pencere, "_baglanDurum");
+                string Dene(string hedefId, string girilen)
+                {
+                    hedef.Text = hedefId;
+                    parolaKutu.Text = girilen;
+                    Alan<Dugme>(pencere, "_baglanDugme").PerformClick();
+                    return durum.Text;
+                }
+                Assert.Equal("Bağlanmak istediğiniz bilgisayarın ID'sini yazın.", Dene("", "123456"));
+                Assert.Equal("ID 9 ya da 10 haneli bir sayıdır (örneğin 123 456 789).", Dene("12345", "123456"));
+                Assert.Equal("Bu, kendi bilgisayarınızın ID'si. Karşı tarafın ID'sini yazın.", Dene(id.Text, "123456"));
+                Assert.Equal("Karşı tarafın ekranındaki parolayı yazın.", Dene("123 456 789", ""));
+                pencere.Close();
+            });
         }
         finally
         {
-            SynchronizationContext.SetSynchronizationContext(onceki);
             Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", null);
             Environment.SetEnvironmentVariable("OBNOVAN_KIMLIK_EK", null);
         }
