@@ -1,9 +1,9 @@
-using System.Reflection;
 using System.Windows.Forms;
 using ObnoVan.Ortak.Kimlik;
 using ObnoVan.Uygulama;
 using ObnoVan.Uygulama.Gorunum;
 using Xunit;
+using static ObnoVan.Testler.PencereliOturum;
 
 namespace ObnoVan.Testler;
 
@@ -109,9 +109,6 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
             Environment.SetEnvironmentVariable("OBNOVAN_SUNUCU", null);
         }
     }
-
-    private static T Alan<T>(object nesne, string ad) =>
-        (T)nesne.GetType().GetField(ad, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(nesne)!;
 
     private static IEnumerable<Dugme> Dugmeler(Control kok) =>
         kok.Controls.Cast<Control>().SelectMany(c => (c is Dugme d ? [d] : Enumerable.Empty<Dugme>()).Concat(Dugmeler(c)));

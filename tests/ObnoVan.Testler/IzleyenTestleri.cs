@@ -9,6 +9,7 @@ using ObnoVan.Uygulama;
 using ObnoVan.Uygulama.Ag;
 using ObnoVan.Uygulama.Ekran;
 using Xunit;
+using static ObnoVan.Testler.PencereliOturum;
 
 namespace ObnoVan.Testler;
 
@@ -130,7 +131,4 @@ public class IzleyenTestleri
 
     private static void Cagir(Control c, string ad, EventArgs e) =>
         typeof(Control).GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance, null, [e.GetType()], null)!.Invoke(c, [e]);
-
-    private static T Alan<T>(object nesne, string ad) =>
-        (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(nesne)!;
 }
