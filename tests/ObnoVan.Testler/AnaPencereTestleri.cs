@@ -48,6 +48,8 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
                     xclip.StandardInput.Close();
                     xclip.WaitForExit();
                 }
+                // xclip'in çocuk süreci panoyu biraz sonra alır; onun metni görünene dek beklenir.
+                for (var i = 0; i < 100 && Clipboard.GetText() != "123456789"; i++) Thread.Sleep(50);
                 hedef.Kutu.Paste();
                 Assert.Equal("123 456 789", hedef.Text);
 
