@@ -14,18 +14,16 @@ namespace ObnoVan.Testler;
 [Collection("Araci")]
 public sealed class DevamTestleri(AraciFixture araci)
 {
-    // Eşzamanlı: ana pencere bu iş parçacığında kalır ve burada pompalanır; izleyen uç iş parçacığı havuzundadır.
+    // Programdaki gibi ana pencere ve olayları tek arayüz iş parçacığında; orada Pompala ile işlenir.
+    // İzleyen uç iş parçacığı havuzundadır.
     [Fact]
-    public void DevamBaslangiciAyniIzleyeniSirlaOnaySormadanTasinanIzinlerleBaglar()
+    public void DevamBaslangiciAyniIzleyeniSirlaOnaySormadanTasinanIzinlerleBaglar() => PencereliOturum.Arayuzde(() =>
     {
-        using var v = TestUcu.KurAsync(araci.Sunucu).GetAwaiter().GetResult();
+        using var v = Task.Run(() => TestUcu.KurAsync(araci.Sunucu)).GetAwaiter().GetResult();
         var sir = Yukseltme.YeniSir();
         var izinler = OturumIzinleri.Girdi | OturumIzinleri.Tunel;
         // What the elevated copy gets through `--devam <pipe>` (Yukseltme.Oku), handed over without the pipe.
         var bilgi = new DevamBilgisi(araci.Sunucu.ToString(), "devam-" + Guid.NewGuid().ToString("N"), "", "123456", v.Kimlik.Id, sir, (byte)izinler);
-        // Application.Run'daki gibi: pencerenin olayları bu iş parçacığına, Pompala ile işlenmek üzere gelir.
-        var onceki = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var pencere = new AnaPencere(bilgi);
         pencere.Show();
         var id = (Yazi)typeof(AnaPencere).GetField("_idYazi", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(pencere)!;
@@ -44,8 +42,7 @@ public sealed class DevamTestleri(AraciFixture araci)
         v.Oturumlar.Aktif!.Bitir("Test bitti.");
         Pompala(() => Application.OpenForms.OfType<OturumCubugu>().Count() == 0);
         pencere.Close();
-        SynchronizationContext.SetSynchronizationContext(onceki);
-    }
+    });
 
     private static void Pompala(Func<bool> kosul)
     {

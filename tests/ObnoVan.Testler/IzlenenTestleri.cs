@@ -19,7 +19,8 @@ public class IzlenenTestleri
         var sure = TestUcu.Zaman();
         var (izleyen, izlenenKanal) = await BellekKanali.GuvenliCiftAsync(sure);
         var oturum = TestUcu.BellekOturumu(izlenenKanal, izleyenMi: false);
-        using var izlenen = new IzlenenOturumu(oturum);
+        // Programdaki gibi arayüz iş parçacığında kurulur; pano penceresi ve kapanışı da orada olur.
+        using var izlenen = PencereliOturum.Arayuzde(() => new IzlenenOturumu(oturum));
         oturum.OkumayaBasla();
 
         await AnahtarKareNicelemesiAsync(izleyen, sure);

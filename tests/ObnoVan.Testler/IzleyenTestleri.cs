@@ -22,10 +22,10 @@ public class IzleyenTestleri
     // Pencerenin pano eşitleyicisi user32 yer tutucusunu ister.
     public IzleyenTestleri() => AraciFixture.User32Yukle();
 
-    // Testler eşzamanlıdır: pencere oluşturulduğu iş parçacığında kalır ve orada pompalanır; kanal işleri
+    // Programdaki gibi pencere test arayüzü iş parçacığında kurulur ve orada pompalanır; kanal işleri
     // bağlamsız iş parçacıklarında bekletilir.
     [Fact]
-    public void SecilenEkrandaTiklamaOEkraninUzakKoordinatinaDuser()
+    public void SecilenEkrandaTiklamaOEkraninUzakKoordinatinaDuser() => Arayuzde(() =>
     {
         var (pencere, izlenen) = PencereAc();
         using (pencere)
@@ -46,10 +46,10 @@ public class IzleyenTestleri
             Assert.InRange(fare.Y, 299, 301);
             pencere.Close();
         }
-    }
+    });
 
     [Fact]
-    public void YalnizcaIzleGirdiGondermez()
+    public void YalnizcaIzleGirdiGondermez() => Arayuzde(() =>
     {
         var (pencere, izlenen) = PencereAc();
         using (pencere)
@@ -71,7 +71,7 @@ public class IzleyenTestleri
             Assert.True(fare.X > 700);
             pencere.Close();
         }
-    }
+    });
 
     /// <summary>Bellekteki iki uç arasında güvenli kanal kurar; izleyen ucu gerçek oturumla pencereye verir.</summary>
     private static (UzakEkranPenceresi Pencere, GuvenliKanal Izlenen) PencereAc()

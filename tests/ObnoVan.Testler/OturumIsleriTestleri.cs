@@ -205,6 +205,14 @@ internal sealed class PencereliOturum : IDisposable
     /// <summary>İşi arayüz iş parçacığında çalıştırır ve bitmesini bekler.</summary>
     public static void Arayuzde(Action is_) => Arayuz.Send(_ => is_(), null);
 
+    /// <summary>Nesneyi arayüz iş parçacığında kurar: programdaki gibi pencereleri ve bağlamı orada olur.</summary>
+    public static T Arayuzde<T>(Func<T> kur)
+    {
+        T sonuc = default!;
+        Arayuzde(() => { sonuc = kur(); });
+        return sonuc;
+    }
+
     public static T Alan<T>(object nesne, string ad) =>
         (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(nesne)!;
 

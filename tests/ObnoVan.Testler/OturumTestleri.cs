@@ -19,7 +19,8 @@ public sealed class OturumTestleri(AraciFixture araci)
         var izlenenOturum = w.SonrakiOturum();
         var izleyenOturum = v.SonrakiOturum();
         IzlenenOturumu? izlenen = null;
-        w.Oturumlar.OturumBasladi += o => izlenen = new IzlenenOturumu(o);
+        // AnaPencere'deki gibi arayüz iş parçacığında kurulur; pano penceresi ve kapanışı da orada olur.
+        w.Oturumlar.OturumBasladi += o => izlenen = PencereliOturum.Arayuzde(() => new IzlenenOturumu(o));
         var ekran = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         v.Oturumlar.OturumBasladi += o => o.IletiGeldi += (tur, icerik) => { if (tur == OturumTurleri.Ekran) ekran.TrySetResult(icerik); };
 
