@@ -60,7 +60,12 @@ public sealed class OturumTestleri(AraciFixture araci)
 
         // Aynı izleyenden üçüncü yanlış parola o izleyeni geri çevirtir.
         for (var i = 0; i < YanlisParolaSiniri.IdBasinaYanlis; i++)
+        {
+            // Bir kullanıcının yeniden denemesi gibi, izlenen önceki denemeyi bitirmiş olur: meşgulken
+            // gelen istek sessizce düşer.
+            for (var j = 0; j < 100 && w.Oturumlar.Mesgul; j++) await Task.Delay(50);
             Assert.StartsWith("Parola yanlış", await v.Oturumlar.BaglanAsync(w.Kimlik.Id, "654321", new Progress<string>(), TestUcu.Zaman()));
+        }
         for (var i = 0; i < 100 && w.Oturumlar.Mesgul; i++) await Task.Delay(50);
         Assert.False(w.Sinir.KabulEdilirMi(v.Kimlik.Id, out _));
     }
