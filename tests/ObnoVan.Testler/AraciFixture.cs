@@ -11,21 +11,35 @@ public sealed class AraciFixture : IDisposable
 {
     private readonly Process _surec;
 
+    /// <summary>Testler boyunca açık kalan X bağlantısı.</summary>
+    private static readonly IntPtr XBaglantisi;
+
     static AraciFixture()
     {
         User32Yukle();
+        // xvfb-run'ın Xvfb'si -noreset olmadan çalışır: son istemci ayrılınca sunucu sıfırlanır ve o sırada
+        // açılan bağlantı reddedilir. libgdiplus'un kısa ömürlü bağlantısından hemen sonra Mono ekranı
+        // açamıyordu. Açık kalan bu bağlantı sıfırlamayı önler; süren bir sıfırlamanın bitmesi beklenir.
+        for (var i = 0; i < 100 && (XBaglantisi = XOpenDisplay(IntPtr.Zero)) == IntPtr.Zero; i++) Thread.Sleep(100);
         // Mono'nun WindowsFormsSynchronizationContext'leri, ilk kurulanın iş parçacığındaki tek bir denetime
-        // gönderir. O ilk kurulum, sürekli pompalayan bu iş parçacığında olur; testlerin pencereleri başka
-        // iş parçacıklarında kapanıp gitse de olaylar işlenmeye devam eder.
+        // gönderir. O ilk kurulum, sürekli pompalayan bu iş parçacığında olur; testlerin pencereleri de burada
+        // kurulur.
         var hazir = new ManualResetEventSlim();
+        Exception? hata = null;
         new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+            // Test sunucusu bu iş parçacığındaki hatayı yutar; bekleyen kurucuya taşınır.
+            try { SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext()); }
+            catch (Exception ex) { hata = ex; }
             hazir.Set();
-            System.Windows.Forms.Application.Run();
+            if (hata is null) System.Windows.Forms.Application.Run();
         }) { IsBackground = true, Name = "Test arayüzü" }.Start();
         hazir.Wait();
+        if (hata is not null) throw new InvalidOperationException("Test arayüzü kurulamadı.", hata);
     }
+
+    [DllImport("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay(IntPtr ekran);
 
     [DllImport("libdl.so.2")]
     private static extern IntPtr dlopen(string yol, int bayrak);
