@@ -700,7 +700,7 @@ internal sealed class AnaPencere : TemaliPencere
         // Pano başka bir uygulama tarafından kilitli olabiliyor: kısa süre tekrar dene.
         for (var kez = 0; kez < 5; kez++)
         {
-            try { Clipboard.SetDataObject(metin, true); AltBilgi($"{ne} panoya kopyalandı.", YaziTuru.Basari); return; }
+            try { Clipboard.SetDataObject(metin, !Girdi.PanoEsitleyici.MonoMu); AltBilgi($"{ne} panoya kopyalandı.", YaziTuru.Basari); return; }
             catch (ExternalException)
             {
                 System.Threading.Thread.Sleep(40);

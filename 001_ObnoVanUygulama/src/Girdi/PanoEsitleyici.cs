@@ -33,7 +33,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool RemoveClipboardFormatListener(IntPtr h);
 
-    private static readonly bool MonoMu = Type.GetType("Mono.Runtime") is not null;
+    internal static readonly bool MonoMu = Type.GetType("Mono.Runtime") is not null;
 
     public PanoEsitleyici(AktifOturum oturum, bool baslangictaGonder)
     {
@@ -109,7 +109,9 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
         {
             try
             {
-                Clipboard.SetDataObject(metin, true, 2, 50);
+                // Mono'da kalıcı kopya metni GTK'nın panosuna da verir; GTK'nın olay döngüsü çalışmadığından
+                // pano ona geçerse hiçbir okuma yanıt almaz.
+                Clipboard.SetDataObject(metin, !MonoMu, 2, 50);
                 return;
             }
             catch (ExternalException) { await Task.Delay(80); }
