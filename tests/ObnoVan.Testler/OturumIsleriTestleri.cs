@@ -145,12 +145,7 @@ public sealed class OturumIsleriTestleri(AraciFixture araci)
         }
     }
 
-    private static string PanoMetni()
-    {
-        var metin = "";
-        PencereliOturum.Arayuzde(() => metin = Clipboard.GetText() ?? "");
-        return metin;
-    }
+    private static string PanoMetni() => PencereliOturum.Arayuzde(() => Clipboard.GetText() ?? "");
 
     /// <summary>Geçici bir klasörde adı eşsiz, içeriği rastgele bir dosya.</summary>
     private static (string Klasor, string Yol, byte[] Veri) OrnekDosya()
