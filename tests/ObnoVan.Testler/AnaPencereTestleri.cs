@@ -38,17 +38,17 @@ public sealed class AnaPencereTestleri(AraciFixture araci)
                 Assert.NotEqual(eski, parola.Text);
 
                 var hedef = Alan<MetinKutusu>(pencere, "_hedefKutu");
-                // ID kopyalandıktan sonra başka bir programda (xclip) kopyalanan metin de yapıştırılabilir.
+                // ID kopyalandıktan sonra başka bir programda (xsel) kopyalanan metin de yapıştırılabilir.
                 Dugmeler(pencere).Single(d => d.AccessibleName == "ID'yi kopyala").PerformClick();
                 Assert.Equal(DestekKimligi.Temizle(id.Text), Clipboard.GetText());
-                using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard")
+                using (var xsel = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xsel", "--clipboard --input")
                            { RedirectStandardInput = true, UseShellExecute = false })!)
                 {
-                    xclip.StandardInput.Write("123456789");
-                    xclip.StandardInput.Close();
-                    xclip.WaitForExit();
+                    xsel.StandardInput.Write("123456789");
+                    xsel.StandardInput.Close();
+                    xsel.WaitForExit();
                 }
-                // xclip'in çocuk süreci panoyu biraz sonra alır; onun metni görünene dek beklenir.
+                // xsel'in çocuk süreci panoyu biraz sonra alır; onun metni görünene dek beklenir.
                 for (var i = 0; i < 100 && Clipboard.GetText() != "123456789"; i++) Thread.Sleep(50);
                 hedef.Kutu.Paste();
                 Assert.Equal("123 456 789", hedef.Text);
