@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using ObnoVan.Ortak.Protokol;
 using ObnoVan.Ortak.Tunel;
 using Xunit;
 
@@ -13,13 +14,23 @@ public class TunelUcuTestleri : IDisposable
     private readonly TunelUcu _izleyen;
     private readonly TunelUcu _izlenen;
     private bool _izin = true;
+    private bool _sonucuTut;
+    private byte[]? _tutulanSonuc;
 
     public TunelUcuTestleri()
     {
         _hedef.Start();
         // Her ucun gönderdiği zarf doğrudan öbür ucun Isle'sine gider.
         _izleyen = new TunelUcu((tur, icerik) => { _izlenen!.Isle(tur, icerik); return Task.CompletedTask; }, () => false);
-        _izlenen = new TunelUcu((tur, icerik) => { _izleyen.Isle(tur, icerik); return Task.CompletedTask; }, () => _izin);
+        _izlenen = new TunelUcu((tur, icerik) => { IzleyeneIlet(tur, icerik); return Task.CompletedTask; }, () => _izin);
+    }
+
+    /// <summary>İstenirse başarı yanıtı, ardından gelen zarfla art arda verilir: ikisi ağdan birlikte gelmiş gibi.</summary>
+    private void IzleyeneIlet(byte tur, byte[] icerik)
+    {
+        if (_sonucuTut && tur == (byte)OturumTurleri.TunelSonuc) { _tutulanSonuc = icerik; return; }
+        if (_tutulanSonuc is { } sonuc) { _tutulanSonuc = null; _izleyen.Isle((byte)OturumTurleri.TunelSonuc, sonuc); }
+        _izleyen.Isle(tur, icerik);
     }
 
     public void Dispose()
@@ -62,6 +73,19 @@ public class TunelUcuTestleri : IDisposable
         Assert.Equal("ping", await OkuAsync(hizmetAkis, 4));
         await hizmetAkis.WriteAsync(Encoding.ASCII.GetBytes("pong!"), 0, 5);
         Assert.Equal("pong!", await OkuAsync(istemciAkis, 5));
+    }
+
+    [Fact]
+    public async Task OnceKonusanHizmetinIlkVerisiKaybolmaz()
+    {
+        _sonucuTut = true;
+        var tanim = _izleyen.Ac(0, "127.0.0.1", HedefPort);
+
+        using var istemci = new TcpClient();
+        await istemci.ConnectAsync(IPAddress.Loopback, tanim.YerelPort);
+        using var hizmet = await Bekle(_hedef.AcceptTcpClientAsync());
+        await hizmet.GetStream().WriteAsync(Encoding.ASCII.GetBytes("220 hazir"), 0, 9);
+        Assert.Equal("220 hazir", await OkuAsync(istemci.GetStream(), 9));
     }
 
     [Fact]

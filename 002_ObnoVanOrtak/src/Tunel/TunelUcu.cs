@@ -292,9 +292,9 @@ string? HedefHatasi(string sunucu, int port)
     private
     async Task YerelIstemciAsync(Dinleyici d, TcpClient istemci)
     {
-        // Counts pending requests as well as open connections, so requests still waiting for an
+        // Pending requests are registered as connections too, so requests still waiting for an
         // answer also take up slots out of the 64.
-        if (_baglantilar.Count+_bekleyenler.Count>=EnFazlaBaglanti)
+        if (_baglantilar.Count>=EnFazlaBaglanti)
         {
             Bildirim?.Invoke($"Tünel {d.Tanim.YerelPort}: aynı anda çok fazla bağlantı (en çok {EnFazlaBaglanti}).",true);
             istemci.Dispose();
@@ -312,6 +312,10 @@ string? HedefHatasi(string sunucu, int port)
 
 (TaskCreationOptions.RunContinuationsAsynchronously);
         _bekleyenler[no]=tcs;
+        // Registered before the request goes out, so TunelVeri that follows the success answer at once
+        // (a service that speaks first) finds the connection; it waits in the queue until Baslat.
+        var b = new Baglanti(this, no, istemci, d);
+        _baglantilar[no]=b;
         string?
     hata;
         try
@@ -344,14 +348,10 @@ string? HedefHatasi(string sunucu, int port)
         Bildirim?.Invoke($"Tünel {d.Tanim.YerelPort} → {d.Tanim.HedefMetni}: {hata}",
 
 true);
-        istemci.Dispose();
+        b.Kapat(false);
         return;
     }
 
-        // Registered only after a success answer, so TunelVeri for this number sent before this
-        // point would be dropped by Isle.
-        var b = new Baglanti(this, no, istemci, d);
-        _baglantilar[no]=b;
         b.Baslat();
     }
 
@@ -799,6 +799,7 @@ if (karsiyaBildir && Volatile.Read(ref _karsiKapatti) == 0)
         catch
         {
         }
+        _iptal.Dispose();
 
         try
         {
