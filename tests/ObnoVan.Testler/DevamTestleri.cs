@@ -44,6 +44,32 @@ public sealed class DevamTestleri(AraciFixture araci)
         pencere.Close();
     });
 
+    /// <summary>Yönetici kopyası beklenirken aracı duraklatılır; hazır olamazsa AnaPencere onu yeniden başlatır.</summary>
+    [Fact]
+    public async Task DuraklatilanAraciTekDonguyleSurerKopuncaCevrimdisiOlur()
+    {
+        using var v = await TestUcu.KurAsync(araci.Sunucu);
+        var durumlar = new System.Collections.Concurrent.ConcurrentQueue<AraciDurumu>();
+        v.Araci.DurumDegisti += () => durumlar.Enqueue(v.Araci.Durum);
+
+        // Bağlantı açıkken sürdürmek ikinci bir bağlantı döngüsü başlatmaz.
+        v.Araci.Duraklat();
+        v.Araci.Baslat();
+        await Task.Delay(1000);
+        Assert.Empty(durumlar);
+
+        // Duraklatılmışken kopan bağlantı Hazır görünmez; bağlanma isteği hata metniyle döner.
+        v.Araci.Duraklat();
+        PencereliOturum.Alan<System.Net.WebSockets.ClientWebSocket>(v.Araci, "_soket").Abort();
+        for (var i = 0; i < 100 && v.Araci.Durum == AraciDurumu.Hazir; i++) await Task.Delay(50);
+        Assert.Equal(AraciDurumu.Cevrimdisi, v.Araci.Durum);
+        Assert.StartsWith("Sunucuya bağlı değilsiniz.", await v.Oturumlar.BaglanAsync("123456789", "123456", new Progress<string>(), TestUcu.Zaman()));
+
+        v.Araci.Baslat();
+        for (var i = 0; i < 200 && v.Araci.Durum != AraciDurumu.Hazir; i++) await Task.Delay(50);
+        Assert.Equal(AraciDurumu.Hazir, v.Araci.Durum);
+    }
+
     private static void Pompala(Func<bool> kosul)
     {
         for (var i = 0; i < 400 && !kosul(); i++)

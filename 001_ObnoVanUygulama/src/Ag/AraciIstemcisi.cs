@@ -15,6 +15,8 @@ internal sealed class AraciIstemcisi : IDisposable
     private readonly SemaphoreSlim _yazmaKilidi = new(1, 1);
 
     private volatile bool _duraklat;
+    private readonly object _donguKilidi = new();
+    private bool _donguVar;
     private ClientWebSocket? _soket;
     private TaskCompletionSource<KontrolMesaji>? _bekleyenYanit;
 
@@ -62,7 +64,13 @@ internal sealed class AraciIstemcisi : IDisposable
 
     public void Baslat()
     {
-        _duraklat = false;
+        lock (_donguKilidi)
+        {
+            _duraklat = false;
+            // A paused loop whose connection is still open just goes on; no second loop is started.
+            if (_donguVar) return;
+            _donguVar = true;
+        }
         _ = Task.Run(DonguAsync);
     }
 
@@ -113,9 +121,12 @@ internal sealed class AraciIstemcisi : IDisposable
                 _bekleyenYanit?.TrySetResult(new KontrolMesaji { Tur = "hata", Mesaj = "Sunucu bağlantısı koptu. Biraz sonra tekrar deneyin." });
             }
 
-            // While paused the loop ends instead of reconnecting; Baslat starts a new one.
-            if (_kapat.IsCancellationRequested || _duraklat) return;
+            // While paused the loop ends instead of reconnecting, offline, so that no request is sent
+            // on the closed socket; Baslat starts a new one.
+            if (_kapat.IsCancellationRequested) return;
             DurumuBildir(AraciDurumu.Cevrimdisi, sonDurum);
+            lock (_donguKilidi)
+                if (_duraklat) { _donguVar = false; return; }
             try { await Task.Delay(bekleme, _kapat.Token); }
             catch (OperationCanceledException) { return; }
             // Backoff doubles per failure, capped at 30 s: 2, 4, 8, 16, 30, 30…
