@@ -109,13 +109,13 @@ public sealed class OturumIsleriTestleri(AraciFixture araci)
         try
         {
             var metin = "Pano denemesi " + Guid.NewGuid();
-            // Metin, kullanıcının yaptığı gibi başka bir programda (xclip) kopyalanır.
-            using (var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard")
+            // Metin, kullanıcının yaptığı gibi başka bir programda (xsel) kopyalanır.
+            using (var xsel = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xsel", "--clipboard --input")
                        { RedirectStandardInput = true, UseShellExecute = false })!)
             {
-                xclip.StandardInput.Write(metin);
-                xclip.StandardInput.Close();
-                xclip.WaitForExit();
+                xsel.StandardInput.Write(metin);
+                xsel.StandardInput.Close();
+                xsel.WaitForExit();
             }
             // İzleyenden çıkan iletilerde (ping, izinler…) bu metnin pano iletisi beklenir.
             byte[] pano;
@@ -134,6 +134,28 @@ public sealed class OturumIsleriTestleri(AraciFixture araci)
             izlenenOturum.Bitir("Test bitti.", karsiyaBildir: false);
             izlenen!.Dispose();
         }
+    }
+
+    [Fact]
+    public async Task PanodakiDosyalardanBiriKilitliyseGelenlerYinePanoyaKonur()
+    {
+        using var s = await PencereliOturum.KurAsync(araci.Sunucu, OturumIzinleri.Hepsi);
+        var (klasor, kaynak, _) = OrnekDosya();
+        var kilitli = Path.Combine(klasor, "kilitli.txt");
+        File.WriteAllText(kilitli, "başka bir programda açık");
+        var sonuc = new TaskCompletionSource<string>();
+        PencereliOturum.Alan<PanoEsitleyici>(s.Izlenen, "_pano").Bildirim += (m, _) => { if (m.StartsWith("Karşıdan")) sonuc.TrySetResult(m); };
+        PanoEsitleyici? izleyenPano = null;
+        for (var i = 0; i < 100 && (izleyenPano = PencereliOturum.Alan<PanoEsitleyici?>(s.Pencere, "_pano")) is null; i++) await Task.Delay(50);
+        try
+        {
+            // Panoya kopyalanan iki dosya gider (pano değişikliğinde olduğu gibi); biri başka bir programda kilitli.
+            using (new FileStream(kilitli, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                await (Task)typeof(PanoEsitleyici).GetMethod("DosyalariGonderAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(izleyenPano, [new[] { kaynak, kilitli }])!;
+            Assert.StartsWith("Karşıdan kopyalanan", await TestUcu.Bekle(sonuc.Task));
+        }
+        finally { Directory.Delete(klasor, true); }
     }
 
     private static async Task<byte[]> IletiAsync(GuvenliKanal kanal, byte tur, CancellationToken sure)

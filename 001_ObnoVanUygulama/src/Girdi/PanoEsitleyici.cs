@@ -193,14 +193,23 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
             for (int i = 0; i < dosyalar.Count; i++)
             {
                 var (goreli, tam) = dosyalar[i];
+                uint no = (uint)Interlocked.Increment(ref _dosyaNo);
+                bool acildi = false;
                 try
                 {
                     using var akis = new FileStream(tam, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true);
-                    await DosyaGonderici.GonderAsync((uint)Interlocked.Increment(ref _dosyaNo), goreli, akis, akis.Length,
+                    acildi = true;
+                    await DosyaGonderici.GonderAsync(no, goreli, akis, akis.Length,
                         (t, ic) => _oturum.GonderBekleAsync(t, ic), null, CancellationToken.None, DosyaTurleri.Pano);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
+                    // Açılamayan dosya da duyurulan sayıya girer: başlığı ve iptali gider, karşı taraf onu alınamadı sayar.
+                    if (!acildi)
+                    {
+                        await _oturum.GonderBekleAsync((byte)OturumTurleri.PanoDosyaBaslik, ObnoVan.Ortak.Dosya.DosyaIletisi.Baslik(no, 0, goreli));
+                        await _oturum.GonderBekleAsync((byte)OturumTurleri.PanoDosyaIptal, ObnoVan.Ortak.Dosya.DosyaIletisi.Iptal(no, ex.Message));
+                    }
                     Bildirim?.Invoke($"Panodaki {goreli} okunamadı: {ex.Message}", true);
                 }
                 if (oGun.ElapsedMilliseconds > 500 || i == dosyalar.Count - 1)
@@ -232,11 +241,16 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
                 _beklenen = adet; _gelen = 0;
                 _panoAlici = new DosyaAlici(new KlasorDeposu(klasor), DosyaTurleri.Pano, true);
                 // Olaylar başka bir iş parçacığından gelebilir; bildirim ve pano işleri UI'a taşınır.
+                // Alınamayan dosya da sayılır: grup, gelenlerle yine tamamlanır.
                 _panoAlici.Tamamlandi += (_, _) =>
                 {
                     if (++_gelen == _beklenen) GrupTamam();
                 };
-                _panoAlici.Basarisiz += (ad, sebep) => _baglam.Post(_ => Bildirim?.Invoke($"Pano dosyası {ad} alınamadı: {sebep}", true), null);
+                _panoAlici.Basarisiz += (ad, sebep) =>
+                {
+                    _baglam.Post(_ => Bildirim?.Invoke($"Pano dosyası {ad} alınamadı: {sebep}", true), null);
+                    if (++_gelen == _beklenen) GrupTamam();
+                };
                 if (adet == 0) GrupTamam(); // Boş grup: dosya gelmeyeceği için hemen tamamlanır.
             }
             return true;
