@@ -243,9 +243,9 @@ internal sealed class AnaPencere : TemaliPencere
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         // The close is turned into a hide only for a user close that was not asked for from the
-        // tray menu or the settings window. It also requires either background mode, or unattended
-        // access switched on with no service running; when the service is running, closing the
-        // window really exits.
+        // tray menu, the settings window or the administrator restart. It also requires either
+        // background mode, or unattended access switched on with no service running; when the
+        // service is running, closing the window really exits.
         if (!_cikisIstendi && e.CloseReason == CloseReason.UserClosing
             && ((GozetimsizAyar.AcikMi && !_hizmetCalisiyor) || _arkaPlan))
         {
@@ -625,7 +625,7 @@ internal sealed class AnaPencere : TemaliPencere
             hata = await _oturumlar.BaglanAsync(hedef, sir, ilerleme, iptal.Token, devam: true);
             if (hata is null) return; // bağlandı: pencere artık o oturumu izliyor
         }
-        if (pencere.IsDisposed) return;
+        if (pencere.IsDisposed || !pencere.DevamBekliyor) return;
         pencere.Close();
         _uzakEkran = null;
         // The last error is shown only if at least one attempt ran; otherwise the message simply
@@ -680,7 +680,7 @@ internal sealed class AnaPencere : TemaliPencere
             catch (Exception)
             {
                 _oturumlar.Kapaniyor = false;
-                if (_araci.Durum != AraciDurumu.Hazir) _araci.Baslat(); // bekleme iptal olunca, çalışmayı sürdür
+                _araci.Baslat(); // bekleme iptal olunca, çalışmayı sürdür (bağlantı açıksa aynı döngü sürer)
                 oturum.Gonder(YonetimDurumuMesaji, Encoding.UTF8.GetBytes(
                     "Yönetici olarak açılan program hazır olamadı; bağlantı yetkisiz sürüyor."));
                 AltBilgi("Yönetici olarak açılan program hazır olamadı; bağlantı sürüyor.", YaziTuru.Hata);
@@ -690,6 +690,7 @@ internal sealed class AnaPencere : TemaliPencere
             // The short delay gives the end-of-session notice time to be sent before the window,
             // and with it the broker, is closed.
             await Task.Delay(1500);
+            _cikisIstendi = true;
             Close();
         }
         finally { _yukseltiliyor = false; }

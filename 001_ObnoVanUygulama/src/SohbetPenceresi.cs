@@ -12,7 +12,7 @@ sealed class SohbetPenceresi : TemaliPencere
     private readonly MetinKutusu _yazi;
     private readonly Action<string> _gonder;
     private readonly string _karsiAdi;
-    private bool _kapatilabilir;
+    private bool _kapatilabilir, _etkinlestirmeden;
 
     /// <param name="karsiId">Ham hesap numarası — pencere başlığında biçimli gösterilir.</param>
     public SohbetPenceresi(string karsiId, Action<string> gonder)
@@ -101,6 +101,9 @@ sealed class SohbetPenceresi : TemaliPencere
         _gecmis.ScrollToCaret();
     }
 
+    /// <summary>Gelen iletiyle açılan pencere (onaGetir false) odağı almaz.</summary>
+    protected override bool ShowWithoutActivation => _etkinlestirmeden;
+
     public void Goster(bool onaGetir = true)
     {
         if (!Visible)
@@ -109,6 +112,7 @@ sealed class SohbetPenceresi : TemaliPencere
             // The position is recomputed only when hidden, so a window the user moved stays put;
             // 16 pixels of margin from the working area keeps it clear of the taskbar.
             Location = new Point(alan.Right - Width - 16, alan.Bottom - Height - 16);
+            _etkinlestirmeden = !onaGetir;
             Show();
         }
         if (onaGetir) { Activate(); _yazi.Kutu.Focus(); }

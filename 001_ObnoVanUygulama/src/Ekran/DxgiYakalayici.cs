@@ -156,7 +156,7 @@ internal sealed class DxgiYakalayici : IDisposable
                     var kare = new ReadOnlySpan<byte>((void*)kilit.DataPointer, kiris2 * c.Yukseklik);
                     if (Siyah(kare, kiris2, tamAd, c.Yukseklik))
                     {
-                        if (++_siyahSayisi >= 5) { Birakildi = true; Birak(); return false; } // kısa bir ara değil, kalıcı siyahlık
+                        if (++_siyahSayisi >= 5) { Birakildi = true; return false; } // kısa bir ara değil, kalıcı siyahlık
                         continue;
                     }
                     _siyahSayisi = 0;
@@ -170,6 +170,7 @@ internal sealed class DxgiYakalayici : IDisposable
             {
                 kaynak?.Dispose();
                 c.Cogaltma.ReleaseFrame();
+                if (Birakildi) Birak(); // çıkışlar, kare eşlemesi kaldırılıp bırakıldıktan sonra bırakılır
             }
         }
         return true;

@@ -34,14 +34,14 @@ internal sealed class DiskDeposu : IDosyaDeposu
                     "ObnoVan");
             }
             string ana;
-            // Any exception here falls back to UserProfile\Downloads.
+            // Any exception or failure code here falls back to UserProfile\Downloads.
             try
             {
-                SHGetKnownFolderPath(
+                Marshal.ThrowExceptionForHR(SHGetKnownFolderPath(
                     new Guid("374DE290-123F-4565-9164-39C4925E467B"),
                     0,
                     IntPtr.Zero,
-                    out var t);
+                    out var t));
                 ana = Marshal.PtrToStringUni(t)!;
                 // The shell allocates this string with CoTaskMem. It is copied first, then freed
                 // here.
