@@ -1,7 +1,5 @@
 using System.Globalization;
 
-// The namespace is the program's root, because PanoEsitleyici (ObnoVan.Uygulama.Girdi) has no
-// using for Gorunum.
 namespace ObnoVan.Uygulama;
 
 /// <summary>Dosya bildirimlerinde kullanılan biçimler.</summary>
