@@ -17,8 +17,6 @@ namespace ObnoVan.Uygulama;
 internal sealed class AnaPencere : TemaliPencere
 {
     public const string UrunAdi = "ObnoVan";
-    private const byte YonetimDurumuMesaji = 65;
-    private const byte DevamSirriMesaji = 66;
     private readonly MakineKimligi _kimlik;
     private readonly string _kimlikEki;
     private readonly NamedPipeClientStream? _devamKanali;
@@ -518,8 +516,8 @@ internal sealed class AnaPencere : TemaliPencere
         else if (hedef == _kimlik.Id) hata = "Bu, kendi bilgisayarınızın ID'si. Karşı tarafın ID'sini yazın.";
         else if (parola.Length == 0) hata = "Karşı tarafın ekranındaki parolayı yazın.";
         // Hem eski sayısal parola (6 hane) hem de gözetimsiz erişimin uzun parolası kabul edilir.
-        else if (!ParolaUretici.GecerliMi(parola) && _parolaKutu.Text.Trim().Length < 10)
-            hata = $"Parola {6} haneli bir sayıdır (örneğin 482 913). Gözetimsiz erişim parolası en az {10} karakterdir.";
+        else if (!ParolaUretici.GecerliMi(parola) && _parolaKutu.Text.Trim().Length < AyarlarPenceresi.EnKisaParola)
+            hata = $"Parola {ParolaUretici.Uzunluk} haneli bir sayıdır (örneğin 482 913). Gözetimsiz erişim parolası en az {AyarlarPenceresi.EnKisaParola} karakterdir.";
 
         if (hata is not null)
         {
@@ -640,7 +638,7 @@ internal sealed class AnaPencere : TemaliPencere
         // An already elevated process only answers the request and never starts a second process.
         if (Yukseltme.YoneticiMi())
         {
-            oturum.Gonder(YonetimDurumuMesaji, Encoding.UTF8.GetBytes("Program zaten yönetici yetkisiyle çalışıyor."));
+            oturum.Gonder(OturumTurleri.YetkiDurumu, Encoding.UTF8.GetBytes("Program zaten yönetici yetkisiyle çalışıyor."));
             return;
         }
         // This guard stops a second request from opening another elevation prompt while one is
@@ -651,7 +649,7 @@ internal sealed class AnaPencere : TemaliPencere
         {
             AltBilgi("Destek veren yönetici yetkisi istiyor. Windows soracak: bu kişiye güveniyorsanız \"Evet\"e basın.", YaziTuru.Hata);
             // Karşı taraf Windows'un yönetici onay penceresinin açıldığını bilsin.
-            oturum.Gonder(YonetimDurumuMesaji, Encoding.UTF8.GetBytes(
+            oturum.Gonder(OturumTurleri.YetkiDurumu, Encoding.UTF8.GetBytes(
                 "Karşı tarafta Windows'un yönetici onay penceresi açıldı; karşıdaki kişinin onaylaması bekleniyor."));
             var sir = Yukseltme.YeniSir();
             // Everything the new process needs to take over is passed to it: the server, identity
@@ -660,18 +658,18 @@ internal sealed class AnaPencere : TemaliPencere
                 _araci.Sunucu.ToString(), _kimlikEki, Environment.GetEnvironmentVariable("OBNOVAN_TEMA"), _parola, oturum.KarsiId, sir, (byte)oturum.Izinler));
             if (sonuc == YukseltmeSonucu.Reddedildi)
             {
-                oturum.Gonder(YonetimDurumuMesaji, Encoding.UTF8.GetBytes("Karşı taraf yönetici yetkisini vermedi. Bağlantı yetkisiz sürüyor."));
+                oturum.Gonder(OturumTurleri.YetkiDurumu, Encoding.UTF8.GetBytes("Karşı taraf yönetici yetkisini vermedi. Bağlantı yetkisiz sürüyor."));
                 AltBilgi("Yönetici yetkisi verilmedi; bağlantı sürüyor.", YaziTuru.Ikincil);
                 return;
             }
             if (sonuc == YukseltmeSonucu.Hata)
             {
-                oturum.Gonder(YonetimDurumuMesaji, Encoding.UTF8.GetBytes("Program yönetici olarak başlatılamadı."));
+                oturum.Gonder(OturumTurleri.YetkiDurumu, Encoding.UTF8.GetBytes("Program yönetici olarak başlatılamadı."));
                 AltBilgi("Program yönetici olarak başlatılamadı.", YaziTuru.Hata);
                 return;
             }
             // Yetki verildi: devam sırrını karşı tarafa gönder.
-            oturum.Gonder(DevamSirriMesaji, Encoding.UTF8.GetBytes(sir));
+            oturum.Gonder(OturumTurleri.YetkiDevam, Encoding.UTF8.GetBytes(sir));
             // Yeni süreç devralırken gelen istekleri durdur ve aracıyı duraklat.
             _oturumlar.Kapaniyor = true;
             _araci.Duraklat();
@@ -681,7 +679,7 @@ internal sealed class AnaPencere : TemaliPencere
             {
                 _oturumlar.Kapaniyor = false;
                 _araci.Baslat(); // bekleme iptal olunca, çalışmayı sürdür (bağlantı açıksa aynı döngü sürer)
-                oturum.Gonder(YonetimDurumuMesaji, Encoding.UTF8.GetBytes(
+                oturum.Gonder(OturumTurleri.YetkiDurumu, Encoding.UTF8.GetBytes(
                     "Yönetici olarak açılan program hazır olamadı; bağlantı yetkisiz sürüyor."));
                 AltBilgi("Yönetici olarak açılan program hazır olamadı; bağlantı sürüyor.", YaziTuru.Hata);
                 return;

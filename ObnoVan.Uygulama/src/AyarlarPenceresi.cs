@@ -13,7 +13,7 @@ namespace ObnoVan.Uygulama;
 /// </summary>
 internal sealed class AyarlarPenceresi : TemaliPencere
 {
-    private const int EnKisaParola = 10;
+    public const int EnKisaParola = 10;
 
     private readonly string _id;
     private readonly GozetimsizKayit? _eski;

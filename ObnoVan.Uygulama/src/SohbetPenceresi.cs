@@ -1,4 +1,5 @@
 using ObnoVan.Ortak.Kimlik;
+using ObnoVan.Uygulama.Girdi;
 using ObnoVan.Uygulama.Gorunum;
 
 namespace ObnoVan.Uygulama;
@@ -42,7 +43,7 @@ sealed class SohbetPenceresi : TemaliPencere
         alt.ColumnStyles.Add(new(SizeType.AutoSize));
         _yazi.Dock = DockStyle.Fill;
         _yazi.Margin = new Padding(0, 0, 8, 0);
-        _yazi.Kutu.MaxLength = 4000;
+        _yazi.Kutu.MaxLength = OturumOrtakIsleri.EnUzunSohbet;
         var gonderDugme = new Dugme("Gönder", DugmeTuru.Birincil) { Width = 90, Height = 44, Margin = new Padding(0) };
         alt.Controls.Add(_yazi, 0, 0);
         alt.Controls.Add(gonderDugme, 1, 0);

@@ -1,3 +1,5 @@
+using ObnoVan.Ortak.Protokol;
+
 namespace ObnoVan.Ortak.Dosya;
 
 /// <summary>
@@ -18,8 +20,8 @@ public sealed class DosyaTurleri
         Iptal = (byte)(baslik + 3);
     }
 
-    public static DosyaTurleri Normal { get; } = new(96);
-    public static DosyaTurleri Pano { get; } = new(100);
+    public static DosyaTurleri Normal { get; } = new(OturumTurleri.DosyaBaslik);
+    public static DosyaTurleri Pano { get; } = new(OturumTurleri.PanoDosyaBaslik);
 
     /// <summary>Tür bu akışın dört türünden biriyse true.</summary>
     public bool Icerir(byte tur) => tur >= Baslik && tur <= Iptal;

@@ -12,8 +12,6 @@ namespace ObnoVan.Uygulama.Ag;
 /// </summary>
 internal sealed class AktifOturum
 {
-    private const byte TurKapat = 3;
-
     private readonly SoketKanali _ham;
     private readonly ObnoVan.Ortak.Guvenlik.GuvenliKanal _kanal;
     private readonly Task<(byte Tur, byte[] Icerik)?>? _bekleyenOkuma;
@@ -135,7 +133,7 @@ internal sealed class AktifOturum
                     return;
                 }
 
-                if (mesaj.Value.Tur == TurKapat)
+                if (mesaj.Value.Tur == OturumTurleri.Kapat)
                 {
                     // An empty close message falls back to a default reason instead of an empty
                     // string.
@@ -182,7 +180,7 @@ internal sealed class AktifOturum
                 try
                 {
                     using var zaman = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                    await _kanal.GonderAsync(TurKapat, System.Text.Encoding.UTF8.GetBytes("Karşı taraf bağlantıyı kesti."), zaman.Token);
+                    await _kanal.GonderAsync(OturumTurleri.Kapat, System.Text.Encoding.UTF8.GetBytes("Karşı taraf bağlantıyı kesti."), zaman.Token);
                 }
                 catch { }
             }

@@ -95,7 +95,7 @@ internal sealed class AraciIstemcisi : IDisposable
                 // Registration is the first message on every new socket, sent before reading.
                 await YazAsync(new KontrolMesaji
                 {
-                    Tur = "kaydol", Id = _kimlik.Id,
+                    Tur = KontrolTurleri.Kaydol, Id = _kimlik.Id,
                     Kanit = Convert.ToBase64String(_kimlik.Kanit),
                     Marka = MarkaKimligi, Rol = Rol,
                     Surum = typeof(AraciIstemcisi).Assembly.GetName().Version?.ToString(3)
@@ -118,7 +118,7 @@ internal sealed class AraciIstemcisi : IDisposable
                 _soket = null;
                 // A caller waiting in BaglanAsync gets an error at once instead of waiting out its
                 // timeout.
-                _bekleyenYanit?.TrySetResult(new KontrolMesaji { Tur = "hata", Mesaj = "Sunucu bağlantısı koptu. Biraz sonra tekrar deneyin." });
+                _bekleyenYanit?.TrySetResult(new KontrolMesaji { Tur = KontrolTurleri.Hata, Mesaj = "Sunucu bağlantısı koptu. Biraz sonra tekrar deneyin." });
             }
 
             // While paused the loop ends instead of reconnecting, offline, so that no request is sent
@@ -151,7 +151,7 @@ internal sealed class AraciIstemcisi : IDisposable
 
             switch (mesaj.Tur)
             {
-                case "kayitli":
+                case KontrolTurleri.Kayitli:
                     if (_kimlik.SunucudanAl(mesaj.Id))
                         _baglam.Post(_ => KimlikDegisti?.Invoke(), null);
                     kayitOldu();
@@ -162,7 +162,7 @@ internal sealed class AraciIstemcisi : IDisposable
                     }
                     DurumuBildir(AraciDurumu.Hazir, "Hazır");
                     break;
-                case "istek":
+                case KontrolTurleri.Istek:
                     if (mesaj.Oturum is { } oturum && mesaj.Kimden is { } kimden)
                     {
                         var kip = mesaj.Kip;
@@ -171,12 +171,12 @@ internal sealed class AraciIstemcisi : IDisposable
                     break;
                 // With no request pending, an error is only fatal for identity refusals, which end
                 // this connection with the server's text; others are ignored.
-                case "hata" when _bekleyenYanit is null:
-                    if (mesaj.Kod is "gecersiz-kimlik" or "kimlik-kullanimda")
+                case KontrolTurleri.Hata when _bekleyenYanit is null:
+                    if (mesaj.Kod is HataKodlari.GecersizKimlik or HataKodlari.KimlikKullanimda)
                         return mesaj.Mesaj ?? "Sunucu bu bilgisayarın kimliğini kabul etmedi.";
                     break;
-                case "hata":
-                case "oturum":
+                case KontrolTurleri.Hata:
+                case KontrolTurleri.Oturum:
                     _bekleyenYanit?.TrySetResult(mesaj);
                     break;
             }
@@ -187,22 +187,22 @@ internal sealed class AraciIstemcisi : IDisposable
     public async Task<KontrolMesaji> BaglanAsync(string hedef, string kip, CancellationToken iptal)
     {
         if (Durum != AraciDurumu.Hazir)
-            return new KontrolMesaji { Tur = "hata", Mesaj = "Sunucuya bağlı değilsiniz. " + DurumMetni };
+            return new KontrolMesaji { Tur = KontrolTurleri.Hata, Mesaj = "Sunucuya bağlı değilsiniz. " + DurumMetni };
 
         var bekleyen = new TaskCompletionSource<KontrolMesaji>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Only one connect request may wait at a time, because replies carry nothing to match them
         // to a request.
         if (Interlocked.CompareExchange(ref _bekleyenYanit, bekleyen, null) is not null)
-            return new KontrolMesaji { Tur = "hata", Mesaj = "Zaten bir bağlantı kuruluyor." };
+            return new KontrolMesaji { Tur = KontrolTurleri.Hata, Mesaj = "Zaten bir bağlantı kuruluyor." };
 
         try
         {
-            await YazAsync(new KontrolMesaji { Tur = "baglan", Hedef = hedef, Kip = kip });
+            await YazAsync(new KontrolMesaji { Tur = KontrolTurleri.Baglan, Hedef = hedef, Kip = kip });
             return await bekleyen.Task.WaitAsync(TimeSpan.FromSeconds(15), iptal);
         }
         catch (TimeoutException)
         {
-            return new KontrolMesaji { Tur = "hata", Mesaj = "Sunucu yanıt vermedi. Biraz sonra tekrar deneyin." };
+            return new KontrolMesaji { Tur = KontrolTurleri.Hata, Mesaj = "Sunucu yanıt vermedi. Biraz sonra tekrar deneyin." };
         }
         finally
         {

@@ -1,3 +1,5 @@
+using ObnoVan.Ortak.Protokol;
+
 namespace ObnoVan.Uygulama.Ag;
 
 /// <summary>
@@ -10,4 +12,4 @@ internal sealed record DevamBilgisi(
     string Parola,
     string IzleyenId,
     string Sir,
-    byte Izinler = 7);
+    byte Izinler = (byte)OturumIzinleri.Varsayilan);

@@ -217,7 +217,7 @@ internal sealed class OturumYoneticisi
             var gozetimsiz = !devam && !ParolaUretici.GecerliMi(ParolaUretici.Normallestir(girilenParola));
             if (gozetimsiz) girilenParola = GozetimsizParola.Turet(girilenParola, hedef);
             var yanit = await _araci.BaglanAsync(hedef, gozetimsiz ? "gozetimsiz" : null, iptal);
-            if (yanit.Tur != "oturum" || yanit.Oturum == null)
+            if (yanit.Tur != KontrolTurleri.Oturum || yanit.Oturum == null)
                 return yanit.Mesaj ?? "Bağlantı kurulamadı.";
 
             ilerleme.Report("Şifreli bağlantı kuruluyor…");

@@ -13,10 +13,6 @@ namespace ObnoVan.Uygulama.Ekran;
 /// </summary>
 internal sealed class UzakEkranYuzeyi : Control
 {
-    private const byte KanalEkranIste = 20;
-    private const byte KanalFare = 32;
-    private const byte KanalTus = 33;
-    private const byte KanalMetin = 34;
     private const int WmMouseHWheel = 0x020E;
     private const uint MapvkVkToChar = 2;
 
@@ -86,7 +82,7 @@ internal sealed class UzakEkranYuzeyi : Control
         // is rebuilt from a known state instead of patched onto a stale one.
         if (!EkranPaketi.Oku(paket, out var genislik, out var yukseklik, out var tamMi, out var karolar))
         {
-            _gonder(KanalEkranIste, Array.Empty<byte>());
+            _gonder(OturumTurleri.AnahtarKareIste, Array.Empty<byte>());
             return;
         }
 
@@ -101,7 +97,7 @@ internal sealed class UzakEkranYuzeyi : Control
                 // create the new one, otherwise ask for one and draw nothing.
                 if (!tamMi)
                 {
-                    _gonder(KanalEkranIste, Array.Empty<byte>());
+                    _gonder(OturumTurleri.AnahtarKareIste, Array.Empty<byte>());
                     return;
                 }
                 // IlkKareGeldi fires only when there was no bitmap before, not on a later
@@ -128,7 +124,7 @@ internal sealed class UzakEkranYuzeyi : Control
                 {
                     // A tile that fails to decode leaves a hole, so a full screen is requested;
                     // the remaining tiles are still drawn.
-                    _gonder(KanalEkranIste, Array.Empty<byte>());
+                    _gonder(OturumTurleri.AnahtarKareIste, Array.Empty<byte>());
                 }
             }
         }
@@ -239,7 +235,7 @@ internal sealed class UzakEkranYuzeyi : Control
     private void Fare(FareOlayi olay, FareDugmesi dugme, Point p, short tekerlek = 0)
     {
         if (!UzakNokta(p, out var x, out var y)) return;
-        _gonder(KanalFare, new FareIletisi(olay, dugme, x, y, tekerlek).Yaz());
+        _gonder(OturumTurleri.Fare, new FareIletisi(olay, dugme, x, y, tekerlek).Yaz());
     }
 
     private static FareDugmesi Dugme(MouseButtons b) => b switch
@@ -348,7 +344,7 @@ internal sealed class UzakEkranYuzeyi : Control
     {
         if (YalnizcaIzle || GirdiKapali) return;
         foreach (var (vk, basili) in tuslar)
-            _gonder(KanalTus, new TusIletisi(vk, basili).Yaz());
+            _gonder(OturumTurleri.Tus, new TusIletisi(vk, basili).Yaz());
     }
 
     private void Yolla(List<KlavyeEylemi> eylemler)
@@ -364,11 +360,11 @@ internal sealed class UzakEkranYuzeyi : Control
                 // Typed characters go as one big-endian UTF-16 code unit on the text channel.
                 var data = new byte[2];
                 BinaryPrimitives.WriteUInt16BigEndian(data, (ushort)e.Karakter);
-                _gonder(KanalMetin, data);
+                _gonder(OturumTurleri.Karakter, data);
             }
             else
             {
-                _gonder(KanalTus, new TusIletisi(e.Vk, e.Basili).Yaz());
+                _gonder(OturumTurleri.Tus, new TusIletisi(e.Vk, e.Basili).Yaz());
             }
         }
     }

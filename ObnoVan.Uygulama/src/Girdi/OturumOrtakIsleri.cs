@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ObnoVan.Ortak.Dosya;
+using ObnoVan.Ortak.Protokol;
 using ObnoVan.Uygulama.Ag;
 using ObnoVan.Uygulama.Hizmet;
 
@@ -22,13 +23,6 @@ internal sealed class OturumOrtakIsleri : IDisposable
     /// at most 12000 bytes.
     /// </summary>
     public const int EnUzunSohbet = 4000;
-
-    /// <summary>
-    /// These type bytes are what Isle dispatches on.
-    /// </summary>
-    private const byte TurSohbet = 80, TurPing = 81, TurPong = 82;
-    private const byte TurDosyaBasla = 96, TurDosyaVeri = 97, TurDosyaBitti = 98, TurIptal = 99;
-    private const byte TurDizinIstek = 112, TurDizinIcerik = 113, TurDosyaIstek = 114;
 
     private AktifOturum _oturum;
     private readonly Func<bool> _dosyaAlabilir;
@@ -95,7 +89,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
         // The peer echoes this timestamp back, so latency is measured on this machine's own clock
         // alone.
         BinaryPrimitives.WriteInt64BigEndian(gonderilen, Stopwatch.GetTimestamp());
-        _oturum.Gonder(TurPing, gonderilen);
+        _oturum.Gonder(OturumTurleri.Ping, gonderilen);
     }
 
     /// <summary>Verilen dosyaları sırayla gönderir; klasörler atlanır, ilerleme bildirilir.</summary>
@@ -157,7 +151,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
     public void DizinIste(string yol)
     {
         // The request number comes from the same counter as file numbers.
-        _oturum.Gonder(TurDizinIstek, DizinIcerigi.Istek((uint)Interlocked.Increment(ref _sonNo), yol));
+        _oturum.Gonder(OturumTurleri.DizinIste, DizinIcerigi.Istek((uint)Interlocked.Increment(ref _sonNo), yol));
     }
     public event Action<DizinIcerigi>? DizinGeldi;
 
@@ -171,7 +165,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
         _istenenler[no] = ad.Length > 0 ? ad : uzakYol;
         // The notice reads the name before the request goes out; a quick refusal removes the entry.
         Bildirim?.Invoke($"İstendi: {_istenenler[no]}", false);
-        _oturum.Gonder(TurDosyaIstek, DizinIcerigi.Istek(no, uzakYol));
+        _oturum.Gonder(OturumTurleri.DosyaIste, DizinIcerigi.Istek(no, uzakYol));
     }
 
     /// <summary>Karşı tarafın istediği tek dosyayı gönderir; okunamazsa iptal iletisi
@@ -188,7 +182,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // The peer learns of the read failure through a cancel message with the same number.
-            _oturum.Gonder(TurIptal, DosyaIletisi.Iptal(no, $"Dosya okunamadı: {e.Message}"));
+            _oturum.Gonder(OturumTurleri.DosyaIptal, DosyaIletisi.Iptal(no, $"Dosya okunamadı: {e.Message}"));
             return false;
         }
         finally
@@ -203,11 +197,11 @@ internal sealed class OturumOrtakIsleri : IDisposable
     {
         switch (tur)
         {
-            case TurPing:
+            case OturumTurleri.Ping:
                 // The payload is returned unchanged, so the sender can compute the delay.
-                _oturum.Gonder(TurPong, icerik);
+                _oturum.Gonder(OturumTurleri.Pong, icerik);
                 return true;
-            case TurPong:
+            case OturumTurleri.Pong:
                 // Only an 8-byte echo is accepted, which is the size PingAt sends.
                 if (icerik.Length == 8)
                 {
@@ -216,7 +210,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
                     return true;
                 }
                 return false;
-            case TurSohbet:
+            case OturumTurleri.Sohbet:
                 // The 16000-byte cap therefore admits anything SohbetGonder can produce.
                 if (icerik.Length is > 0 and <= EnUzunSohbet * 4)
                 {
@@ -225,24 +219,24 @@ internal sealed class OturumOrtakIsleri : IDisposable
                     return true;
                 }
                 return false;
-            case TurDosyaBasla:
+            case OturumTurleri.DosyaBaslik:
                 // Counts as handled even when refused. If no number can be read, no cancel is
                 // sent.
                 if (!_dosyaAlabilir())
                 {
                     if (DosyaIletisi.No(icerik, out var no))
-                        _oturum.Gonder(TurIptal, DosyaIletisi.Iptal(no, "Karşı taraf dosya almayı kapattı."));
+                        _oturum.Gonder(OturumTurleri.DosyaIptal, DosyaIletisi.Iptal(no, "Karşı taraf dosya almayı kapattı."));
                     return true;
                 }
                 return AliciyaVer(tur, icerik);
-            case TurDizinIcerik:
+            case OturumTurleri.DizinIcerigi:
                 if (DizinIcerigi.Oku(icerik) is { } icD)
                 {
                     Arayuz(() => DizinGeldi?.Invoke(icD));
                     return true;
                 }
                 return false;
-            case TurIptal:
+            case OturumTurleri.DosyaIptal:
                 // A cancel for a file this side requested is reported and passed to the receiver.
                 // The receiver's reply is not sent, and the outgoing-transfer check is skipped.
                 if (DosyaIletisi.No(icerik, out var irIptal) && _istenenler.TryRemove(irIptal, out var adIptal))
@@ -255,7 +249,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
                     return true;
                 }
                 return AliciyaVer(tur, icerik);
-            case TurDosyaVeri or TurDosyaBitti:
+            case OturumTurleri.DosyaParca or OturumTurleri.DosyaBitti:
                 return AliciyaVer(tur, icerik);
             default:
                 return false;
@@ -272,7 +266,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
             cevap = _alici.Isle(tur, icerik);
         if (cevap is { } c) _oturum.Gonder(c.Item1, c.Item2);
         // A cancel carrying the number currently being sent stops that transfer.
-        if (tur == TurIptal && DosyaIletisi.No(icerik, out var irIptal)
+        if (tur == OturumTurleri.DosyaIptal && DosyaIletisi.No(icerik, out var irIptal)
             && irIptal == Volatile.Read(ref _gonderilenNo))
             _gonderimIptali?.Cancel();
         return true;
@@ -285,7 +279,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
         if (metin.Length == 0) return;
         if (metin.Length > EnUzunSohbet)
             metin = metin[..EnUzunSohbet];
-        _oturum.Gonder(TurSohbet, Encoding.UTF8.GetBytes(metin));
+        _oturum.Gonder(OturumTurleri.Sohbet, Encoding.UTF8.GetBytes(metin));
     }
 
     /// <summary>
