@@ -75,7 +75,7 @@ internal static class Yukseltme
     /// The pipe exists before the process starts, so the elevated copy always has something to
     /// connect to. The name carries 12 random bytes, which is 24 hex characters.
     /// </summary>
-    public static async Task<(YukseltmeSonucu Sonuc, Task<string?> Ad)>
+    public static async Task<(YukseltmeSonucu Sonuc, Task<string?> Yanit)>
         YardimciAsync(string arguman, string veri)
     {
         string ad = "ObnoVan-yardimci-" +
@@ -85,13 +85,13 @@ internal static class Yukseltme
         {
             kanal = KanalOlustur(ad);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // Without pipe access rules (or with the name taken) nothing can be handed over.
             return (YukseltmeSonucu.Hata, Task.FromResult<string?>(""));
         }
         string exe = Environment.ProcessPath!;
-        int baslatma = 0; // 0 tamam, 1 reddetti, 2 başka hata
+        var baslatma = YukseltmeSonucu.Basladi;
         try
         {
             // Process.Start can block while the consent prompt is open, so it runs off the calling
@@ -107,20 +107,20 @@ internal static class Yukseltme
         catch (System.ComponentModel.Win32Exception wex)
             when (wex.NativeErrorCode == 1223)
         {
-            baslatma = 1;
+            baslatma = YukseltmeSonucu.Reddedildi;
         }
-        catch (System.Exception)
+        catch (Exception)
         {
-            baslatma = 2;
+            baslatma = YukseltmeSonucu.Hata;
         }
         switch (baslatma)
         {
-            case 1:
+            case YukseltmeSonucu.Reddedildi:
                 // Nothing will connect now, so the pipe is disposed here. KonusAsync never
                 // receives it to dispose.
                 await kanal.DisposeAsync();
                 return (YukseltmeSonucu.Reddedildi, Task.FromResult<string?>(""));
-            case 2:
+            case YukseltmeSonucu.Hata:
                 await kanal.DisposeAsync();
                 return (YukseltmeSonucu.Hata, Task.FromResult<string?>(""));
         }
@@ -133,10 +133,10 @@ internal static class Yukseltme
     private static async Task<(YukseltmeSonucu, Task)> KomutAsync(
         string arguman, string veri, string beklenen)
     {
-        var (sonuc, i) = await YardimciAsync(arguman, veri);
+        var (sonuc, yanit) = await YardimciAsync(arguman, veri);
         // Any reply other than the expected word faults the task. A non-empty reply becomes the
         // exception message, and an empty one gets a generic message.
-        return (sonuc, i.ContinueWith(t =>
+        return (sonuc, yanit.ContinueWith(t =>
         {
             if (t.Result != beklenen)
             {
@@ -190,15 +190,14 @@ internal static class Yukseltme
         await kanal.FlushAsync(zaman.Token);
         using var okuyucu = new StreamReader(kanal, Encoding.UTF8, true,
             bufferSize: 1024, leaveOpen: true);
-        string? ad = await okuyucu.ReadLineAsync(zaman.Token);
-        return ad ?? "";
+        return await okuyucu.ReadLineAsync(zaman.Token) ?? "";
     }
 
     /// <summary>
     /// On success, the caller owns the returned pipe and must answer through YardimciYanitla, which
     /// disposes it. Any failure returns null.
     /// </summary>
-    public static (string Ad, NamedPipeClientStream Kanal)? YardimciOku(string ad)
+    public static (string Veri, NamedPipeClientStream Kanal)? YardimciOku(string ad)
     {
         try
         {
@@ -212,15 +211,15 @@ internal static class Yukseltme
             }
             var okuyucu = new StreamReader(kanal, Encoding.UTF8, true,
                 bufferSize: 1024, leaveOpen: true);
-            string? arguman = okuyucu.ReadLine();
-            if (arguman is null)
+            string? veri = okuyucu.ReadLine();
+            if (veri is null)
             {
                 kanal.Dispose();
                 return null;
             }
-            return (arguman, kanal);
+            return (veri, kanal);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return null;
         }
@@ -265,10 +264,10 @@ internal static class Yukseltme
             }
             var okuyucu = new StreamReader(kanal, Encoding.UTF8, true,
                 bufferSize: 1024, leaveOpen: true);
-            string? satır = okuyucu.ReadLine();
-            var bilgi = satır is null
+            string? satir = okuyucu.ReadLine();
+            var bilgi = satir is null
                 ? null
-                : JsonSerializer.Deserialize<DevamBilgisi>(satır);
+                : JsonSerializer.Deserialize<DevamBilgisi>(satir);
             if (bilgi is null)
             {
                 kanal.Dispose();
@@ -276,7 +275,7 @@ internal static class Yukseltme
             }
             return (bilgi, kanal);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return null;
         }
@@ -289,8 +288,7 @@ internal static class Yukseltme
     {
         try
         {
-            byte[] yanit = Encoding.UTF8.GetBytes(hazir ? "hazir\n" : "hata\n");
-            kanal.Write(yanit);
+            kanal.Write(Encoding.UTF8.GetBytes(hazir ? "hazir\n" : "hata\n"));
             kanal.Flush();
         }
         catch
@@ -316,8 +314,8 @@ internal static class Yukseltme
     {
         try
         {
-            using Process öge = Process.GetProcessById((int)pid);
-            return string.Equals(Path.GetFullPath(öge.MainModule!.FileName!),
+            using Process surec = Process.GetProcessById((int)pid);
+            return string.Equals(Path.GetFullPath(surec.MainModule!.FileName!),
                                  Path.GetFullPath(exe),
                                  StringComparison.OrdinalIgnoreCase);
         }
@@ -344,7 +342,7 @@ internal static class Yukseltme
                 CloseHandle(h);
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return false;
         }
