@@ -22,7 +22,7 @@ internal sealed class AnaPencere : TemaliPencere
     private readonly NamedPipeClientStream? _devamKanali;
     private bool _yukseltiliyor;
     private readonly AraciIstemcisi _araci;
-    private readonly Ortak.Guvenlik.YanlisParolaSiniri _sinir = new(TimeProvider.System);
+    private readonly YanlisParolaSiniri _sinir = new(TimeProvider.System);
     private readonly OturumYoneticisi _oturumlar;
     private readonly DurumHapi _durum = new();
     private readonly Yazi _idYazi = new("", 24, YaziTuru.Normal, true);
@@ -522,7 +522,7 @@ internal sealed class AnaPencere : TemaliPencere
         if (hata is not null)
         {
             BaglanDurumu(hata, YaziTuru.Hata);
-            (hedef.Length == 0 || !DestekKimligi.GecerliMi(hedef) || hedef == _kimlik.Id ? _hedefKutu.Kutu : (Control)_parolaKutu.Kutu).Focus();
+            (hedef.Length == 0 || !DestekKimligi.GecerliMi(hedef) || hedef == _kimlik.Id ? _hedefKutu.Kutu : _parolaKutu.Kutu).Focus();
             return;
         }
 
@@ -702,7 +702,7 @@ internal sealed class AnaPencere : TemaliPencere
             try { Clipboard.SetDataObject(metin, !Girdi.PanoEsitleyici.MonoMu); AltBilgi($"{ne} panoya kopyalandı.", YaziTuru.Basari); return; }
             catch (ExternalException)
             {
-                System.Threading.Thread.Sleep(40);
+                Thread.Sleep(40);
                 continue;
             }
         }

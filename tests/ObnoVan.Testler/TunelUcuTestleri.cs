@@ -28,8 +28,8 @@ public class TunelUcuTestleri : IDisposable
     /// <summary>İstenirse başarı yanıtı, ardından gelen zarfla art arda verilir: ikisi ağdan birlikte gelmiş gibi.</summary>
     private void IzleyeneIlet(byte tur, byte[] icerik)
     {
-        if (_sonucuTut && tur == (byte)OturumTurleri.TunelSonuc) { _tutulanSonuc = icerik; return; }
-        if (_tutulanSonuc is { } sonuc) { _tutulanSonuc = null; _izleyen.Isle((byte)OturumTurleri.TunelSonuc, sonuc); }
+        if (_sonucuTut && tur == OturumTurleri.TunelSonuc) { _tutulanSonuc = icerik; return; }
+        if (_tutulanSonuc is { } sonuc) { _tutulanSonuc = null; _izleyen.Isle(OturumTurleri.TunelSonuc, sonuc); }
         _izleyen.Isle(tur, icerik);
     }
 

@@ -190,21 +190,21 @@ Tuneller
         TcpListener
         soket
     =
-new  TcpListener(System.Net.IPAddress.Loopback,
+new  TcpListener(IPAddress.Loopback,
                                        yerelPort);
         try
         {
             soket.Start();
         }
 
-        catch (System.Net.Sockets.SocketException x) when (x.SocketErrorCode ==
-                                                           System.Net.Sockets.SocketError.AddressAlreadyInUse)
+        catch (SocketException x) when (x.SocketErrorCode ==
+                                                           SocketError.AddressAlreadyInUse)
         {
             throw new TunelHatasi(
                 $"Bu bilgisayarda {yerelPort} numaralı bağlantı noktası kullanımda; başka bir numara seçin.");
         }
-        catch (System.Net.Sockets.SocketException x) when (x.SocketErrorCode ==
-                                                           System.Net.Sockets.SocketError.AccessDenied)
+        catch (SocketException x) when (x.SocketErrorCode ==
+                                                           SocketError.AccessDenied)
         {
             throw new TunelHatasi($"{yerelPort} numaralı bağlantı noktası açılamadı (Windows izin vermedi); başka bir numara seçin.");
         }
@@ -320,7 +320,7 @@ string? HedefHatasi(string sunucu, int port)
     hata;
         try
         {
-            await _gonder((byte)OturumTurleri.TunelAc,
+            await _gonder(OturumTurleri.TunelAc,
                           AcYaz(no,
                                 d.Tanim.HedefPort,
                                 d.Tanim.HedefSunucu));
@@ -468,7 +468,7 @@ hata);
         BinaryPrimitives.WriteUInt32BigEndian( veri, no );
         veri[4]= hata == null ? (byte)1 : (byte)0;
         hataBayt.CopyTo( veri,5);
-        return GuvenliGonder((byte)OturumTurleri.TunelSonuc, veri );
+        return GuvenliGonder(OturumTurleri.TunelSonuc, veri );
     }
 
     /// <summary>Bütün bağlantıları keser ve karşı tarafa bildirir.</summary>
@@ -486,7 +486,7 @@ hata);
     {
         // Relies on the tunnel types being consecutive values from TunelAc to TunelOnay in
         // OturumTurleri. Anything outside that range is left for other handlers.
-        if (tur <(byte)OturumTurleri.TunelAc || tur>(byte)OturumTurleri.TunelOnay)
+        if (tur <OturumTurleri.TunelAc || tur>OturumTurleri.TunelOnay)
         {
                 return false;
             }
@@ -684,11 +684,11 @@ true;
                                      zarf,
                                      4,
                                      okunan);
-                await _sahip._gonder((byte)OturumTurleri.TunelVeri,
+                await _sahip._gonder(OturumTurleri.TunelVeri,
                                     zarf);
-                if (this.Dinleyici!=null)
+                if (Dinleyici!=null)
 
-                Interlocked.Add(ref this.Dinleyici.Giden,okunan);
+                Interlocked.Add(ref Dinleyici.Giden,okunan);
             }
         }
 
@@ -722,7 +722,7 @@ true;
                 var onay = new byte[8] ;
                 BinaryPrimitives.WriteUInt32BigEndian(onay,_no);
                 BinaryPrimitives.WriteInt32BigEndian( onay.AsSpan(4), veri.Length );
-                await _sahip._gonder((byte)OturumTurleri.TunelOnay,
+                await _sahip._gonder(OturumTurleri.TunelOnay,
                                     onay);
             }
 
@@ -788,7 +788,7 @@ if (karsiyaBildir && Volatile.Read(ref _karsiKapatti) == 0)
             var
                 c = new byte[4];
             BinaryPrimitives.WriteUInt32BigEndian( c, _no );
-            _ = _sahip.GuvenliGonder((byte)OturumTurleri.TunelKapat, c);
+            _ = _sahip.GuvenliGonder(OturumTurleri.TunelKapat, c);
         }
 
         _gelen.Writer.TryComplete();

@@ -13,7 +13,7 @@ namespace ObnoVan.Uygulama.Ag;
 internal sealed class AktifOturum
 {
     private readonly SoketKanali _ham;
-    private readonly ObnoVan.Ortak.Guvenlik.GuvenliKanal _kanal;
+    private readonly GuvenliKanal _kanal;
     private readonly Task<(byte Tur, byte[] Icerik)?>? _bekleyenOkuma;
     private readonly CancellationTokenSource _okumaIptali;
     private readonly SynchronizationContext _senkronizasyon;
@@ -23,7 +23,7 @@ internal sealed class AktifOturum
 
     public AktifOturum(
         SoketKanali ham,
-        ObnoVan.Ortak.Guvenlik.GuvenliKanal kanal,
+        GuvenliKanal kanal,
         string karsiId,
         bool izleyenMi,
         Task<(byte Tur, byte[] Icerik)?>? bekleyenOkuma,
@@ -180,7 +180,7 @@ internal sealed class AktifOturum
                 try
                 {
                     using var zaman = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                    await _kanal.GonderAsync(OturumTurleri.Kapat, System.Text.Encoding.UTF8.GetBytes("Karşı taraf bağlantıyı kesti."), zaman.Token);
+                    await _kanal.GonderAsync(OturumTurleri.Kapat, Encoding.UTF8.GetBytes("Karşı taraf bağlantıyı kesti."), zaman.Token);
                 }
                 catch { }
             }

@@ -38,7 +38,7 @@ internal static class UzakDosyaErisimi
                 string? indirilenler = DiskDeposu.Klasor is { } gelenDosyalar ? Path.GetDirectoryName(gelenDosyalar) : null;
                 if (indirilenler is not null && Directory.Exists(indirilenler))
                     ogeler.Insert(Math.Min(2, ogeler.Count), new DizinOgesi("İndirilenler", true, 0, null, indirilenler));
-                foreach (System.IO.DriveInfo surucu in System.IO.DriveInfo.GetDrives().Where(d => d.IsReady))
+                foreach (DriveInfo surucu in DriveInfo.GetDrives().Where(d => d.IsReady))
                 {
                     string ad = string.IsNullOrWhiteSpace(surucu.VolumeLabel) ? "Yerel Disk" : surucu.VolumeLabel;
                     ogeler.Add(new DizinOgesi(ad + " (" + surucu.Name.TrimEnd('\\') + ")", true, surucu.TotalSize - surucu.TotalFreeSpace, default,

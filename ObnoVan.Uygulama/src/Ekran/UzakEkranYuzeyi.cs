@@ -21,7 +21,7 @@ internal sealed class UzakEkranYuzeyi : Control
     private readonly Action<byte, byte[]> _gonder;
 
     private Bitmap? _goruntu;
-    private ObnoVan.Ortak.Protokol.FareDugmesi _basiliDugme = ObnoVan.Ortak.Protokol.FareDugmesi.Yok;
+    private FareDugmesi _basiliDugme = FareDugmesi.Yok;
     public Rectangle? Kaynak { get; set; }
 
     public bool YalnizcaIzle { get; set; }

@@ -96,7 +96,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
             return;
         }
         _sonGiden = metin; _sonGelen = null;
-        _oturum.Gonder((byte)OturumTurleri.Pano, veri);
+        _oturum.Gonder(OturumTurleri.Pano, veri);
     }
 
     /// <summary>Karşıdan gelen pano metnini yerel panoya yazar.</summary>
@@ -187,7 +187,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
         try
         {
             uint grup = (uint)Interlocked.Increment(ref _grupNo);
-            await _oturum.GonderBekleAsync((byte)OturumTurleri.PanoGrubu,
+            await _oturum.GonderBekleAsync(OturumTurleri.PanoGrubu,
                 PanoGrubuIletisi.Yaz(grup, dosyalar.Count, kokler));
             var oGun = System.Diagnostics.Stopwatch.StartNew();
             for (int i = 0; i < dosyalar.Count; i++)
@@ -207,8 +207,8 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
                     // Açılamayan dosya da duyurulan sayıya girer: başlığı ve iptali gider, karşı taraf onu alınamadı sayar.
                     if (!acildi)
                     {
-                        await _oturum.GonderBekleAsync((byte)OturumTurleri.PanoDosyaBaslik, ObnoVan.Ortak.Dosya.DosyaIletisi.Baslik(no, 0, goreli));
-                        await _oturum.GonderBekleAsync((byte)OturumTurleri.PanoDosyaIptal, ObnoVan.Ortak.Dosya.DosyaIletisi.Iptal(no, ex.Message));
+                        await _oturum.GonderBekleAsync(OturumTurleri.PanoDosyaBaslik, ObnoVan.Ortak.Dosya.DosyaIletisi.Baslik(no, 0, goreli));
+                        await _oturum.GonderBekleAsync(OturumTurleri.PanoDosyaIptal, ObnoVan.Ortak.Dosya.DosyaIletisi.Iptal(no, ex.Message));
                     }
                     Bildirim?.Invoke($"Panodaki {goreli} okunamadı: {ex.Message}", true);
                 }
@@ -226,7 +226,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
     /// <summary>Karşıdan gelen pano grup bildirimi ve dosyaları karşılanır, panoya bırakılır.</summary>
     public bool DosyaIletisi(byte tur, byte[] icerik)
     {
-        if (tur == (byte)OturumTurleri.PanoGrubu)
+        if (tur == OturumTurleri.PanoGrubu)
         {
             if (!Etkin || !PanoGrubuIletisi.Oku(icerik, out uint grup, out int adet, out var kokler)) return true;
             lock (_panoKilidi)
@@ -261,8 +261,8 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
             if (_panoAlici is null || !Etkin)
             {
                 // Geç gelen akış iptal edilir: karşı taraf göndermeye devam etmesin.
-                if (tur == (byte)OturumTurleri.PanoDosyaBaslik && ObnoVan.Ortak.Dosya.DosyaIletisi.No(icerik, out uint no))
-                    _oturum.Gonder((byte)OturumTurleri.PanoDosyaIptal, ObnoVan.Ortak.Dosya.DosyaIletisi.Iptal(no, "Karşı tarafta pano kapalı."));
+                if (tur == OturumTurleri.PanoDosyaBaslik && ObnoVan.Ortak.Dosya.DosyaIletisi.No(icerik, out uint no))
+                    _oturum.Gonder(OturumTurleri.PanoDosyaIptal, ObnoVan.Ortak.Dosya.DosyaIletisi.Iptal(no, "Karşı tarafta pano kapalı."));
                 return true;
             }
             if (_panoAlici.Isle(tur, icerik) is { } yanit) _oturum.Gonder(yanit.Tur, yanit.Icerik);

@@ -53,7 +53,7 @@ internal sealed class TemaliMenu : ContextMenuStrip
     /// The point is in the button's client coordinates, so the menu opens just under it with a 2 px
     /// gap.
     /// </summary>
-    public void Ac(Control dugme) => Show(dugme, new System.Drawing.Point(0, dugme.Height + 2));
+    public void Ac(Control dugme) => Show(dugme, new Point(0, dugme.Height + 2));
 
     /// <summary>
     /// Each property reads Tema.Simdiki when it is asked for, so the table follows theme switches
