@@ -536,8 +536,8 @@ internal sealed class AnaPencere : TemaliPencere
             var deneme = _baglanIptal;
             var ilerleme = new Progress<string>(m => { if (_baglanIptal == deneme) BaglanDurumu(m, YaziTuru.Ikincil); });
             // Parola kutusundaki metne dokunma: tire/boşluk, uzun aktarılan parolanın parçası olabilir.
-            var bCozumlenmis = ParolaUretici.GecerliMi(parola) ? parola : _parolaKutu.Text.Trim();
-            var sonuc = await _oturumlar.BaglanAsync(hedef, bCozumlenmis, ilerleme, _baglanIptal.Token);
+            var cozumlenmisParola = ParolaUretici.GecerliMi(parola) ? parola : _parolaKutu.Text.Trim();
+            var sonuc = await _oturumlar.BaglanAsync(hedef, cozumlenmisParola, ilerleme, _baglanIptal.Token);
             if (sonuc is null) BaglanDurumu(Ipucu, YaziTuru.Ikincil);
             else BaglanDurumu(sonuc, YaziTuru.Hata);
             // The typed password is cleared only after a successful connection, so the user can

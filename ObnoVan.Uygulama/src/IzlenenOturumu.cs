@@ -448,7 +448,7 @@ internal sealed class IzlenenOturumu : IDisposable
 
     // ---------- ortak ----------
 
-    private void Arayuz(Action is_) => _baglam.Post(_ => is_(), null);
+    private void Arayuz(Action islem) => _baglam.Post(_ => islem(), null);
 
     public void Dispose()
     {

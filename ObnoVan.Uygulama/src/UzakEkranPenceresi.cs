@@ -564,15 +564,15 @@ internal sealed class UzakEkranPenceresi : TemaliPencere
         _bildirimBitis = kalici ? DateTime.MaxValue : DateTime.UtcNow + TimeSpan.FromSeconds(uyari ? 15 : 8);
     });
 
-    private void Arayuzde(Action is_)
+    private void Arayuzde(Action islem)
     {
         if (IsDisposed) return;
         if (!InvokeRequired)
         {
-            is_();
+            islem();
             return;
         }
-        try { BeginInvoke(is_); }
+        try { BeginInvoke(islem); }
         catch (InvalidOperationException) { } // pencere bu arada kapandı
     }
 }

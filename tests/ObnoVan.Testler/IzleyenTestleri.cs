@@ -111,9 +111,9 @@ public class IzleyenTestleri
         }
     }
 
-    private static void Kanalda(Func<Task> is_) => Task.Run(is_).GetAwaiter().GetResult();
+    private static void Kanalda(Func<Task> islem) => Task.Run(islem).GetAwaiter().GetResult();
 
-    private static T Kanalda<T>(Func<Task<T>> is_) => Task.Run(is_).GetAwaiter().GetResult();
+    private static T Kanalda<T>(Func<Task<T>> islem) => Task.Run(islem).GetAwaiter().GetResult();
 
     private static void Bekle(Func<bool> kosul)
     {

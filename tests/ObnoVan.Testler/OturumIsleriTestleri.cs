@@ -220,7 +220,7 @@ internal sealed class PencereliOturum : IDisposable
     }
 
     /// <summary>İşi arayüz iş parçacığında çalıştırır ve bitmesini bekler.</summary>
-    public static void Arayuzde(Action is_) => Arayuz.Send(_ => is_(), null);
+    public static void Arayuzde(Action islem) => Arayuz.Send(_ => islem(), null);
 
     /// <summary>Nesneyi arayüz iş parçacığında kurar: programdaki gibi pencereleri ve bağlamı orada olur.</summary>
     public static T Arayuzde<T>(Func<T> kur)

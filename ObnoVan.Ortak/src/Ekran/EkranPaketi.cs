@@ -60,8 +60,8 @@ public static class EkranPaketi
             if (b.Length - i < 12) return false;
             var x = BinaryPrimitives.ReadUInt16BigEndian(b[i..]);
             var y = BinaryPrimitives.ReadUInt16BigEndian(b[(i + 2)..]);
-            var k0 = BinaryPrimitives.ReadUInt16BigEndian(b[(i + 4)..]);
-            var y0 = BinaryPrimitives.ReadUInt16BigEndian(b[(i + 6)..]);
+            var karoGenislik = BinaryPrimitives.ReadUInt16BigEndian(b[(i + 4)..]);
+            var karoYukseklik = BinaryPrimitives.ReadUInt16BigEndian(b[(i + 6)..]);
             var len = BinaryPrimitives.ReadInt32BigEndian(b[(i + 8)..]);
             i += 12;
             // The length is checked against the remaining bytes, which keeps the slice in range;
@@ -69,9 +69,9 @@ public static class EkranPaketi
             if (len < 0 || len > b.Length - i) return false;
             // Tiles must be non-empty and lie fully inside the screen; for example, x = 100 and
             // width 50 need a screen width of at least 150.
-            if (k0 == 0 || y0 == 0 || x + k0 > genislik || y + y0 > yukseklik)
+            if (karoGenislik == 0 || karoYukseklik == 0 || x + karoGenislik > genislik || y + karoYukseklik > yukseklik)
                 return false;
-            karolar.Add(new Karo(x, y, k0, y0, b.Slice(i, len).ToArray()));
+            karolar.Add(new Karo(x, y, karoGenislik, karoYukseklik, b.Slice(i, len).ToArray()));
             i += len;
         }
         // Bytes left over after the declared tiles make the packet invalid.

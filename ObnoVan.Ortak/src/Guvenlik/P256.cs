@@ -64,7 +64,7 @@ internal static class P256
         ReadOnlySpan<byte> mesaj, ReadOnlySpan<byte> dst, int uzunluk)
     {
         const int hashUzunluk = 32;
-        const int kabuk = 64; // SHA-256 blok uzunluğu
+        const int blokUzunluk = 64; // SHA-256 blok uzunluğu
         // The block count is a ceiling division, so 48 bytes need two SHA-256 blocks, 64 bytes in
         // all, trimmed to 48 at the end.
         var blok = (uzunluk + hashUzunluk - 1) / hashUzunluk;
@@ -79,9 +79,9 @@ internal static class P256
 
         // Z_pad is the first 64 zero bytes, one SHA-256 block, then msg, two length bytes, a zero
         // byte and dst'.
-        var b0Onc = new byte[kabuk + mesaj.Length + 2 + 1 + dstp.Length];
-        mesaj.CopyTo(b0Onc.AsSpan(kabuk));
-        var o = kabuk + mesaj.Length;
+        var b0Onc = new byte[blokUzunluk + mesaj.Length + 2 + 1 + dstp.Length];
+        mesaj.CopyTo(b0Onc.AsSpan(blokUzunluk));
+        var o = blokUzunluk + mesaj.Length;
         b0Onc[o] = (byte)(uzunluk >> 8);
         b0Onc[o + 1] = (byte)uzunluk; // l_i_b_str
         // The single byte skipped at o + 2 is the I2OSP(0, 1) separator, already zero in the new

@@ -53,10 +53,10 @@ internal sealed class AraciIstemcisi : IDisposable
     {
         get
         {
-            var gecici = Environment.GetEnvironmentVariable("OBNOVAN_SUNUCU");
+            var adres = Environment.GetEnvironmentVariable("OBNOVAN_SUNUCU");
             // A trailing slash is forced so relative paths such as "baglanti" are appended to the
             // base path, not replacing its last segment.
-            if (!string.IsNullOrWhiteSpace(gecici) && Uri.TryCreate(gecici.TrimEnd('/') + "/", UriKind.Absolute, out var deger))
+            if (!string.IsNullOrWhiteSpace(adres) && Uri.TryCreate(adres.TrimEnd('/') + "/", UriKind.Absolute, out var deger))
                 return deger;
             return new Uri("wss://destek.talvirio.example/");
         }

@@ -10,7 +10,7 @@ namespace ObnoVan.Uygulama.Ag;
 /// </summary>
 internal sealed class SoketKanali : IHamKanal, IDisposable
 {
-    private const long MaksUyumlulukIletiBoyutu = 4 * 1024 * 1024;
+    private const long EnBuyukIletiBoyutu = 4 * 1024 * 1024;
 
     private ClientWebSocket _soket;
     public SoketKanali(ClientWebSocket soket) => _soket = soket;
@@ -36,7 +36,7 @@ internal sealed class SoketKanali : IHamKanal, IDisposable
                 // The size check runs after each fragment, so a message is rejected as soon as its
                 // total passes 4 MiB (4 * 1024 * 1024 = 4194304 bytes), before it is fully
                 // buffered.
-                if (akis.Length > MaksUyumlulukIletiBoyutu)
+                if (akis.Length > EnBuyukIletiBoyutu)
                     throw new KanalHatasi("Karşı taraftan çok büyük bir ileti geldi.");
 
                 if (sonuc.EndOfMessage)

@@ -30,9 +30,9 @@ internal static class UzakDosyaErisimi
                         ("Belgeler", Environment.SpecialFolder.MyDocuments),
                         ("Resimler", Environment.SpecialFolder.MyPictures) })
                     {
-                        string indirmeler = Environment.GetFolderPath(klasorKimligi);
-                        if (Directory.Exists(indirmeler))
-                            ogeler.Add(new DizinOgesi(baslik, true, 0, null, indirmeler));
+                        string klasorYolu = Environment.GetFolderPath(klasorKimligi);
+                        if (Directory.Exists(klasorYolu))
+                            ogeler.Add(new DizinOgesi(baslik, true, 0, null, klasorYolu));
                     }
                 }
                 string? indirilenler = DiskDeposu.Klasor is { } gelenDosyalar ? Path.GetDirectoryName(gelenDosyalar) : null;

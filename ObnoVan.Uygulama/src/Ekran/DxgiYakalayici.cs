@@ -23,7 +23,7 @@ internal sealed class DxgiYakalayici : IDisposable
     }
 
     private readonly List<Cikis> _cikislar = [];
-    private int _vx, _vy, _vg, _vh;
+    private int _sanalX, _sanalY, _sanalGenislik, _sanalYukseklik;
     private int _siyahSayisi;
 
     /// <summary>Art arda siyah kareler yüzünden çıkışlar bırakıldıysa true.</summary>
@@ -32,7 +32,7 @@ internal sealed class DxgiYakalayici : IDisposable
     public bool SonCagridaYeniKare { get; private set; }
     public bool KuruluMu => _cikislar.Count > 0;
     /// <summary>Sanal masaüstünün ekran koordinatları; Guncelle'ye verilen tampon Width*Height*4 bayt (BGRA) olmalı.</summary>
-    public Rectangle Alan => new(_vx, _vy, _vg, _vh);
+    public Rectangle Alan => new(_sanalX, _sanalY, _sanalGenislik, _sanalYukseklik);
 
     private static readonly FeatureLevel[] Seviyeler = [FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0];
 
@@ -54,11 +54,11 @@ internal sealed class DxgiYakalayici : IDisposable
         }
         if (!KuruluMu) return false;
         // Monitör konumları sanal masaüstünün sol üst köşesine göre tutulur.
-        _vx = _cikislar.Min(c => c.X);
-        _vy = _cikislar.Min(c => c.Y);
-        _vg = _cikislar.Max(c => c.X + c.Genislik) - _vx;
-        _vh = _cikislar.Max(c => c.Y + c.Yukseklik) - _vy;
-        foreach (var c in _cikislar) { c.X -= _vx; c.Y -= _vy; }
+        _sanalX = _cikislar.Min(c => c.X);
+        _sanalY = _cikislar.Min(c => c.Y);
+        _sanalGenislik = _cikislar.Max(c => c.X + c.Genislik) - _sanalX;
+        _sanalYukseklik = _cikislar.Max(c => c.Y + c.Yukseklik) - _sanalY;
+        foreach (var c in _cikislar) { c.X -= _sanalX; c.Y -= _sanalY; }
         return true;
     }
 
@@ -133,7 +133,7 @@ internal sealed class DxgiYakalayici : IDisposable
     public unsafe bool Guncelle(byte[] tampon)
     {
         SonCagridaYeniKare = false;
-        int kiris = _vg * 4;
+        int tamponAdimi = _sanalGenislik * 4;
         foreach (var c in _cikislar)
         {
             var sonuc = c.Cogaltma.AcquireNextFrame(0, out var bilgi, out IDXGIResource? kaynak);
@@ -151,17 +151,17 @@ internal sealed class DxgiYakalayici : IDisposable
                 var kilit = c.Baglam.Map(c.Ara, 0, MapMode.Read);
                 try
                 {
-                    int kiris2 = (int)kilit.RowPitch;
-                    int tamAd = c.Genislik * 4;
-                    var kare = new ReadOnlySpan<byte>((void*)kilit.DataPointer, kiris2 * c.Yukseklik);
-                    if (Siyah(kare, kiris2, tamAd, c.Yukseklik))
+                    int kareAdimi = (int)kilit.RowPitch;
+                    int satirBayti = c.Genislik * 4;
+                    var kare = new ReadOnlySpan<byte>((void*)kilit.DataPointer, kareAdimi * c.Yukseklik);
+                    if (Siyah(kare, kareAdimi, satirBayti, c.Yukseklik))
                     {
                         if (++_siyahSayisi >= 5) { Birakildi = true; return false; } // kısa bir ara değil, kalıcı siyahlık
                         continue;
                     }
                     _siyahSayisi = 0;
                     for (int y = 0; y < c.Yukseklik; y++)
-                        kare.Slice(y * kiris2, tamAd).CopyTo(tampon.AsSpan((c.Y + y) * kiris + c.X * 4, tamAd));
+                        kare.Slice(y * kareAdimi, satirBayti).CopyTo(tampon.AsSpan((c.Y + y) * tamponAdimi + c.X * 4, satirBayti));
                     SonCagridaYeniKare = true;
                 }
                 finally { c.Baglam.Unmap(c.Ara, 0); }

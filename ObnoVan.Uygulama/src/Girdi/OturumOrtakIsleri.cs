@@ -230,16 +230,16 @@ internal sealed class OturumOrtakIsleri : IDisposable
                 }
                 return AliciyaVer(tur, icerik);
             case OturumTurleri.DizinIcerigi:
-                if (DizinIcerigi.Oku(icerik) is { } icD)
+                if (DizinIcerigi.Oku(icerik) is { } dizin)
                 {
-                    Arayuz(() => DizinGeldi?.Invoke(icD));
+                    Arayuz(() => DizinGeldi?.Invoke(dizin));
                     return true;
                 }
                 return false;
             case OturumTurleri.DosyaIptal:
                 // A cancel for a file this side requested is reported and passed to the receiver.
                 // The receiver's reply is not sent, and the outgoing-transfer check is skipped.
-                if (DosyaIletisi.No(icerik, out var irIptal) && _istenenler.TryRemove(irIptal, out var adIptal))
+                if (DosyaIletisi.No(icerik, out var iptalNo) && _istenenler.TryRemove(iptalNo, out var adIptal))
                 {
                     // Bytes after the first four are read as the reason text.
                     var sebepIptal = Encoding.UTF8.GetString(icerik.AsSpan(4));
@@ -261,13 +261,13 @@ internal sealed class OturumOrtakIsleri : IDisposable
     /// </summary>
     private bool AliciyaVer(byte tur, byte[] icerik)
     {
-        (byte, byte[])? cevap;
+        (byte Tur, byte[] Icerik)? cevap;
         lock (_aliciKilidi)
             cevap = _alici.Isle(tur, icerik);
-        if (cevap is { } c) _oturum.Gonder(c.Item1, c.Item2);
+        if (cevap is { } c) _oturum.Gonder(c.Tur, c.Icerik);
         // A cancel carrying the number currently being sent stops that transfer.
-        if (tur == OturumTurleri.DosyaIptal && DosyaIletisi.No(icerik, out var irIptal)
-            && irIptal == Volatile.Read(ref _gonderilenNo))
+        if (tur == OturumTurleri.DosyaIptal && DosyaIletisi.No(icerik, out var iptalNo)
+            && iptalNo == Volatile.Read(ref _gonderilenNo))
             _gonderimIptali?.Cancel();
         return true;
     }
@@ -285,7 +285,7 @@ internal sealed class OturumOrtakIsleri : IDisposable
     /// <summary>
     /// Post does not wait, so handlers run later on the captured context.
     /// </summary>
-    private void Arayuz(Action is_) => _baglam.Post(_ => is_(), null);
+    private void Arayuz(Action islem) => _baglam.Post(_ => islem(), null);
 
     public void Dispose()
     {

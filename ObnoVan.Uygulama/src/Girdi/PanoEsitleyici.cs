@@ -189,7 +189,7 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
             uint grup = (uint)Interlocked.Increment(ref _grupNo);
             await _oturum.GonderBekleAsync(OturumTurleri.PanoGrubu,
                 PanoGrubuIletisi.Yaz(grup, dosyalar.Count, kokler));
-            var oGun = System.Diagnostics.Stopwatch.StartNew();
+            var sonBildirim = System.Diagnostics.Stopwatch.StartNew();
             for (int i = 0; i < dosyalar.Count; i++)
             {
                 var (goreli, tam) = dosyalar[i];
@@ -212,9 +212,9 @@ internal sealed class PanoEsitleyici : NativeWindow, IDisposable
                     }
                     Bildirim?.Invoke($"Panodaki {goreli} okunamadı: {ex.Message}", true);
                 }
-                if (oGun.ElapsedMilliseconds > 500 || i == dosyalar.Count - 1)
+                if (sonBildirim.ElapsedMilliseconds > 500 || i == dosyalar.Count - 1)
                 {
-                    oGun.Restart();
+                    sonBildirim.Restart();
                     Bildirim?.Invoke($"Pano: dosyalar karşıya gönderiliyor ({i + 1}/{dosyalar.Count}, {DosyaAlindiBildirimi.Boyut(toplam)})", false);
                 }
             }

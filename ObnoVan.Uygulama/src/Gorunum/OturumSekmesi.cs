@@ -45,14 +45,14 @@ internal sealed class OturumSekmesi : Control, ITemali
 
 		Simge.Ciz(g, new RectangleF(this.Olcek(4f), this.Olcek(9f), this.Olcek(30f), this.Olcek(30f)));
 
-		var geriYazi = this.Olcek(44);
+		var yaziX = this.Olcek(44);
 		using var fUst = Tema.Kalin(10.5f);
 		using var fAlt = Tema.YaziTipi(8.5f);
 		using var fIkon = new Font(Ikon.Aile, 7.5f);
-		TextRenderer.DrawText(g, _ust, fUst, new Point(geriYazi - this.Olcek(3), this.Olcek(6)), tema.Yazi, TextFormatFlags.NoPadding);
-		TextRenderer.DrawText(g, '\uE72E'.ToString(), fIkon, new Rectangle(geriYazi - this.Olcek(1), this.Olcek(27), this.Olcek(14), this.Olcek(15)), tema.Basari, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
+		TextRenderer.DrawText(g, _ust, fUst, new Point(yaziX - this.Olcek(3), this.Olcek(6)), tema.Yazi, TextFormatFlags.NoPadding);
+		TextRenderer.DrawText(g, '\uE72E'.ToString(), fIkon, new Rectangle(yaziX - this.Olcek(1), this.Olcek(27), this.Olcek(14), this.Olcek(15)), tema.Basari, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
 		// The duration starts 13 px after the icon column and takes the remaining width,
 		// ellipsized if it does not fit.
-		TextRenderer.DrawText(g, _alt, fAlt, new Rectangle(geriYazi + this.Olcek(13), this.Olcek(27), Width - geriYazi - this.Olcek(13), this.Olcek(15)), tema.IkincilYazi, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+		TextRenderer.DrawText(g, _alt, fAlt, new Rectangle(yaziX + this.Olcek(13), this.Olcek(27), Width - yaziX - this.Olcek(13), this.Olcek(15)), tema.IkincilYazi, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 	}
 }

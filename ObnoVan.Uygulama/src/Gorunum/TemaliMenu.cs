@@ -108,11 +108,11 @@ internal sealed class TemaliMenu : ContextMenuStrip
         {
             var alan = e.ImageRectangle;
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using var firca = new Pen(Tema.Simdiki.Vurgu, 2f)
+            using var kalem = new Pen(Tema.Simdiki.Vurgu, 2f)
             { StartCap = LineCap.Round, EndCap = LineCap.Round };
             // The tick is placed by fractions of the check area. In a 16×16 area the points are
             // (3.2, 8.8), (6.72, 12) and (12.8, 4.48).
-            e.Graphics.DrawLines(firca, new[]
+            e.Graphics.DrawLines(kalem, new[]
             {
                 new PointF(alan.Left + alan.Width * 0.2f, alan.Top + alan.Height * 0.55f),
                 new PointF(alan.Left + alan.Width * 0.42f, alan.Top + alan.Height * 0.75f),
