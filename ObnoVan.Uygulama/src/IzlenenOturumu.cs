@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using ObnoVan.Ortak.Dosya;
 using ObnoVan.Ortak.Ekran;
+using ObnoVan.Ortak.Girdi;
 using ObnoVan.Ortak.Protokol;
 using ObnoVan.Ortak.Tunel;
 using ObnoVan.Uygulama.Ag;
@@ -177,7 +178,7 @@ internal sealed class IzlenenOturumu : IDisposable
                     break;
                 case OturumTurleri.CtrlAltDel:
                     // Windows güvenli dikkat dizisini SendInput'tan kabul etmez; tuşlar yine de sırayla gönderilir.
-                    foreach (var (vk, basili) in new (byte, bool)[] { (0x11, true), (0x12, true), (0x2E, true), (0x2E, false), (0x12, false), (0x11, false) })
+                    foreach (var (vk, basili) in new (byte, bool)[] { (KlavyeCevirici.VkCtrl, true), (KlavyeCevirici.VkAlt, true), (0x2E, true), (0x2E, false), (KlavyeCevirici.VkAlt, false), (KlavyeCevirici.VkCtrl, false) })
                         _girdi.Tus(new TusIletisi(vk, basili));
                     break;
                 default:

@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using ObnoVan.Ortak.Girdi;
 using ObnoVan.Ortak.Kimlik;
 using ObnoVan.Ortak.Protokol;
 using ObnoVan.Ortak.Tunel;
@@ -105,7 +106,7 @@ internal sealed class UzakEkranPenceresi : TemaliPencere
         _digerMenu.Ayirac();
         _cadOge = _digerMenu.Ekle("Ctrl+Alt+Del gönder", () => _oturum.Gonder(OturumTurleri.CtrlAltDel, []));
         // Yerel sistemin kendine aldığı tuşlar yüzeyden geçmez; buradan gönderilir.
-        _winOge = _digerMenu.Ekle("Windows tuşu gönder", () => _yuzey.TusGonder((0x5B, true), (0x5B, false)));
+        _winOge = _digerMenu.Ekle("Windows tuşu gönder", () => _yuzey.TusGonder((KlavyeCevirici.VkLWin, true), (KlavyeCevirici.VkLWin, false)));
         _digerMenu.Ayirac();
         _digerMenu.Ekle("Yönetici yetkisi iste", () =>
         {

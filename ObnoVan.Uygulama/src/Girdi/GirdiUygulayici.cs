@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using ObnoVan.Ortak.Girdi;
 using ObnoVan.Ortak.Protokol;
 
 namespace ObnoVan.Uygulama.Girdi;
@@ -18,8 +19,8 @@ internal sealed class GirdiUygulayici
     // (gezinme ve ok tuşları, Win, menü, sağ Ctrl/Alt gibi).
     private static readonly HashSet<byte> GenisTuslar =
     [
-        0x21, 0x22, 0x23, 0x24, 0x25, 0x26, 0x27, 0x28, 0x2C, 0x2D, 0x2E, 0x5B,
-        0x5C, 0x5D, 0x6F, 0x90, 0xA3, 0xA5,
+        0x21, 0x22, 0x23, 0x24, 0x25, 0x26, 0x27, 0x28, 0x2C, 0x2D, 0x2E, KlavyeCevirici.VkLWin,
+        KlavyeCevirici.VkRWin, 0x5D, 0x6F, 0x90, 0xA3, 0xA5,
     ];
 
     [DllImport("user32.dll", SetLastError = true)]
@@ -78,7 +79,7 @@ internal sealed class GirdiUygulayici
     {
         // The generic and left/right Shift, Ctrl, Alt and Win keys are always released, even if
         // they were never tracked.
-        byte[] mod = [0x10, 0x11, 0x12, 0x5B, 0x5C, 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5];
+        byte[] mod = [KlavyeCevirici.VkShift, KlavyeCevirici.VkCtrl, KlavyeCevirici.VkAlt, KlavyeCevirici.VkLWin, KlavyeCevirici.VkRWin, 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5];
         // ToArray takes a snapshot because Tus removes entries from _basili while the loop runs.
         // Distinct avoids sending the same key-up twice.
         foreach (var vk in _basili.Concat(mod).Distinct().ToArray())
