@@ -198,8 +198,7 @@ public sealed class GuvenliKanal : IDisposable
 
     private static async Task<byte[]> HamAlAsync(IHamKanal ham, CancellationToken iptal)
     {
-        byte[]? ileti = await ham.AlAsync(iptal);
-        return ileti ?? throw new KanalHatasi("Karşı taraf bağlantıyı kapattı.");
+        return await ham.AlAsync(iptal) ?? throw new KanalHatasi("Karşı taraf bağlantıyı kapattı.");
     }
 
     // Dizgeler uzunluk önekiyle yazılır, böylece alanlar birbirine karışamaz.
