@@ -1,6 +1,6 @@
 namespace ObnoVan.Ortak.Girdi;
 
-/// <summary>TUŞLAR paketindeki tek bir tuş olayı: Vk=0 ise yalın Unicode karakter.</summary>
+/// <summary>Tuş ya da karakter iletisiyle giden tek bir klavye olayı: Vk=0 ise yalın Unicode karakter.</summary>
 public readonly record struct KlavyeEylemi(byte Vk, bool Basili, char Karakter)
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace ObnoVan.Uygulama.Ag;
 
 /// <summary>
-/// Connection state of the agent.
+/// Connection state of the broker client.
 /// </summary>
 internal enum AraciDurumu
 {
