@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using ObnoVan.Ortak.Protokol;
 
 namespace ObnoVan.Ortak.Dosya;
 

@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using ObnoVan.Ortak.Ekran;
-
 namespace ObnoVan.Ortak.Protokol;
 
 /// <summary>

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using ObnoVan.Ortak.Dosya;
 using ObnoVan.Ortak.Protokol;
 using ObnoVan.Uygulama.Ag;
-using ObnoVan.Uygulama.Hizmet;
 
 namespace ObnoVan.Uygulama.Girdi;
 
