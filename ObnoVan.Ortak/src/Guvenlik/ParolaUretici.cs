@@ -26,7 +26,7 @@ public static class ParolaUretici
     /// <summary>
     /// Okuma formatı: iki grup (XXX XXX). 6 karakter değilse olduğu gibi döner.
     /// </summary>
-    public static string Bicimle(string parola) => parola.Length != 6
+    public static string Bicimle(string parola) => parola.Length != Uzunluk
         ? parola
         : parola[..3] + " " + parola[3..];
 
